@@ -245,7 +245,10 @@
       ];
     },
     help: function () {
-      var text = el('textarea', { placeholder: 'What went wrong?' });
+      var text = el('textarea', { placeholder: 'What went wrong?' }), email = el('input', { placeholder: 'Your e-mail for a reply (optional)' });
+      var kind = el('select', {}, [['wrong-text', 'Wrong text'], ['missed', 'Missed words'], ['slow', 'Slow'], ['crash', 'Crash'], ['other', 'Other']]
+        .map(function (k) { return el('option', { value: k[0], text: k[1] }); }));
+      var attach = el('input', { type: 'checkbox', checked: true }), flagged = el('input', { type: 'checkbox' });
       return [
         el('div', { 'class': 'actions' },
           button('Help site', function () { call('openHelpLink', { which: 'site' }).catch(fail); }),
@@ -253,8 +256,12 @@
           button('Contact support', function () { call('contactSupport', { topic: 'support' }).then(function (r) { show('Support: ' + r.result); }, fail); }),
           button('Plans', function () { call('openPlans').catch(fail); }),
           button('Show the introduction again', function () { call('openOnboarding').catch(fail); })),
-        el('h3', { text: 'Report a problem' }), text,
-        button('Send report', function () { call('reportProblem', { message: text.value }).then(function (r) { show('Report: ' + r.result); }, fail); }),
+        el('h3', { text: 'Report a problem' }), row('Kind', kind), text, row('Attach diagnostics', attach),
+        row('Include dictations marked wrong', flagged), email,
+        button('Send report', function () {
+          call('reportProblem', { kind: kind.value, note: text.value, attachDiagnostics: attach.checked, includeFlagged: flagged.checked, replyEmail: email.value })
+            .then(function (r) { show('Report: ' + r.result); }, fail);
+        }),
       ];
     },
   };
