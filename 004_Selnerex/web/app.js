@@ -373,9 +373,9 @@
       };
     }
     return el('div', { 'class': 'menu' },
-      last.text ? el('div', { 'class': 'item muted', style: 'padding:4px 14px', text: '“' + last.text.slice(0, 80) + '”' }) : null,
-      button('Paste last dictation', action('pasteLast')),
-      button('Copy last dictation', action('copyLast')),
+      last.preview ? el('div', { 'class': 'item muted', style: 'padding:4px 14px', text: '“' + last.preview + '”' }) : null,
+      el('button', { text: 'Paste last dictation', disabled: !last.available, onclick: action('pasteLast') }),
+      el('button', { text: 'Copy last dictation', disabled: !last.available, onclick: action('copyLast') }),
       el('hr'),
       button('Microphone ▸', sub('mic')),
       button('Languages ▸', sub('langs')),
