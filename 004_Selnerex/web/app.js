@@ -341,7 +341,7 @@
   function windowView() {
     var chrome = window.__sdrWindow ? el('div', { 'class': 'chrome', onmousedown: function (e) { if (e.target === e.currentTarget) window.__sdrWindow.startDrag(); } },
       button('—', function () { window.__sdrWindow.control('minimize'); }),
-      button('▢', function () { window.__sdrWindow.control(window.__sdrWindow.maximized ? 'restore' : 'maximize'); }),
+      button('▢', function () { window.__sdrWindow.control('maximize'); }),
       button('✕', function () { window.__sdrWindow.control('close'); })) : null;
     var body = (sections[section] || sections.general)();
     return [chrome, el('div', { 'class': 'layout' },
