@@ -1,0 +1,550 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Threading;
+using Selnerex.Audio;
+using Selnerex.Bridge;
+using Selnerex.Cloud;
+using Selnerex.Dictation;
+using Selnerex.Insert;
+using Selnerex.Model;
+using Selnerex.Platform;
+using Selnerex.Shell;
+using Selnerex.Speech;
+using Selnerex.Updates;
+using Microphone = Selnerex.Bridge.Microphone;
+using WinForms = System.Windows.Forms;
+
+namespace Selnerex;
+
+/// <summary>
+/// The app's start: creates every part once, joins them, answers the bridge's questions to the app
+/// (IHostServices) from the part that does the work, and takes them all down at quit.
+/// </summary>
+public sealed class AppHost : IHostServices
+{
+	/// The environment variable that points the cloud client at another project URL (a stand-in
+	/// server on this machine), in the style of WebHost's SELNEREX_WEB.
+	public const string CloudVariable = "SELNEREX_CLOUD";
+
+	public string? UpdatedFrom { get; init; }
+	public string? InstalledFrom { get; init; }
+
+	Dispatcher ui = null!;
+	SettingsStore store = null!;
+	HistoryStore history = null!;
+	Bridge.Bridge bridge = null!;
+	StatsAdapter stats = null!;
+	CloudServices cloud = null!;
+	AccountAdapter accounts = null!;
+	LocalSpeech speech = null!;
+	DictationController controller = null!;
+	DictationHub hub = null!;
+	PillAdapter pill = null!;
+	DeviceWatch? devices;
+	CorrectionWatch? corrections;
+	readonly Selnerex.Core.Text.CorrectionLearner learner = new();
+	readonly Selnerex.Core.Text.LearningGate gate = new();
+	MenuPanel menu = null!;
+	SubmenuPanel submenu = null!;
+	MainWindow main = null!;
+	OnboardingWindow onboarding = null!;
+	PageWindow plans = null!;
+	WinForms.NotifyIcon? tray;
+	HostState state = null!;
+	UpdateEngine? updates;
+	DispatcherTimer? pillBack;
+	DateTime pillHiddenUntil;
+	bool quitting;
+
+	// ------------------------------------------------------------------ statics
+
+	/// <summary>A value the build stamped on this assembly (SelnerexVersion, SelnerexBuild,
+	/// SelnerexUpdateKey). The app's own assembly is the entry assembly when it runs.</summary>
+	public static string? Metadata(string key) =>
+		typeof(AppHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+			.FirstOrDefault(a => a.Key == key)?.Value is { Length: > 0 } value ? value : null;
+
+	/// A single-file bundle has no assembly location on disk.
+	public static bool IsSingleFile() => string.IsNullOrEmpty(typeof(AppHost).Assembly.Location);
+
+	public static string Version() => Metadata("SelnerexVersion") ?? "0.0.0";
+
+	/// The ECDsa P-256 key that update feeds are verified with, stamped by the build; null when
+	/// the build has none, and then updates are not configured.
+	public static System.Security.Cryptography.ECDsa? PinnedUpdateKey() =>
+		Metadata("SelnerexUpdateKey") is { } key ? UpdateKey.Parse(key) : null;
+
+	/// A note of the update check's state for the self-test.
+	public static JsonNode UpdatesDescription() => UpdateEngine.Describe(PinnedUpdateKey() is not null);
+
+	// -------------------------------------------------------------------- start
+
+	public void Start(bool background)
+	{
+		ui = Dispatcher.CurrentDispatcher;
+		AppLog.Write($"Start: Selnerex {Version()} ({MachineCheck.Describe()})");
+
+		// 1. Settings, history, the bridge and its services.
+		store = new SettingsStore(Paths.Settings);
+		var settings = store.Load();
+		history = new HistoryStore(Paths.History, settings.SaveHistory, settings.HistoryRetention);
+		bridge = new Bridge.Bridge(store, history)
+		{
+			Host = this,
+			Version = Version(),
+			Lang = settings.NativeLanguage(SystemLanguage()),
+		};
+		stats = new StatsAdapter(Paths.History, history.Items, settings.Languages);
+		bridge.Stats = stats;
+
+		// 2. The cloud.
+		cloud = CreateCloud();
+		bridge.CloudConfigured = cloud.IsConfigured;
+		accounts = new AccountAdapter(new CloudAccounts(cloud), () => cloud.NeedsSignIn,
+			uri => cloud.HandleCallback(uri), cloud.BecameActive, cloud.ListsChanged);
+		bridge.Accounts = accounts;
+		bridge.Billing = new BillingAdapter(new CloudBilling(cloud), cloud.CancelBilling);
+		cloud.Changed += account => ui.BeginInvoke(() => bridge.AccountChanged(account));
+		cloud.Start();
+
+		// 3. Local speech.
+		speech = LocalSpeech.Create(Paths.Models);
+		speech.ModelProgressChanged += progress => ui.BeginInvoke(() =>
+			bridge.ModelProgress(JsonSerializer.SerializeToNode(progress)!.AsObject()));
+
+		// 4. The dictation controller and the pill.
+		controller = new DictationController(ui, () => bridge.Settings, new SpeechAdapter(speech),
+			new CloudDictate(cloud), () => bridge.Settings.CloudConsent)
+		{
+			Quota = cloud.Quota,
+			Pill = pill = new PillAdapter(bridge.Lang),
+			Suppressed = () => DateTime.UtcNow < pillHiddenUntil,
+			BeforePress = () => menu.HideMenu(),
+		};
+		speech.WatchDictations(() => controller.IsIdle);
+		controller.Inserted += WatchCorrection;
+		controller.VoiceEditInserted += () => corrections?.Stop();
+		controller.QuotaNotice += (kind, words) => AppLog.Write($"Quota: {kind} ({words} words)");
+		controller.Busy += busy => { if (busy) corrections?.Pause(); else corrections?.Resume(); };
+		Microsoft.Win32.SystemEvents.PowerModeChanged += (_, e) =>
+		{
+			if (e.Mode == Microsoft.Win32.PowerModes.Suspend)
+				ui.BeginInvoke(() => controller.SystemWillSuspend("sleep"));
+			else if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+				cloud.Wake();
+		};
+
+		// 5. The hub: keys, hotkeys, the last dictation; the pill's menu and choices.
+		hub = new DictationHub(controller, () => bridge.Settings, bridge);
+		hub.Start();
+		pill.Menu += MenuAction;
+		pill.SpotChanged += spot => bridge.UpdateSettings(new JsonObject { ["pillSpot"] = spot });
+		pill.MicrophoneChosen += id => bridge.UpdateSettings(new JsonObject { ["microphoneID"] = id });
+		ApplyPill(bridge.Settings);
+		devices = new DeviceWatch(ui, MicrophonesChanged);
+		devices.Start();
+		corrections = new CorrectionWatch(ui);
+
+		// 6. Windows and the tray.
+		menu = new MenuPanel(bridge);
+		submenu = new SubmenuPanel(bridge, menu);
+		menu.SubmenuFocus = submenu.HoldsFocus;
+		menu.Hidden += () => submenu.Open(null, 0, 0, false);
+		main = new MainWindow(bridge);
+		onboarding = new OnboardingWindow(bridge);
+		plans = new PageWindow("plans", "plans", bridge, 720, 640, 600, 520, resizable: true);
+		plans.Closed2 += () => cloud.CancelBilling("plans");
+		PageWindow.BecameActive += () => { accounts.BecameActive(); updates?.OnFocus(); };
+		Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, _) => ui.BeginInvoke(ThemeChanged);
+		tray = new WinForms.NotifyIcon { Icon = AppIcon.TrayIcon(), Text = "Selnerex", Visible = true };
+		tray.MouseUp += (_, e) =>
+		{
+			// A click that just closed the menu by taking the focus must not open it again.
+			if (menu.ClosedByFocusJustNow()) return;
+			if (menu.IsVisible) menu.HideMenu();
+			else menu.ShowAt(WinForms.Cursor.Position);
+		};
+
+		// 7. Login item, links, install entry, the ARM offer, updates.
+		state = new HostState(Paths.State);
+		switch (LoginItemDefault.AtLaunch(state.LoginItemDefaultApplied, bridge.Settings.Onboarded))
+		{
+			case LoginItemDefault.Step.Apply: if (LoginItem.ApplyDefault()) state.LoginItemDefaultApplied = true; break;
+			case LoginItemDefault.Step.Remember: state.LoginItemDefaultApplied = true; break;
+		}
+		LoginItem.Refresh();
+		DeepLinks.Register();
+		Installer.RefreshEntry();
+		if (InstalledFrom is { } original) Installer.AfterInstall(original);
+		MachineCheck.OfferArmBuild(bridge.Lang);
+		if (PinnedUpdateKey() is { } key)
+		{
+			updates = new UpdateEngine(new HttpClient(), key, Version(), AppLog.Write, UpdatedFrom);
+			updates.ReadyChanged += ready => ui.BeginInvoke(() => bridge.UpdateReadyChanged(ready));
+			updates.Quit += () => ui.BeginInvoke(Quit);
+			updates.Start();
+		}
+
+		// 8. Onboarding at its saved step, else the main window unless started in the background.
+		if (!bridge.Settings.Onboarded) onboarding.ShowAtStep(bridge.Settings.OnboardingStep);
+		else if (!background) main.Open(null);
+	}
+
+	static string SystemLanguage() => System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+
+	CloudServices CreateCloud()
+	{
+		var options = new CloudOptions
+		{
+			Log = AppLog.Write,
+			// Under Paths.Root, so --data-dir holds the cloud's files too.
+			DataDirectory = Path.Combine(Paths.Root, "Cloud"),
+			Language = () => bridge.Lang,
+			ReadLists = () => OnUi(() => bridge.Settings.ToJson()),
+			ApplyPatch = patch => OnUi(() => { bridge.UpdateSettings(patch); return true; }),
+			CopyText = text => OnUi(() => Clip.SetText(text)),
+			OpenUrl = url => { PageView.OpenOutside(url); return true; },
+			SaveFile = SaveFileAsync,
+		};
+		var http = new HttpClient();
+		var client = "selnerex/" + Version();
+		// The stand-in server, or any other cloud, when the variable names one.
+		return Environment.GetEnvironmentVariable(CloudVariable) is { Length: > 0 } project
+			? new CloudServices(http, client, options, null, null, null, TimeProvider.System, project,
+				Environment.GetEnvironmentVariable(CloudVariable + "_KEY") ?? "local")
+			: new CloudServices(http, client, options);
+	}
+
+	T OnUi<T>(Func<T> work) => ui.CheckAccess() ? work() : ui.Invoke(work);
+
+	/// A file the cloud hands over (an account export) goes to the Downloads folder.
+	static async Task<bool> SaveFileAsync(string name, byte[] bytes)
+	{
+		try
+		{
+			var folder = Installer.KnownFolders.Downloads() ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+			await File.WriteAllBytesAsync(Path.Combine(folder, Path.GetFileName(name)), bytes);
+			return true;
+		}
+		catch (Exception e)
+		{
+			AppLog.Write("Save: failed (" + e.GetType().Name + ")");
+			return false;
+		}
+	}
+
+	void ApplyPill(Settings s)
+	{
+		var hidden = DateTime.UtcNow < pillHiddenUntil;
+		pill.SetIdle(s.PillIdle && !hidden, s.PillSpot, Selnerex.Pill.PillText.For(bridge.Lang).KeyName(s.HoldKey));
+		pill.SetMicrophones(Microphones(), s.MicrophoneID ?? "");
+	}
+
+	void MicrophonesChanged()
+	{
+		var list = Bridge.Bridge.MicrophoneList(Microphones());
+		bridge.Send(Bridge.Bridge.Event("microphones", ("microphones", list)));
+		pill.SetMicrophones(Microphones(), bridge.Settings.MicrophoneID ?? "");
+	}
+
+	/// After an insert the user's own fix of the text can be learned: the watch reports the
+	/// correction, the learner turns it into rules, and a new rule is shown on the pill.
+	void WatchCorrection(string text, DictationContext context)
+	{
+		if (!bridge.Settings.LearnCorrections || corrections is null) return;
+		corrections.Watch(text, context, _ => { }, change =>
+		{
+			var update = learner.Report(change, TextSteps.Settings(bridge.Settings), gate);
+			var patch = new JsonObject();
+			if (update.Replacements is { } replacements)
+				patch["replacements"] = new JsonArray([.. replacements.Select(r => (JsonNode?)new JsonObject { ["from"] = r.From, ["to"] = r.To })]);
+			if (update.Aliases is { } aliases)
+				patch["aliases"] = new JsonObject(aliases.Select(a => KeyValuePair.Create(a.Key, (JsonNode?)new JsonArray([.. a.Value.Select(v => (JsonNode?)v)]))));
+			if (patch.Count > 0) bridge.UpdateSettings(patch);
+			if (update.Announce is { } rule) hub.ShowLearned(Selnerex.Core.Text.LearnedRuleNotice.Text(rule));
+		});
+	}
+
+	void ThemeChanged()
+	{
+		var theme = bridge.Settings.Theme;
+		foreach (var view in new[] { menu.Page, submenu.Page, main.Page, onboarding.Page, plans.Page })
+			_ = view.SetThemeAsync(theme);
+	}
+
+	// ------------------------------------------------------------------ arguments
+
+	public void HandleArgs(string[] args)
+	{
+		if (args.Contains("--quit")) { Quit(); return; }
+		if (args.FirstOrDefault(a => a.StartsWith(DeepLinks.Scheme + "://", StringComparison.OrdinalIgnoreCase)) is { } link)
+		{
+			OpenLink(link);
+			return;
+		}
+		if (Selnerex.Install.InstallRules.InstalledFromPath(args) is { } original)
+		{
+			Installer.AfterInstall(original);
+			return;
+		}
+		// A plain second launch brings the app forward.
+		if (!bridge.Settings.Onboarded) onboarding.ShowAtStep(null);
+		else main.Open(null);
+	}
+
+	void OpenLink(string link)
+	{
+		if (link.StartsWith("selnerex://auth", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(link, UriKind.Absolute, out var uri))
+		{
+			_ = accounts.HandleCallback(uri);
+			main.Open("account");
+		}
+		else if (CloudServices.ActivationTicket(link) is { } ticket)
+		{
+			_ = ActivateAsync(ticket);
+		}
+		else if (Referrals.DeepLink(link) is (true, var code))
+		{
+			// A friend's link carries their code: it is applied, and the plans show the result.
+			if (code is not null) _ = ApplyReferralAsync(code);
+			OpenPlans();
+		}
+		else AppLog.Write("Link: not handled");
+	}
+
+	async Task ActivateAsync(string ticket)
+	{
+		var (applied, error) = await cloud.ActivateWebsitePurchase(ticket);
+		AppLog.Write("Billing: website purchase " + (error ?? "activated"));
+		if (applied is not null) OpenPlans();
+	}
+
+	async Task ApplyReferralAsync(string code)
+	{
+		var (_, error) = await cloud.HandleBilling("plans", "referralApply", new JsonObject { ["code"] = code });
+		AppLog.Write("Referral: a link's code " + (error ?? "applied"));
+	}
+
+	// ------------------------------------------------------------------- quit
+
+	void Quit()
+	{
+		if (quitting) return;
+		quitting = true;
+		AppLog.Write("Quit");
+		try
+		{
+			updates?.Dispose();
+			hub.Dispose();
+			pill.Dispose();
+			devices?.Dispose();
+			corrections?.Stop();
+			if (tray is not null) { tray.Visible = false; tray.Dispose(); }
+			cloud.Stop();
+			cloud.Dispose();
+			speech.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+			history.Flush();
+			store.Flush();
+			stats.Flush();
+		}
+		catch (Exception e) { AppLog.Write("Quit: " + e.GetType().Name); }
+		AppLog.Flush();
+		Application.Current.Shutdown();
+	}
+
+	// ------------------------------------------------------------ IHostServices
+
+	public void CancelBilling(string role) => cloud.CancelBilling(role);
+	public void MicTest(bool on, string role) => hub.MicTest(on, role);
+	public string KeyCapture(bool on, string role) => hub.KeyCapture(on, role);
+	public void DeleteAllRecordings() => Recordings.DeleteAll();
+	public void DeleteRecording(string id) => Recordings.Delete(id);
+
+	public void OnSettingsChanged(Settings now, Settings before)
+	{
+		hub.SettingsChanged(now, before);
+		ApplyPill(now);
+		var lang = now.NativeLanguage(SystemLanguage());
+		if (lang != bridge.Lang) bridge.Lang = lang;
+		if (now.Theme != before.Theme) ThemeChanged();
+		if (!now.LearnCorrections && before.LearnCorrections) corrections?.StopLearning();
+		cloud.ListsChanged();
+	}
+
+	public JsonObject Permissions() => MicPermission.Permissions();
+	public IEnumerable<Microphone> Microphones() => Platform.Microphones.List();
+	public JsonArray InstructionKeysFailed() => hub.InstructionKeysFailed();
+	public JsonObject LaunchAtLogin() => LoginItem.Current();
+	public bool UpdatesConfigured() => updates is not null;
+	public JsonObject LastDictation() => hub.LastDictationState();
+	public JsonObject? UpdateReady() => updates?.Ready;
+	public string? LocalSpeechStatus() => speech.Status;
+	public JsonNode LocalModels() => JsonSerializer.SerializeToNode(speech.ModelSizes())!;
+	public void CopyText(string text) => Clip.SetText(text);
+	public async Task<JsonNode?> InsertAgain(string text) => (await controller.InsertAgain(text)).ToJson();
+	public void OnLearnedWord(string word) => hub.ShowLearned(word);
+
+	public Task<JsonNode?> RequestPermission(string kind)
+	{
+		// Windows asks no question: the privacy page is where access is given.
+		if (kind == "microphone" && MicPermission.State() != "granted") MicPermission.OpenSettings();
+		return Task.FromResult<JsonNode?>(Permissions());
+	}
+
+	public void OpenPane(string kind) => MicPermission.OpenSettings();
+
+	public void OnFinishOnboarding()
+	{
+		if (LoginItemDefault.AtOnboardingEnd(state.LoginItemDefaultApplied) == LoginItemDefault.Step.Apply
+			&& LoginItem.ApplyDefault())
+			state.LoginItemDefaultApplied = true;
+		onboarding.Hide();
+		main.Open(null);
+	}
+
+	public void OpenPlans() => plans.ShowAndFocus();
+
+	public bool IsCommonTrigger(string trigger) => Selnerex.Core.Text.Snippets.IsCommonTrigger(trigger);
+
+	public Task<JsonObject> SnippetsCSVPreview(List<Snippet> existing)
+	{
+		var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "CSV (*.csv)|*.csv|All files (*.*)|*.*" };
+		if (dialog.ShowDialog() != true) return Task.FromResult(new JsonObject { ["kind"] = "cancelled" });
+		return Task.Run(() =>
+		{
+			try
+			{
+				var text = File.ReadAllText(dialog.FileName);
+				return new JsonObject { ["kind"] = "preview", ["preview"] = SnippetCsv.Preview(text, existing, Guid.NewGuid().ToString("N")) };
+			}
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+			{
+				return new JsonObject { ["kind"] = "failed", ["reason"] = "unreadable" };
+			}
+		});
+	}
+
+	public Task<JsonNode?> Export(string kind) => Task.Run<JsonNode?>(() =>
+	{
+		try
+		{
+			var folder = Installer.KnownFolders.Downloads() ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+			var path = Path.Combine(folder, $"Selnerex {kind} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.zip");
+			using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+			{
+				var source = kind == "recordings" ? Paths.Recordings : Paths.Logs;
+				if (Directory.Exists(source))
+					foreach (var file in Directory.EnumerateFiles(source))
+						System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, file, Path.GetFileName(file));
+				if (kind == "diagnostics")
+				{
+					var entry = zip.CreateEntry("settings.json");
+					using var writer = new StreamWriter(entry.Open());
+					writer.Write(ProblemReport.SettingsSummary(bridge.Settings.ToJson()).ToJsonString());
+				}
+			}
+			return new JsonObject { ["kind"] = "saved", ["path"] = path };
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+		{
+			return new JsonObject { ["kind"] = "failed", ["reason"] = e.GetType().Name };
+		}
+	});
+
+	public async Task<JsonNode?> DeleteModels() =>
+		await speech.DeleteModelsAsync() is { } left ? JsonSerializer.SerializeToNode(left) : null;
+
+	public async Task<JsonNode?> DeleteModel(string model) =>
+		await speech.DeleteModelAsync(model) is { } left ? JsonSerializer.SerializeToNode(left) : null;
+
+	public string DownloadModel(string model) => speech.DownloadModel(model);
+	public string StopModelDownload(string model) => speech.StopModelDownload(model);
+	public void OpenWindow(string? section) => main.Open(section);
+	public void OpenOnboarding() => onboarding.ShowAtStep(null);
+	public JsonNode SetLaunchAtLogin(bool on) => LoginItem.Set(on);
+
+	public void HidePillForAnHour()
+	{
+		pillHiddenUntil = DateTime.UtcNow.AddHours(1);
+		pill.Hide();
+		ApplyPill(bridge.Settings);
+		pillBack?.Stop();
+		pillBack = new DispatcherTimer(TimeSpan.FromHours(1), DispatcherPriority.Normal, (_, _) =>
+		{
+			pillBack?.Stop();
+			ApplyPill(bridge.Settings);
+		}, ui);
+		pillBack.Start();
+	}
+
+	public async Task<string> ExportLists()
+	{
+		var lists = bridge.Settings.ToJson();
+		var json = new JsonObject();
+		foreach (var key in new[] { "words", "aliases", "replacements", "snippets", "instructions" })
+			json[key] = lists[key]?.DeepClone();
+		return await SaveFileAsync("Selnerex lists.json", System.Text.Encoding.UTF8.GetBytes(json.ToJsonString(new JsonSerializerOptions { WriteIndented = true })))
+			? "saved" : "failed";
+	}
+
+	public bool CheckForUpdates() => updates?.CheckNow() ?? false;
+	public bool InstallUpdate() => updates?.Install() ?? false;
+
+	public async Task<string> ReportProblem(JsonObject args)
+	{
+		var report = ProblemReport.From(args);
+		var ru = bridge.Lang == "ru";
+		if (report.AttachDiagnostics && await Export("diagnostics") is JsonObject { } saved && (string?)saved["kind"] != "saved")
+			return "failed";
+		var mail = "mailto:?subject=" + Uri.EscapeDataString(report.Subject(Version(), ru))
+			+ "&body=" + Uri.EscapeDataString(report.Text($"Selnerex {Version()}, {MachineCheck.Describe()}", ru));
+		PageView.OpenOutside(mail);
+		return "opened";
+	}
+
+	public string ContactSupport(string topic)
+	{
+		PageView.OpenOutside("https://help.example/selnerex/#" + Uri.EscapeDataString(topic));
+		return "opened";
+	}
+
+	public void ResizeMenu(double height) => menu.Resize(height);
+
+	public void MenuAction(string action)
+	{
+		switch (action)
+		{
+			case "pasteLast": menu.HideMenu(); hub.RunLast(paste: true, "menu"); break;
+			case "copyLast": hub.RunLast(paste: false, "menu"); break;
+			case "replaceAsSaid": hub.RunLast(paste: true, "menu", asSaid: true); break;
+			case "hideForAnHour": HidePillForAnHour(); break;
+			case "openSettings": menu.HideMenu(); main.Open(null); break;
+			case "quit": Quit(); break;
+			default: AppLog.Write("Menu: unknown action"); break;
+		}
+	}
+
+	public JsonNode? WindowChrome(JsonObject args) =>
+		new JsonObject { ["maximized"] = main.WindowState == WindowState.Maximized };
+
+	public string Submenu(string? open, double top, double height, bool focus) => submenu.Open(open, top, height, focus);
+	public void SubmenuHeight(double height) => submenu.SetHeight(height);
+	public bool SubmenuBack() => submenu.CloseBack();
+
+	public async Task<string> ShareStatsImage(string png, string via)
+	{
+		byte[] bytes;
+		try { bytes = Convert.FromBase64String(png); }
+		catch (FormatException) { return "failed"; }
+		if (via == "copy") return Clip.SetImage(bytes) ? "copied" : "failed";
+		return await SaveFileAsync($"Selnerex stats {DateTime.Now:yyyy-MM-dd}.png", bytes) ? "saved" : "failed";
+	}
+
+	public void OnDeleteAllData()
+	{
+		hub.ForgetLast();
+		stats.Flush();
+	}
+}
