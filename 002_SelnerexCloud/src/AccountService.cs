@@ -135,6 +135,31 @@ public sealed class AccountService
         { session.Log("account: the pending merge could not be kept"); }
     }
 
+    private void SetView(AccountView? next)
+    {
+        lock (gate) view = next;
+        Keep(ViewSecret, next?.Json().ToJsonString());
+    }
+
+    private void SetPending(PendingSignIn? next)
+    {
+        lock (gate) pending = next;
+        Keep(PendingSecret, next?.Json().ToJsonString());
+    }
+
+    /// <summary>Kept under the names the constructor reads back; a store that fails is logged.</summary>
+    private void Keep(string name, string? value)
+    {
+        try
+        {
+            if (value != null) secrets.Set(name, value);
+            else secrets.Remove(name);
+        }
+        catch (Exception error) when (
+            error is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        { session.Log("account: " + name + " could not be kept"); }
+    }
+
     /// <summary>
     /// Called once at launch. Reads the account status (and merges
     /// this PC's data into a just-signed-in account the sync might
@@ -300,28 +325,28 @@ public sealed class AccountService
     {
         try
         {
-            var token = await session.TokenAsync().ConfigureAwait(false);
+            var token = await session.TokenAsync(null, CancellationToken.None).ConfigureAwait(false);
             var claims = CloudSession.Claims(token);
             if (claims == null) return "unavailable";
             // Language before the account is used: the new account row
             // is then made in the right language from the first time.
             if (claims.Anonymous) await SetLocaleIfNeededAsync(token, claims.Sub).ConfigureAwait(false);
             var pkce = Pkce.Create();
-            var flow = claims.Anonymous ? PendingSignIn.FlowKind.LinkIdentity : PendingSignIn.FlowKind.SignInOrStart;
+            var flow = claims.Anonymous ? PendingSignIn.FlowKind.Link : PendingSignIn.FlowKind.Change;
             var (status, body) = await session.AuthCallAsync(
                 HttpMethod.Put, $"/auth/v1/user?redirect_to={RedirectQuery}",
                 new JsonObject { ["email"] = email, ["code_challenge"] = pkce.Challenge, ["code_challenge_method"] = "s256" },
-                token).ConfigureAwait(false);
+                token, CancellationToken.None).ConfigureAwait(false);
             // The retry keeps the same PKCE pair, so the verifier saved on success still matches
             // the challenge that was sent.
             if (status == 401)
             {
                 // The token was refused: renewed once and asked again.
-                token = await session.TokenAsync(token).ConfigureAwait(false);
+                token = await session.TokenAsync(token, CancellationToken.None).ConfigureAwait(false);
                 (status, body) = await session.AuthCallAsync(
                     HttpMethod.Put, $"/auth/v1/user?redirect_to={RedirectQuery}",
                     new JsonObject { ["email"] = email, ["code_challenge"] = pkce.Challenge, ["code_challenge_method"] = "s256" },
-                    token).ConfigureAwait(false);
+                    token, CancellationToken.None).ConfigureAwait(false);
             }
             var code = ErrorCode(body);
             switch (status)
@@ -335,7 +360,7 @@ public sealed class AccountService
                     return "sent";
                 // This guarded case must come before the plain 422. It only applies to linking an
                 // anonymous account; for the other flows a 422 counts as a refused address.
-                case 422 when code == "email_exists" && flow == PendingSignIn.FlowKind.LinkIdentity:
+                case 422 when code == "email_exists" && flow == PendingSignIn.FlowKind.Link:
                     // The address already has an account: ask again as
                     // a sign-in, and this PC's data are merged once its
                     // link is used.
@@ -363,7 +388,7 @@ public sealed class AccountService
         var (status, body) = await session.AuthCallAsync(HttpMethod.Post,
             $"/auth/v1/otp?redirect_to={RedirectQuery}",
             new JsonObject { ["email"] = email, ["create_user"] = false,
-                ["code_challenge"] = pkce.Challenge, ["code_challenge_method"] = "s256" })
+                ["code_challenge"] = pkce.Challenge, ["code_challenge_method"] = "s256" }, null, CancellationToken.None)
             .ConfigureAwait(false);
         switch (status)
         {
@@ -393,7 +418,7 @@ public sealed class AccountService
             try
             {
                 var body = new JsonObject { ["type"] = p.CodeType, ["email"] = p.Email, ["token"] = code };
-                var (status, json) = await session.AuthCallAsync(HttpMethod.Post, "/auth/v1/verify", body)
+                var (status, json) = await session.AuthCallAsync(HttpMethod.Post, "/auth/v1/verify", body, null, CancellationToken.None)
                     .ConfigureAwait(false);
                 switch (status)
                 {
@@ -449,7 +474,7 @@ public sealed class AccountService
             {
                 var body = new JsonObject { ["auth_code"] = code, ["code_verifier"] = p.Verifier };
                 var (status, json) = await session.AuthCallAsync(
-                    HttpMethod.Post, "/auth/v1/token?grant_type=pkce", body).ConfigureAwait(false);
+                    HttpMethod.Post, "/auth/v1/token?grant_type=pkce", body, null, CancellationToken.None).ConfigureAwait(false);
                 if (status != 200)
                 {
                     session.Log($"account: the sign-in link was refused ({status} {Safe(ErrorCode(json))})");
@@ -518,11 +543,11 @@ public sealed class AccountService
             try
             {
                 var claims = CloudSession.Claims(
-                    await session.RenewNowAsync().ConfigureAwait(false));
-                // For LinkIdentity any confirmed address counts. For SignInOrStart it must equal
+                    await session.RenewNowAsync(CancellationToken.None).ConfigureAwait(false));
+                // For Link any confirmed address counts. For Change it must equal
                 // the pending address, ignoring case.
                 if (claims is not { Anonymous: false } || claims.Email == null
-                    || (p.Flow != PendingSignIn.FlowKind.LinkIdentity && !claims.Email.Equals(p.Email, StringComparison.OrdinalIgnoreCase)))
+                    || (p.Flow != PendingSignIn.FlowKind.Link && !claims.Email.Equals(p.Email, StringComparison.OrdinalIgnoreCase)))
                 {
                     if (!quiet) session.Log("account: the address is not confirmed yet");
                     return "pending";
@@ -540,7 +565,7 @@ public sealed class AccountService
         // A plain sign-in keeps the refresh token of this PC's
         // anonymous account, so its data can be merged afterwards.
         Action<string>? keep = p.Flow == PendingSignIn.FlowKind.SignIn ? SetMerge : null;
-        await session.KeepAsync(fresh, keep).ConfigureAwait(false);
+        await session.KeepAsync(fresh, keep, CancellationToken.None).ConfigureAwait(false);
         return await FinishAsync(p).ConfigureAwait(false);
     }
 
@@ -577,12 +602,12 @@ public sealed class AccountService
         if (refresh == null) return;
         try
         {
-            var token = await session.TokenAsync().ConfigureAwait(false);
+            var token = await session.TokenAsync(null, CancellationToken.None).ConfigureAwait(false);
             var claims = CloudSession.Claims(token);
             // A merge is only made into an account that is not anonymous; returning here leaves
             // the saved token for a later try.
             if (claims is not { Anonymous: false }) return;   // signed out first
-            var from = await session.RefreshDetachedAsync(refresh).ConfigureAwait(false);
+            var from = await session.RefreshDetachedAsync(refresh, CancellationToken.None).ConfigureAwait(false);
             // Null means the saved refresh token no longer renews, so there is nothing left to
             // merge with.
             if (from == null)
@@ -620,7 +645,7 @@ public sealed class AccountService
     {
         try
         {
-            var token = givenToken ?? await session.TokenAsync().ConfigureAwait(false);
+            var token = givenToken ?? await session.TokenAsync(null, CancellationToken.None).ConfigureAwait(false);
             var account = givenAccount ?? CloudSession.AccountId(token);
             if (account == null) return;
             // Any interface language other than "ru" is saved as "en".
@@ -631,7 +656,7 @@ public sealed class AccountService
             if (state.Get(key) is JsonValue json && json.TryGetValue<string>(out var saved) && saved == locale)
                 return;
             var (status, _) = await session.AuthCallAsync(HttpMethod.Put, "/auth/v1/user",
-                new JsonObject { ["data"] = new JsonObject { ["locale"] = locale } }, token).ConfigureAwait(false);
+                new JsonObject { ["data"] = new JsonObject { ["locale"] = locale } }, token, CancellationToken.None).ConfigureAwait(false);
             if (status == 200) state.Set(key, locale);
         }
         catch (Exception error) when (error is BackendException or OperationCanceledException) { }
@@ -719,7 +744,7 @@ public sealed class AccountService
                 try
                 {
                     await session.AuthCallAsync(HttpMethod.Post, "/auth/v1/logout?scope=local",
-                        null, token).ConfigureAwait(false);
+                        null, token, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception error) when (error is BackendException or OperationCanceledException)
                 { /* forgotten locally even when the server cannot be reached */ }
@@ -770,7 +795,7 @@ public sealed class AccountService
         // and the raw body.
         for (int attempt = 0; attempt < 2; attempt++)
         {
-            var token = await session.TokenAsync(stale).ConfigureAwait(false);
+            var token = await session.TokenAsync(stale, CancellationToken.None).ConfigureAwait(false);
             var account = CloudSession.AccountId(token);
             if (account == null) throw new BackendException(BackendFailure.Service, "no account id");
             // If the renewed token belongs to another account than the refused one, the call is
@@ -779,7 +804,7 @@ public sealed class AccountService
             if (stale != null && CloudSession.AccountId(stale) != account)
                 throw new AccountCallException();
             var reply = await session.FunctionAsync(
-                "account", token, CloudJson.Content(body), TimeSpan.FromSeconds(30), limit).ConfigureAwait(false);
+                "account", token, CloudJson.Content(body), TimeSpan.FromSeconds(30), limit, CancellationToken.None).ConfigureAwait(false);
             switch (reply.Status)
             {
                 case 200: return (reply.Json(), account, reply.Body);

@@ -27,6 +27,18 @@ public sealed class Connectivity : IDisposable
         }
     }
 
+    /// <summary>Subscribes to network changes once and seeds the current state.</summary>
+    internal void Start()
+    {
+        lock (gate)
+        {
+            if (started) return;
+            started = true;
+        }
+        NetworkChange.NetworkAvailabilityChanged += OnChanged;
+        Update(NetworkInterface.GetIsNetworkAvailable());
+    }
+
     private void OnChanged(object? sender, NetworkAvailabilityEventArgs e) => Update(e.IsAvailable);
 
     internal void Update(bool isAvailable)

@@ -169,6 +169,29 @@ internal sealed class WindowsSecretStore : ISecretStore
         return Path.Combine(directory, "YOUR_PROJECT_REF." + name + ".dpapi");
     }
 
+    /// <summary>
+    /// Read as the session store reads its file. A missing, oversized or unreadable secret reads as
+    /// null and never throws: its callers have no try around it.
+    /// </summary>
+    public string? Get(string name)
+    {
+        try
+        {
+            byte[] envelope;
+            lock (gate)
+            {
+                using var stream = new FileStream(PathOf(name), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
+                if (stream.Length is <= 0 or > 65536) return null;
+                envelope = new byte[(int)stream.Length];
+                stream.ReadExactly(envelope);
+            }
+            var plain = Dpapi.Unprotect(envelope);
+            try { return Encoding.UTF8.GetString(plain); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException) { return null; }
+    }
+
     public void Set(string name, string value)
     {
         // Fails before touching the disk when not on Windows.

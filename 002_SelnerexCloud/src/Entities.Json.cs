@@ -5,6 +5,8 @@ namespace Selnerex.Cloud;
 
 sealed class BackendException : Exception
 {
+    internal BackendException(BackendFailure kind, string? message = null) : base(message ?? kind.ToString()) => Kind = kind;
+
     /// <summary>
     /// Classifies the backend failure.
     /// </summary>

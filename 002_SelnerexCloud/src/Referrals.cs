@@ -93,8 +93,8 @@ internal sealed class BillingClient(CloudSession session)
     private static BillingException AsReferral(Exception error) => error switch
     {
         BillingException failure when ReferralFailure.All.Contains(failure.Code) => failure,
-        BackendException { Kind: BackendFailure.MissingEndpoint } => new BillingException(ReferralFailure.NotConfigured),
-        BackendException { Kind: BackendFailure.NetworkUnavailable or BackendFailure.InvalidResponse } =>
+        BackendException { Kind: BackendFailure.NotConfigured } => new BillingException(ReferralFailure.NotConfigured),
+        BackendException { Kind: BackendFailure.Offline or BackendFailure.InvalidResponse } =>
             new BillingException(ReferralFailure.Offline),
         _ => new BillingException(ReferralFailure.Unavailable)
     };
@@ -146,8 +146,8 @@ internal sealed class BillingClient(CloudSession session)
         if (raw[url.Length..].Split('&').Length != 4 || items.Count != 4) throw new BillingException("invalid checkout link");
         string? Named(string name)
         {
-            var matches = items.Where(i => i.Name == name).ToList();
-            return matches.Count == 1 ? matches[0].Value : null;
+            var matches = items.Where(i => i.Item1 == name).ToList();
+            return matches.Count == 1 ? matches[0].Item2 : null;
         }
         var claim = Named("sd_claim");
         // The claim must be exactly 64 lowercase hex characters; uppercase letters fail the check.

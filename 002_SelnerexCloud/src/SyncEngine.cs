@@ -630,8 +630,8 @@ public sealed partial class SyncEngine
     {
         switch (e.Kind)
         {
-            case BackendFailure.TimedOut:
-            case BackendFailure.NoConnection:
+            case BackendFailure.Timeout:
+            case BackendFailure.Offline:
                 // Timeouts and lost connections count as offline and get the exponential backoff.
                 // Busy is treated as a 60 s rate limit.
                 return new Failure(FailureKind.Offline, 0);
@@ -644,6 +644,8 @@ public sealed partial class SyncEngine
 
     internal sealed partial class Failure : Exception
     {
+        internal Failure(FailureKind kind, double wait) : base("sync: " + kind) { Kind = kind; Wait = wait; }
+
         internal FailureKind Kind { get; }
         internal double Wait { get; }
     }
