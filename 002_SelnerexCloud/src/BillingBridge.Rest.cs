@@ -15,10 +15,9 @@ public sealed partial class BillingBridge
             {
                 var url = await billing.CheckoutAsync(plan!, period!, currency!, ct).ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
-                // The link is opened in the browser; the page still gets it, to offer a copy.
-                var opened = callbacks.Invoke(() => openUrl(url));
-                session.Log("billing: checkout link " + (opened ? "opened" : "not opened") + " (" + plan + ", " + period + ")");
-                return (new JsonObject { ["url"] = url, ["opened"] = opened }, null);
+                // The page opens the checked link itself, under the field name the backend uses.
+                session.Log("billing: checkout link (" + plan + ", " + period + ", " + currency + ")");
+                return (new JsonObject { ["url"] = url }, null);
             }
             var confirmed = cmd == "billingRestore"
                 ? await billing.RestoreAsync(code!, ct).ConfigureAwait(false)

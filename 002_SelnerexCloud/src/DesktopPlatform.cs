@@ -170,8 +170,8 @@ internal sealed class WindowsSecretStore : ISecretStore
     }
 
     /// <summary>
-    /// Read as the session store reads its file. A missing, oversized or unreadable secret reads as
-    /// null and never throws: its callers have no try around it.
+    /// Read as the session store reads its file. A missing, oversized or unreadable secret (or a
+    /// name no file can have) reads as null and never throws: its callers have no try around it.
     /// </summary>
     public string? Get(string name)
     {
@@ -189,7 +189,8 @@ internal sealed class WindowsSecretStore : ISecretStore
             try { return Encoding.UTF8.GetString(plain); }
             finally { CryptographicOperations.ZeroMemory(plain); }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException) { return null; }
+        catch (Exception error) when (
+            error is IOException or UnauthorizedAccessException or CryptographicException or ArgumentException) { return null; }
     }
 
     public void Set(string name, string value)
