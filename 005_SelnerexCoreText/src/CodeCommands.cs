@@ -463,6 +463,9 @@ public static partial class CodeCommands
         return (name, ext);
     }
 
+    /// A name with a known extension, as SplitFileName accepts it: `UserProfile.swift`.
+    internal static bool IsFileName(string s) => SplitFileName(s) is not null;
+
     /// Lowercased, keeping only ASCII letters and digits.
     internal static string Letters(string s) => new(Chars.Lower(s).Where(IsAsciiLetterOrDigit).ToArray());
 

@@ -34,7 +34,7 @@ public static class FlowRules {
     public static readonly string[][] PeriodCommands = FlowText.RuCommands
         .Concat(FlowText.EnCommands)
         .Where(c =>
-            c.Kind is FlowText.ActionKind.Period &&
+            c.Kind is FlowText.ActionKind.Mark &&
             c.Value == ".")
         .Select(c =>
             c.Words)

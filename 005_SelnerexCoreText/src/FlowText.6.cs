@@ -1,4 +1,3 @@
-using Selnerex.Core.Workflow;
 
 namespace Selnerex.Core.Text;
 

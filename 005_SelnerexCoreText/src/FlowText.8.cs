@@ -1,5 +1,4 @@
 using System.Linq;
-using Selnerex.Core.Units;
 
 namespace Selnerex.Core.Text;
 
@@ -29,4 +28,7 @@ internal sealed partial class FlowText
     internal readonly record struct Cut(int Lo, int Hi, bool Capital, (int, int)? Keep);
 
     internal readonly partial record struct SentenceFlags(int Lo, int Hi, bool Quote, bool Question);
+
+    /// <summary>The words that iu matches a pattern against.</summary>
+    private struct bt { public string[] k; }
 }

@@ -2,6 +2,9 @@ namespace Selnerex.Core.Text;
 
 internal sealed partial class FlowText
 {
+    // A hand-written repeat of the record struct SentenceFlags in FlowText.8.cs, whose generated
+    // members already do this; only that copy is built.
+#if SENTENCE_FLAGS_BY_HAND
     internal readonly partial struct SentenceFlags : IEquatable<FlowText.SentenceFlags>
     {
         public override bool Equals(object? obj) => obj is SentenceFlags other && Equals(other);
@@ -25,6 +28,7 @@ internal sealed partial class FlowText
             Question = this.Question;
         }
     }
+#endif
 
     /// <summary>
     /// Keep is optional and stays null when the caller leaves it out.

@@ -170,7 +170,7 @@ internal sealed partial class FlowText
             if (!hasWord) Marks(st, lo, hi, tokens);
             else
             {
-                // "don't" and "Avenue-49" are words; "a--b" is a mixed word.
+                // "don't" and "Avenue-49" are words; a mixed word such as "a--b" is kept as a literal.
                 bool inner = true;
                 for (int k = lo; k < hi; k++)
                 {
@@ -185,7 +185,7 @@ internal sealed partial class FlowText
                         break;
                     }
                 }
-                tokens.Add(new Token(inner ? TokenKind.Word : TokenKind.MixedWord, st.Sub(lo, hi)));
+                tokens.Add(new Token(inner ? TokenKind.Word : TokenKind.Literal, st.Sub(lo, hi)));
             }
         }
         Marks(st, hi, end, tokens);

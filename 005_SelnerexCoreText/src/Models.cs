@@ -26,6 +26,7 @@ public enum AppCategory
     Email,
     Document,
     Other,
+    Browser,
 }
 
 public enum DictationMode

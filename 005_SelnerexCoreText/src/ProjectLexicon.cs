@@ -25,7 +25,7 @@ public sealed class ProjectLexicon
         }
         // Any failed condition clears the memory entirely, so leaving and re-entering this mode
         // starts with nothing remembered.
-        if (!settings.SendContext || mode != DictationMode.AsSpoken || settings.Languages.Count == 0
+        if (!settings.SendContext || mode != DictationMode.Verbatim || settings.Languages.Count == 0
             || !settings.Languages.All(l => l is "ru" or "en") || !VisibleTerms.Eligible(context))
         {
             Reset();

@@ -5,7 +5,7 @@ namespace Selnerex.Core.Text;
 
 internal static partial class RussianWords
 {
-    private static readonly HashSet<string> Common = new HashSet<string>(
+    internal const string CommonForms =
         ("ааа абсолютно абсолютной абу абхазии аваков авангард авангарда аварии аварий аварию авария авг август августа\n"
         + "августе авеню авиакомпании авиакомпания авиации авиационной авиация австралии австралия австрии австрия австро авт\n"
         + "авто автобус автобуса автобусе автобусов автобусы автоваз автограф автодороги автомат автомата автоматизации\n"
@@ -1157,7 +1157,10 @@ internal static partial class RussianWords
         + "января янг яндекс янукович януковича японией японии японию япония японском японцев японцы яркая яркие яркий ярким\n"
         + "яркими ярких ярко яркое яркой ярмарка ярмарки ярослав ярославле ярославль ярославля ярости ярче ясно яценюк ячейки\n"
         + "ящик ящика ящики"
-        ).Split(new[] { ' ', '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries));
+        );
+
+    private static readonly HashSet<string> Common = new HashSet<string>(
+        CommonForms.Split(new[] { ' ', '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries));
 
     private static readonly string[] NameEndings =
     {

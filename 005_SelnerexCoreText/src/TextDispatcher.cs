@@ -1,5 +1,3 @@
-using Selnerex.Core.Snippets;
-using Selnerex.Core.Speech;
 
 namespace Selnerex.Core.Text;
 
@@ -24,7 +22,7 @@ public sealed record FinishedText(
     string Offered,
     AppCategory? Style,
     bool StyleDroppedPeriod,
-    Expansion? Snippet,
+    Snippets.Expansion? Snippet,
     bool SnippetRestored,
     string StyleLog,
     string SnippetLog)

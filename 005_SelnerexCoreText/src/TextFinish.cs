@@ -70,15 +70,15 @@ public static class TextFinish
             : LocalText.Polish(
                 punctuated,
                 route,
-                settings.TextMode == TextMode.Clean ? DictationMode.Clean : DictationMode.Raw,
+                settings.TextMode == TextMode.Clean ? DictationMode.Clean : DictationMode.Verbatim,
                 settings,
                 names,
-                followsAmpersand: context.Multiline,
+                multiline: context.Multiline,
                 context.Before,
                 context.After,
-                styledForApp: null,
+                format: null,
                 language,
-                dictateTally: null,
+                termSwitches: null,
                 termTally,
                 code,
                 numberTally);
@@ -107,21 +107,21 @@ public static class TextFinish
         LocalSpeechRoute? route,
         CodeScope code = null)
     {
-        var mode = settings.TextMode == TextMode.Clean ? DictationMode.Clean : DictationMode.Raw;
+        var mode = settings.TextMode == TextMode.Clean ? DictationMode.Clean : DictationMode.Verbatim;
         string text = LocalText.Draft(
             draft,
             route ?? LocalSpeechRoutes.For(settings.Languages),
             mode,
             settings,
             names,
-            followsAmpersand: context.Multiline,
+            multiline: context.Multiline,
             context.Before,
             context.After,
-            styledForApp: null,
+            format: null,
             null,
-            dictateTally: null,
+            tally: null,
             code,
-            numberTally: null);
+            numbers: null);
         // RulesOff is judged from the draft's own language, whatever route was passed.
         bool rulesOff = !LocalText.Cleans(
             LocalText.DraftLanguage(draft, settings.Languages), settings.Languages);
@@ -167,7 +167,7 @@ public static class TextFinish
             return new System.Collections.Generic.List<string>();
         }
         // At most 8 terms are returned.
-        return VisibleTerms.Hints(context, maxTerms: 8, ideAware: settings.IdeMode);
+        return VisibleTerms.Hints(context, limit: 8, code: settings.IdeMode);
     }
 
     /// <summary>
@@ -275,7 +275,7 @@ public static class TextFinish
             }
         }
         string result = readSpoken && route is { } cleanRoute
-            ? LocalText.Answered(trimmed, cleanRoute, settings, names, styledForApp: null, numbers: numbers)
+            ? LocalText.Answered(trimmed, cleanRoute, settings, names, format: null, numbers: numbers)
             : trimmed;
         // If the local words carried snippet expansions, the answer must keep at least as many.
         // For example, 2 local expansions and 1 in the answer means the answer is rejected.
@@ -398,8 +398,8 @@ public static class TextFinish
                 markedContext,
                 settings,
                 !recognized.RulesOff ? namesRead.Value : Array.Empty<string>(),
-                styledForApp: null,
-                rulesOff: recognized.RulesOff);
+                format: null,
+                keepsCase: recognized.RulesOff);
             // If the fitted text lost a mask, the offer falls back to the finished text.
             offered = expansion == null ? fitted : expansion.Restore(fitted) ?? text;
         }
@@ -483,7 +483,7 @@ public static class TextFinish
         {
             // The two declined flags tell the cases apart. An empty instruction is a grammar
             // decline, while a grammar with no answer is a local-edit decline.
-            return new EditOutcome(null, null, LocalEditDeclined: false, GrammarDeclined: true, LocalText: instruction);
+            return new EditOutcome(null, null, NeedsServer: false, Refused: true, Instruction: instruction);
         }
         EditGrammar.Edit grammar = EditGrammar.Apply(
             instruction, context.Selection, context.Multiline);
@@ -491,7 +491,7 @@ public static class TextFinish
         {
             return new EditOutcome(grammar.Text, grammar.Kind, false, false, instruction);
         }
-        return new EditOutcome(null, null, LocalEditDeclined: true, GrammarDeclined: false, LocalText: instruction);
+        return new EditOutcome(null, null, NeedsServer: true, Refused: false, Instruction: instruction);
     }
 
     /// <summary>

@@ -16,9 +16,9 @@ public static class VisibleTerms
     {
         var languageSet = new HashSet<string>(languages);
         // Any failed precondition returns the personal list unchanged: context off, a mode other
-        // than Off, languages not exactly ru and en, ineligible context, a draft over 8192 UTF-8
+        // than Clean, languages not exactly ru and en, ineligible context, a draft over 8192 UTF-8
         // bytes, or 200+ personal words.
-        if (!sendContext || mode != DictationMode.Off || languageSet.Count != 2 ||
+        if (!sendContext || mode != DictationMode.Clean || languageSet.Count != 2 ||
             !languageSet.Contains("ru") || !languageSet.Contains("en") ||
             !Eligible(context) ||
             Encoding.UTF8.GetByteCount(draft) > 8192 || personal.Count >= 200)
@@ -297,7 +297,7 @@ public sealed class CodeScope
 
     public static CodeScope? Make(DictationContext context, DictationMode mode, bool readsContext)
     {
-        return mode != DictationMode.Off ||
+        return mode != DictationMode.Clean ||
                AppCategories.Of(context.BundleID) != AppCategory.Code
             ? null : new CodeScope(context, readsContext);
     }
