@@ -7,7 +7,7 @@ public abstract record PillMenuAction
     /// </summary>
     private PillMenuAction() { }
 
-    public sealed record Microphone(string Id) : PillMenuAction;
+    public sealed record Microphone(string? Id) : PillMenuAction;
     public sealed record HideForAnHour() : PillMenuAction;
     public sealed record ResetSpot() : PillMenuAction;
     public sealed record OpenSettings() : PillMenuAction;

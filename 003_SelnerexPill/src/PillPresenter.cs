@@ -429,7 +429,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         // Once hidden, the window is ordered out after the step ends, unless a
         // later run got there first.
         if (target.Kind == PillStageKind.None)
-            OrderOutLater(rm ? 0 : PillTimeline.Duration(new(step)) - step.At);
+            OrderOutLater(rm ? 0 : PillTimeline.Duration(new[] { step }) - step.At);
 
         UpdateDecor();
         UpdateMouse();

@@ -150,7 +150,7 @@ public static class PillRenderer
             : Array.Empty<float>();
 
     /// <summary>
-    /// Turns an enum name like "TooShort" into "tooShort" for file names. An empty string is
+    /// Turns an enum name like "TooBrief" into "tooBrief" for file names. An empty string is
     /// returned unchanged.
     /// </summary>
     static string Camel(string pascal) => pascal.Length == 0 ? pascal : char.ToLowerInvariant(pascal[0]) + pascal[1..];
@@ -248,9 +248,9 @@ public static class PillRenderer
     {
         var scene = NewScene();
         scene.SetWindow(Screen.Frame);
-        scene.SetGhosts(PillGeometry.Ghosts(Screen).Select(g => new PillGhost(g.Spot, g.Shape)));
+        scene.SetGhosts(PillGeometry.Ghosts(Screen).Select(g => new PillGhost(g.Spot, g.Target)));
         scene.ShowGhosts(true);
-        scene.SetHot(near, land: false);
+        scene.SetHot(near, animated: false);
         var slot = PillGeometry.Target(PillStage.Hover, near, Screen).Frame;
         var lifted = PillGeometry.LiftedSize(near);
         // The capsule is pushed from its slot centre toward the screen interior. The right column

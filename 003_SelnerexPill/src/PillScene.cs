@@ -106,10 +106,10 @@ internal sealed class PillScene
     /// Under reduce-motion every animation becomes null, the same value SetHot passes for an
     /// instant change.
     /// </summary>
-    private PillAnim A(PillAnim anim) => ReduceMotion ? null : anim;
+    private PillAnim? A(PillAnim? anim) => ReduceMotion ? null : anim;
 
     private void Notify() => Changed?.Invoke();
-    public event Action Changed;
+    public event Action? Changed;
 
     // MARK: -------- Motion --------
 
@@ -134,7 +134,7 @@ internal sealed class PillScene
     // MARK: -------- Controller-facing mutations --------
 
     /// <summary>What changes the picture: the frame moves</summary>
-    public void Move(PillShapeTarget target, PillAnim anim) {
+    public void Move(PillShapeTarget target, PillAnim? anim = null) {
         var a = A(anim);
         var centre = Anchor(target.Frame, Grab);
         CentreX.To(centre.X, a);
@@ -145,7 +145,7 @@ internal sealed class PillScene
     }
 
     /// <summary>The frame changes size in place, without moving its centre</summary>
-    public void Reshape(PillSize size, PillAnim anim) {
+    public void Reshape(PillSize size, PillAnim? anim = null) {
         var a = A(anim);
         Width.To(size.Width, a);
         Height.To(size.Height, a);
@@ -191,7 +191,7 @@ internal sealed class PillScene
         Notify();
     }
 
-    public void SetOpacity(double opacity, PillAnim anim) {
+    public void SetOpacity(double opacity, PillAnim? anim = null) {
         // Compared with the target, not the current value, so repeating a request mid-animation
         // neither restarts it nor notifies.
         if (opacity == Opacity.Target) return;
@@ -199,14 +199,14 @@ internal sealed class PillScene
         Notify();
     }
 
-    public void SetScale(double scale, PillAnim anim) {
+    public void SetScale(double scale, PillAnim? anim = null) {
         if (scale == Scale.Target) return;
         Scale.To(scale, A(anim));
         Notify();
     }
 
     /// <summary>Moves the capsule's lift towards a new level</summary>
-    public void SetLift(double lift, PillAnim anim) {
+    public void SetLift(double lift, PillAnim? anim = null) {
         if (lift == Lift.Target) return;
         Lift.To(lift, A(anim));
         Notify();

@@ -268,6 +268,7 @@ public sealed class PillText
         RefuseReason.EditFailed => (this.S("Couldn’t change it", "Не удалось изменить"), this.S("selection kept", "выделение не тронуто")),
         RefuseReason.Empty => (this.S("Nothing to insert", "Нечего вставить"), null),
         RefuseReason.NoSpeechRecognition => (this.NotInserted, this.S("speech recognition is off", "распознавание речи выключено")),
+        RefuseReason.TooBrief => (this.S("Too short", "Слишком коротко"), this.S("hold the key while you speak", "держите клавишу, пока говорите")),
         _ => (this.S("Nothing selected", "Ничего не выделено"), this.S("select text first", "сначала выделите текст")),
     };
 

@@ -73,7 +73,7 @@ public static class PillTimeline
         if (reduceMotion) return new PillStep[] { new(0, PillStage.Pill(newWidth), null, Content: new PillStepContent.State(0)) };
         // Equal widths give no spring, so the step lands at once and Duration counts no settling
         // for it.
-        var motion = newWidth > oldWidth ? PillMetrics.Morph : newWidth < oldWidth ? PillMetrics.Collapse : null;
+        var motion = newWidth > oldWidth ? PillMetrics.Morph : newWidth < oldWidth ? PillMetrics.Collapse : (PillSpring?)null;
         return new PillStep[] { new(0, PillStage.Pill(newWidth), motion, Content: new PillStepContent.State(ContentAfterChange)) };
     }
 

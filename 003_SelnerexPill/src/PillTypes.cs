@@ -7,7 +7,7 @@ namespace Selnerex.Pill;
 
 public interface IPillPresenter
 {
-    string MicrophoneName { get; set; }
+    string? MicrophoneName { get; set; }
     Action? OnStop { get; set; }
     void Show(PillState state, PillRect? screenArea = null);
     void Hide();
@@ -104,7 +104,7 @@ public enum PillBubblePlacement { Above, Below, Right, Left }
 /// <summary>
 /// None is the default value.
 /// </summary>
-public enum PillStageKind { None, Bar, Hover, Drop, Pill }
+public enum PillStageKind { None, Bar, Hover, Drop, Pill, Collapsing }
 
 /// <summary>
 /// Hidden is first, so default(PillStateKind) is Hidden.
@@ -137,6 +137,7 @@ public enum RefuseReason
     Empty,
     NoSpeechRecognition,
     NoSelection,
+    TooBrief,
 }
 
 public enum UndoRefusal
@@ -186,4 +187,6 @@ public enum PillSymbol
     UturnBackward,
     DeleteBackward,
     QuoteBubble,
+    Waveform,
+    Prohibited,
 }

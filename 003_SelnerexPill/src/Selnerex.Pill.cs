@@ -239,10 +239,10 @@ public sealed record PillSpec : IEquatable<PillSpec>
             }
             case PillState.Refused r:
             {
-                // Only TooShort gets the waveform glyph; every other reason shows the prohibited
+                // Only TooBrief gets the waveform glyph; every other reason shows the prohibited
                 // sign.
                 var (title, detail) = text.Refused(r.Reason);
-                var glyph = r.Reason == PillRefusal.TooShort ? PillSymbol.Waveform : PillSymbol.Prohibited;
+                var glyph = r.Reason == RefuseReason.TooBrief ? PillSymbol.Waveform : PillSymbol.Prohibited;
                 return Make(PillStateKind.Refused, $"refused.{r.Reason}", sym(glyph, PillTone.Warn), title, detail);
             }
             case PillState.Limit:

@@ -9,14 +9,11 @@ public sealed class PillResultHold(Action<TimeSpan, Action> after, Action hide)
     public static double Seconds(PillStateKind kind) => kind switch
     {
         PillStateKind.Limit => 1.1,
-        PillStateKind.Pasted => 2.4,
+        PillStateKind.Inserted => 2.4,
         PillStateKind.Copied => 1.8,
-        PillStateKind.Failed => 2.4,
+        PillStateKind.Refused => 2.4,
         PillStateKind.Offline => 2.4,
-        PillStateKind.Update => 2.0,
-        PillStateKind.NoSpeech => 2.6,
-        PillStateKind.MicrophoneSilent => 3.0,
-        PillStateKind.SwitchingDevice => 3.0,
+        PillStateKind.Silence => 3.0,
         PillStateKind.Cancelled => 2.4,
         _ => 2.0,
     };
