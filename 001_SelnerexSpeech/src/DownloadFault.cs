@@ -69,7 +69,7 @@ internal sealed class DownloadFault : Exception
 /// <summary>
 /// The failure from a request to one source, carrying the fault it stands for.
 /// </summary>
-internal sealed class SourceFailure : Exception
+internal sealed class SourceFailure(DownloadFault fault) : Exception(fault.Word, fault)
 {
-    public DownloadFault Fault { get; }
+    public DownloadFault Fault { get; } = fault;
 }

@@ -67,4 +67,7 @@ internal sealed record DownloadTimings
     /// <summary>How long to wait after the given number of failures in a row.</summary>
     public double BackoffAfterFailures(int failures) =>
         failures >= 1 && failures <= Backoff.Length ? Backoff[failures - 1] : BackoffAfter;
+
+    /// <summary>A wait a source asked for, held between zero and <see cref="RateLimitCap"/>.</summary>
+    public double ClampWait(double seconds) => Math.Clamp(seconds, 0, RateLimitCap);
 }

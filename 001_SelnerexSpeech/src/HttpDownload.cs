@@ -111,11 +111,12 @@ internal sealed class RangeResponse : IDisposable
 }
 
 /// <summary>A failure the caller can act on, carrying what the verdicts need.</summary>
-internal sealed class ModelTransportException : Exception
+internal sealed class ModelTransportException(TransportFailure kind, int status, int? retryAfter)
+    : Exception(status > 0 ? $"{kind} {status}" : kind.ToString())
 {
-    public TransportFailure Kind { get; }
-    public int Status { get; }
-    public int? RetryAfter { get; }
+    public TransportFailure Kind { get; } = kind;
+    public int Status { get; } = status;
+    public int? RetryAfter { get; } = retryAfter;
 }
 
 /// <summary>
@@ -132,7 +133,7 @@ internal sealed class ModelTransportException : Exception
 ///     </para>
 ///     <para>Headers are resolution's alone: <c>Range</c> is set per request and nothing commits.</para>
 /// </remarks>
-internal sealed class HttpModelTransport : IModelTransport
+internal sealed class HttpModelTransport : IModelTransport, IDisposable
 {
     public static readonly TimeSpan ResolveTimeout = TimeSpan.FromSeconds(20);
 

@@ -43,7 +43,7 @@ public interface ILocalSpeech : IAsyncDisposable
     // Per-request language and hints — the GigaAM/Parakeet models
     // auto-detect and take none.
 
-    Task<string> TranscribeAsync(float[] samples, string model, CancellationToken cancellation = default);
+    Task<string?> TranscribeAsync(float[] samples, string model, CancellationToken cancellation = default);
 
     /// <summary>
     /// A take as cut chunks. The samples cross as a copy: a stop resolves
@@ -52,7 +52,7 @@ public interface ILocalSpeech : IAsyncDisposable
     /// (WhisperRules.GuardFor) bounds a clip that runs on; no hints, or none
     /// that fit, drops the glossary prompt.
     /// </summary>
-    Task<LocalTranscript> TranscribeAsync(
+    Task<LocalTranscript?> TranscribeAsync(
         float[] samples, string model, IReadOnlyList<string> languages,
         IReadOnlyList<string> hints, int? deadlineMs = null,
         CancellationToken cancellation = default);
@@ -119,12 +119,12 @@ public interface ILocalSpeech : IAsyncDisposable
     /// the full listing, all zero; a delete while any preparation runs is
     /// refused with the current one
     /// (SPEC-LOCAL-SPEECH.md §9.7).</summary>
-    Task<IReadOnlyList<LocalModel>> DeleteModelAsync(string model);
+    Task<IReadOnlyList<LocalModel>?> DeleteModelAsync(string model);
 
     /// <summary>Delete every known model's source files under the same refusal and the
     /// same re-queue contract; by the time they are gone no model can be
     /// active or pending, so the owner is always the first handle and the
     /// retry it ensures removes whatever the first pass skipped. Returns the
     /// listing that follows.</summary>
-    Task<IReadOnlyList<LocalModel>> DeleteModelsAsync();
+    Task<IReadOnlyList<LocalModel>?> DeleteModelsAsync();
 }

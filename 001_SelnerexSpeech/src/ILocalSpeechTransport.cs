@@ -32,7 +32,7 @@ public static class ModelProgressError
 
 /// <summary>Where one source stands, the wire's own words.</summary>
 [System.Text.Json.Serialization.JsonConverter(typeof(ModelProgressStateConverter))]
-public enum ModelProgressState { Downloading, Verifying, Waiting, Paused, Failed, Ready }
+public enum ModelProgressState { Downloading, Verifying, Waiting, Paused, Failed, Ready, Connecting }
 
 /// <summary>An operation's failure, classified by the one decision that matters:
 /// whether the model is likely already on disk (SPEC-LOCAL-SPEECH.md §10.1).</summary>

@@ -45,7 +45,7 @@ public sealed partial class LocalSpeech : ILocalSpeech, IAsyncDisposable
 	private static ISpeechEngine OpenNative(string directory, string model)
 	{
 		var hearer = LocalSpeechRoute.UsesWhisper(model)
-			? WhisperEngine.Open(directory, null, model == "full")
+			? (ISpeechEngine)WhisperEngine.Open(directory, null, model == "full")
 			: TransducerEngine.Open(directory, model, 4);
 		return hearer;
 	}

@@ -308,7 +308,7 @@ internal sealed class ModelDownloadJob
     private async Task<FileOutcome> FetchAsync(FileRun run, CancellationToken cancellation)
     {
         var file = run.File;
-        var partialPath = ModelPartial.Path(file.Name, this.Directory);
+        var partialPath = ModelPartial.PartialPath(file.Name, this.Directory);
         run.Open(partialPath);
         var partial = ModelPartial.Read(file.Name, file.Sha256, file.Bytes, this.Directory);
         if (partial is null)
@@ -358,7 +358,11 @@ internal sealed class ModelDownloadJob
         {
             throw DownloadFault.Checksum;
         }
-        return new FileOutcome(new ModelMarker.Stamp(file.Bytes, sha256),
+        // The verified partial takes the file's own name, and its sidecar goes with it.
+        var published = Path.Combine(this.Directory, file.Name);
+        File.Move(partialPath, published, overwrite: true);
+        ModelStorage.TryDelete(ModelPartial.SidecarPath(file.Name, this.Directory));
+        return new FileOutcome(ModelMarker.Stamp.Of(published) ?? throw DownloadFault.Disk,
             SpeechLog.Ms(run.NetworkSeconds), SpeechLog.Ms(Now - run.NetworkEnd));
     }
 
@@ -509,9 +513,10 @@ internal sealed class ModelDownloadJob
         double? usedAt,
         CancellationToken cancellation)
     {
-        Task<ModelResolved> Resolve(CancellationToken token) => source.Source is Hosts.HuggingFace hugging
-            ? this.env.Transport.ResolveAsync(hugging.Repo, hugging.Revision, run.File.Name, token)
-            : Task.FromResult(((Hosts.Mirror)source.Source).Direct(this.env.Preferences));
+        var url = source.Source.Url(this.spec.Repo, this.spec.Revision, run.File.Name);
+        Task<ModelResolved> Resolve(CancellationToken token) => source.Source.IsHuggingFace
+            ? this.env.Transport.ResolveAsync(url, token)
+            : Task.FromResult(new ModelResolved(url, run.File.Bytes, null, null));
 
         await source.Resolving.WaitAsync(cancellation).ConfigureAwait(false);
         try
@@ -540,7 +545,7 @@ internal sealed class ModelDownloadJob
             // clamped, or 60 s without one. Either way the source fails.
             if (exception.Status >= 500)
             {
-                source.NotBefore = Now + this.T.Backoff;
+                source.NotBefore = Now + this.T.BackoffAfterFailures(1);
             }
             else if (exception.Status == 429)
             {
@@ -809,10 +814,10 @@ internal sealed class ModelDownloadJob
             lastEmit = (now, state, error);
             event_ = new ModelProgress(
                 Model: this.spec.Model,
-                LoadedBytes: loaded,
-                TotalBytes: total,
+                Done: loaded,
+                Total: total,
                 State: state,
-                EstimateSeconds: estimate,
+                EtaSeconds: estimate,
                 RetryInSeconds: state == ModelProgressState.Waiting ? retryIn : null,
                 Error: state is ModelProgressState.Waiting or ModelProgressState.Failed ? error : null);
         }

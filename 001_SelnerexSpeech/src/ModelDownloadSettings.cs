@@ -4,7 +4,7 @@ namespace Selnerex.Speech;
 /// How the model downloader is permitted to fetch: the number of parallel connections it
 /// may open for one file. The environment is read only by <see cref="FromEnvironment"/>.
 /// </summary>
-internal sealed record ModelDownloadSettings(int Connections = DefaultConnections)
+internal sealed record ModelDownloadSettings(int Connections = ModelDownloadSettings.DefaultConnections)
 {
     /// <summary>The number of parallel connections used when nothing else is requested.</summary>
     public const int DefaultConnections = 4;

@@ -16,11 +16,12 @@ public sealed class ModelProgressStateConverter : JsonConverter<ModelProgressSta
         ModelProgressState.Waiting => "waiting",
         ModelProgressState.Paused => "paused",
         ModelProgressState.Failed => "failed",
+        ModelProgressState.Connecting => "connecting",
         _ => "ready",
     };
 
     /// <summary>
-    /// Accepts exactly the six names that Name produces and throws JsonException for any other
+    /// Accepts exactly the seven names that Name produces and throws JsonException for any other
     /// string, so an unknown state fails deserialisation instead of falling back to a default.
     /// </summary>
     public override ModelProgressState Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
@@ -32,6 +33,7 @@ public sealed class ModelProgressStateConverter : JsonConverter<ModelProgressSta
             "paused" => ModelProgressState.Paused,
             "failed" => ModelProgressState.Failed,
             "ready" => ModelProgressState.Ready,
+            "connecting" => ModelProgressState.Connecting,
             _ => throw new JsonException("model progress state"),
         };
 

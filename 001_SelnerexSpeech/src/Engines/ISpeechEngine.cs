@@ -18,7 +18,7 @@ internal interface ISpeechEngine : IDisposable
     /// A null deadlineMs means no guard. When HasDeadline is false, a deadline that is set cannot
     /// cut the decode short.
     /// </summary>
-    LocalTranscript Decode(
+    LocalTranscript? Decode(
         float[] samples, IReadOnlyList<string> languages, IReadOnlyList<string> hints,
         int? deadlineMs);
 }
