@@ -61,7 +61,7 @@ public static partial class Installer
 			// empty place. Otherwise the installed copy and the declined list are added and the
 			// place is classified first.
 			var first = InstallRules.Decide(facts);
-			if (first.Kind == LaunchKind.Install)
+			if (first.Kind == InstallVerdictKind.Install)
 				return InstallFlow.AtLaunch(facts, AppHost.Version(), RoamingAppData,
 					Environment.ProcessId, "",
 					new WindowsInstallSystem(), new WindowsInstallUi(), AppLog.Write);
