@@ -32,7 +32,7 @@ public sealed class Ducker
             for (var index = 0; index < sessions.Count; index++)
             {
                 var session = sessions[index];
-                if (session.State != AudioSessionState.AudioSessionStateActive ||
+                if (session.State != NAudio.CoreAudioApi.Interfaces.AudioSessionState.AudioSessionStateActive ||
                     session.GetProcessID == ourPid ||
                     session.IsSystemSoundsSession)
                 {

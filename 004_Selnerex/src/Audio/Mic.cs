@@ -80,7 +80,7 @@ public sealed class Mic : IDisposable
 
     public bool IsRunning { get; private set; }
 
-    public void Begin(string deviceId)
+    public void Begin(string? deviceId)
     {
         // Measures from Begin entry to the capture actually running.
         var launch = Stopwatch.StartNew();

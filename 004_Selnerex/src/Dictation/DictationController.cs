@@ -10,6 +10,7 @@ using Selnerex.Model;
 using Selnerex.Platform;
 using DictationContext = Selnerex.Insert.DictationContext;
 using SavedInstruction = Selnerex.Model.SavedInstruction;
+using WordCount = Selnerex.Model.WordCount;
 using HoldOutput = Selnerex.Input.HoldMachine.Output;
 using HoldOutputKind = Selnerex.Input.HoldMachine.OutputKind;
 
@@ -549,7 +550,7 @@ public sealed class DictationController
         }
         else
         {
-            var finished = TextFinish.Dictation(new Recognized(r.Text, r.Raw, TextSource.Speech, r.RulesOff), mode, cctx, ts,
+            var finished = TextFinish.Dictation(new Recognized(r.Text, r.Raw, TextSource.Local, r.RulesOff), mode, cctx, ts,
                 null, false, false, _lexicon, Now);
             if (finished.Empty)
             {

@@ -3,6 +3,8 @@ using Selnerex.Core.Text;
 using Selnerex.Insert;
 using Selnerex.Model;
 using Selnerex.Speech;
+using DictationContext = Selnerex.Core.Text.DictationContext;
+using WordCount = Selnerex.Core.Text.WordCount;
 
 namespace Selnerex.Dictation;
 
@@ -185,11 +187,11 @@ public sealed class DictationSteps(ILocalRecognizer local, ICloudDictate cloud)
         var sent = await cloud.DictateAsync(
             new CloudRequest(s.Languages, "edit",
                 s.SendContext ? cctx.AppName : "",
-                before: "", after: "",
-                selection: selection,
-                words: s.Words, instruction: local.Instruction,
-                deadlineMs: null, pressSeconds: released.Elapsed.TotalSeconds,
-                operationId: terms.OperationId, operationAccount: terms.OperationAccount), ct);
+                Before: "", After: "",
+                Selection: selection,
+                Words: s.Words, Transcript: local.Instruction,
+                BudgetMs: null, Elapsed: released.Elapsed.TotalSeconds,
+                OperationId: terms.OperationId, OperationAccount: terms.OperationAccount), ct);
         var edited = sent.Ok ? TextFinish.ServerEdit(selection, sent.Text) : null;
         if (edited is null)
         {
@@ -213,7 +215,7 @@ public sealed class DictationSteps(ILocalRecognizer local, ICloudDictate cloud)
         var recognized = new Recognized(r.Text, r.Raw, TextSource.Local, r.RulesOff);
         var mode = TextSteps.Mode(s.TextMode);
         // Only ordinary dictation of local text from a clip short enough is polished.
-        if (r.Source != "local" || mode != DictationMode.Normal || !s.PolishLocalText
+        if (r.Source != "local" || mode != DictationMode.Clean || !s.PolishLocalText
             || seconds > CloudClipMax || !TextFinish.MayPolish(
                 r.Text, recognized, mode, ts))
             return r;
@@ -246,11 +248,11 @@ public sealed class DictationSteps(ILocalRecognizer local, ICloudDictate cloud)
         var answer = await cloud.DictateAsync(
             new CloudRequest(s.Languages, "clean",
                 s.SendContext ? cctx.AppName : "",
-                before: s.SendContext ? cctx.Before : "",
+                Before: s.SendContext ? cctx.Before : "",
                 s.SendContext ? cctx.After : "",
-                selection: "", words: s.Words, instruction: request, deadlineMs: budgetMs,
-                pressSeconds: 0,
-                operationId: terms.OperationId, operationAccount: terms.OperationAccount), ct);
+                Selection: "", Words: s.Words, Transcript: request, BudgetMs: budgetMs,
+                Elapsed: 0,
+                OperationId: terms.OperationId, OperationAccount: terms.OperationAccount), ct);
         var sentMs = (int)sentAt.ElapsedMilliseconds;
         if (!answer.Ok)
         {

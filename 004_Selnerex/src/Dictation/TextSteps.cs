@@ -13,7 +13,7 @@ public static class TextSteps
     public static TextSettings Settings(Model.Settings s) => new()
     {
         Languages = [ .. s.Languages ],
-        TextMode = s.TextMode == "verbatim" ? TextMode.Verbatim : TextMode.Cleanup,
+        TextMode = s.TextMode == "verbatim" ? TextMode.Verbatim : TextMode.Clean,
         Words = [ .. s.Words ],
         Aliases = s.Aliases.ToDictionary(kv => kv.Key, kv => (IReadOnlyList<string>)kv.Value.ToList()),
         Replacements = [ .. s.Replacements.Select(r => new Replacement(r.From, r.To)) ],
@@ -37,13 +37,13 @@ public static class TextSteps
         Core.Text.DictationMode.Verbatim => "verbatim", Core.Text.DictationMode.Edit => "edit", _ => "clean" };
 
     /// <summary>
-    /// Unknown or empty model names use the Base route.
+    /// Unknown or empty model names use the Whisper route.
     /// </summary>
     public static LocalSpeechRoute Route(string model) => model switch {
-        "ru" => LocalSpeechRoute.Ru, "en" => LocalSpeechRoute.En,
+        "ru" => LocalSpeechRoute.GigaAM, "en" => LocalSpeechRoute.Parakeet,
         "extended" => LocalSpeechRoute.Extended,
-        "full" => LocalSpeechRoute.Full,
-        _ => LocalSpeechRoute.Base,
+        "full" => LocalSpeechRoute.FullWhisper,
+        _ => LocalSpeechRoute.Whisper,
     };
 
     /// <summary>

@@ -1,5 +1,3 @@
-using Selnerex.TextInput;
-
 namespace Selnerex.Insert;
 
 /// <summary>

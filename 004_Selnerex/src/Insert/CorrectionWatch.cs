@@ -83,13 +83,13 @@ public sealed class CorrectionWatch
 			// given.
 			var result = Verified
 				? Check.Finish(end, Began.Elapsed.TotalSeconds)
-				: EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.NoText);
+				: EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.Unverified);
 			ui.BeginInvoke(() => onEditCheck(result));
 		}
 	}
 
 	/// Ends the watch and says why.
-	public void Stop(EditCheck.End reason = EditCheck.End.Stopped)
+	public void Stop(EditCheck.End reason = EditCheck.End.NextDictation)
 	{
 		cts?.Cancel();
 		cts = null;
@@ -142,7 +142,7 @@ public sealed class CorrectionWatch
 		if(context.Secure)
 		{
 			Stop();
-			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.SecureField)));
+			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.Secure)));
 			return;
 		}
 
@@ -156,21 +156,21 @@ public sealed class CorrectionWatch
 		if(context.Selection.Length != 0)
 		{
 			Stop();
-			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.SelectionNotEmpty)));
+			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.Selection)));
 			return;
 		}
 
 		if(context.ElementId == null)
 		{
 			Stop();
-			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.FieldMoved)));
+			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.NoElement)));
 			return;
 		}
 
 		if(context.ProcessId == Environment.ProcessId)
 		{
 			Stop();
-			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.TargetIsOurOwn)));
+			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.OwnApp)));
 			return;
 		}
 
@@ -178,7 +178,7 @@ public sealed class CorrectionWatch
 		if(n is < 1 or > 2048)
 		{
 			Stop();
-			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.OutsideSendableBounds)));
+			ui.BeginInvoke(() => onEditCheck(EditCheck.Result.NotWatchedBecause(EditCheck.NotWatched.Length)));
 			return;
 		}
 
@@ -207,7 +207,7 @@ public sealed class CorrectionWatch
 			string lastObserved = null;
 			// The end stays TimedOut when the sixty seconds run out or when the text never reads
 			// back. In the second case Finish reports NoText, because Verified is false.
-			var end = EditCheck.End.TimedOut;
+			var end = EditCheck.End.Time;
 			try
 			{
 				// Sixty seconds are counted from Began, which keeps counting through pauses.
@@ -229,7 +229,7 @@ public sealed class CorrectionWatch
 					{
 						if(sample == null)
 						{
-							end = EditCheck.End.FieldMoved;
+							end = EditCheck.End.LeftField;
 							break;
 						}
 
@@ -237,13 +237,13 @@ public sealed class CorrectionWatch
 						// emptied.
 						if(sample.Text.Length == 0 && sample.Prefix.Length == 0 && sample.Suffix.Length == 0)
 						{
-							end = EditCheck.End.FieldEmptied;
+							end = EditCheck.End.Cleared;
 							break;
 						}
 
 						if(sample.Prefix != baseline.Prefix || sample.Suffix != baseline.Suffix)
 						{
-							end = EditCheck.End.TextMoved;
+							end = EditCheck.End.Surroundings;
 							break;
 						}
 
@@ -266,7 +266,7 @@ public sealed class CorrectionWatch
 							&& sample.Text.StartsWith(lastObserved, StringComparison.Ordinal) && sample.Text.Length > lastObserved.Length
 							&& (char.IsWhiteSpace(sample.Text[lastObserved.Length]) || char.IsPunctuation(sample.Text[lastObserved.Length])))
 						{
-							end = EditCheck.End.ContinuedPast;
+							end = EditCheck.End.WroteOn;
 							break;
 						}
 

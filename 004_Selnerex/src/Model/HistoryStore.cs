@@ -178,7 +178,8 @@ public sealed class HistoryStore
     public HistoryItem? SetHasRecording(bool has, string id)
     {
         // Returns null for an unknown id. An unchanged value writes nothing.
-        if (Item(id) is not { } item || item.HasRecording == has) return item;
+        if (Item(id) is not { } item) return null;
+        if (item.HasRecording == has) return item;
         item.HasRecording = has;
         Save();
         return item;

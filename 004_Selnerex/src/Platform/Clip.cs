@@ -104,7 +104,7 @@ public static class Clip
                     // autoConvert: false keeps each format only as stored, not duplicates
                     // converted from others.
                     var value = current.GetData(format, autoConvert: false);
-                    if (value is not null) snapshot.SetData(format, value, copy: false);
+                    if (value is not null) snapshot.SetData(format, value, autoConvert: false);
                 }
                 catch (Exception) { /* one unreadable format isn't fatal */ }
             }

@@ -50,12 +50,12 @@ public sealed class PageView : Border
     /// </summary>
     private (CoreWebView2 Core, string Id)? shim;
 
-    public PageView(string role, string route, Selnerex.Bridge.Bridge bridge, bool chrome)
+    public PageView(string role, string route, Selnerex.Bridge.Bridge bridge, bool decorated)
     {
         Role = role;
         Route = route;
         this.bridge = bridge;
-        this.chrome = chrome;
+        this.chrome = decorated;
         web = NewControl();
         Child = web;
         _ = StartAsync();
