@@ -12,7 +12,7 @@ public sealed class NoStatsTests
         // The sink is used through IStats, as callers use it. Days stays empty before and after
         // Reset.
         IStats stats = new NoStats();
-        stats.Record(new HistoryItem("hello there", DateTimeOffset.UtcNow, Provider: "OpenAI"), new[] { "en" });
+        stats.Record(new HistoryItem { Clean = "hello there", Date = DateTimeOffset.UtcNow }, new[] { "en" });
         AssertIs.EqualTo(0, stats.Days().Count);
         stats.Reset();
         AssertIs.EqualTo(0, stats.Days().Count);
