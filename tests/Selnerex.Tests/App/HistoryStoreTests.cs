@@ -18,7 +18,7 @@ public sealed class HistoryStoreTests
     }
 
     [TestCleanup]
-    public void Cleanup() { AppLog.Flush(); Directory.Delete(dir, true); }
+    public void Cleanup() { AppLog.Flush(); try { Directory.Delete(dir, true); } catch (IOException) { /* a queued write may still land */ } }
 
     private HistoryStore Store(string retention = "latest500") => new(file, true, retention, () => Now);
 
