@@ -53,7 +53,8 @@ public sealed class AppHost : IHostServices
 	PageWindow plans = null!;
 	WinForms.NotifyIcon? tray;
 	HostState state = null!;
-	UpdateEngine? updates;
+	WindowsUpdateEngine updates = null!;
+	DispatcherTimer? updateTimer;
 	DispatcherTimer? pillBack;
 	DateTime pillHiddenUntil;
 	bool quitting;
@@ -73,11 +74,30 @@ public sealed class AppHost : IHostServices
 
 	/// The ECDsa P-256 key that update feeds are verified with, stamped by the build; null when
 	/// the build has none, and then updates are not configured.
-	public static System.Security.Cryptography.ECDsa? PinnedUpdateKey() =>
-		Metadata("SelnerexUpdateKey") is { } key ? UpdateKey.Parse(key) : null;
+	public static System.Security.Cryptography.ECDsa? PinnedUpdateKey()
+	{
+		if (Metadata("SelnerexUpdateKey") is not { } text) return null;
+		var key = UpdateKey.Parse(text, out var off);
+		if (off is not null) AppLog.Write("Updates: the pinned key is unusable (" + off + ")");
+		return key;
+	}
 
-	/// A note of the update check's state for the self-test.
-	public static JsonNode UpdatesDescription() => UpdateEngine.Describe(PinnedUpdateKey() is not null);
+	/// A note of the update check's state for the self-test: whether updates are configured, the
+	/// feed asked, and the version and age of the feed last stored under Paths.Updates.
+	public static JsonNode UpdatesDescription()
+	{
+		var note = new JsonObject { ["configured"] = PinnedUpdateKey() is not null, ["feed"] = UpdateFeed.Url, ["running"] = Version() };
+		var path = Path.Combine(Paths.Updates, UpdateFeedCache.FileName);
+		if (UpdateFeedCache.Load(path) is not { } cache) { note["cached"] = false; return note; }
+		note["cached"] = true;
+		note["feedAgeHours"] = Math.Round((DateTime.UtcNow - File.GetLastWriteTimeUtc(path)).TotalHours, 1);
+		try { note["feedVersion"] = UpdateFeed.Parse(cache.Feed, RuntimeArch())?.Version; }
+		catch (UpdateFeedException e) { note["feedError"] = e.Reason; }
+		return note;
+	}
+
+	static string RuntimeArch() =>
+		System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "win-arm64" : "win-x64";
 
 	// -------------------------------------------------------------------- start
 
@@ -156,7 +176,7 @@ public sealed class AppHost : IHostServices
 		onboarding = new OnboardingWindow(bridge);
 		plans = new PageWindow("plans", "plans", bridge, 720, 640, 600, 520, resizable: true);
 		plans.Closed2 += () => cloud.CancelBilling("plans");
-		PageWindow.BecameActive += () => { accounts.BecameActive(); updates?.OnFocus(); };
+		PageWindow.BecameActive += () => { accounts.BecameActive(); updates.OnFocus(); };
 		Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, _) => ui.BeginInvoke(ThemeChanged);
 		tray = new WinForms.NotifyIcon { Icon = AppIcon.TrayIcon(), Text = "Selnerex", Visible = true };
 		tray.MouseUp += (_, e) =>
@@ -179,13 +199,17 @@ public sealed class AppHost : IHostServices
 		Installer.RefreshEntry();
 		if (InstalledFrom is { } original) Installer.AfterInstall(original);
 		MachineCheck.OfferArmBuild(bridge.Lang);
-		if (PinnedUpdateKey() is { } key)
-		{
-			updates = new UpdateEngine(new HttpClient(), key, Version(), AppLog.Write, UpdatedFrom);
-			updates.ReadyChanged += ready => ui.BeginInvoke(() => bridge.UpdateReadyChanged(ready));
-			updates.Quit += () => ui.BeginInvoke(Quit);
-			updates.Start();
-		}
+		// Without a pinned key the engine stays unconfigured and checks nothing.
+		updates = new WindowsUpdateEngine(new HttpClient(), PinnedUpdateKey(), Version(),
+			long.TryParse(Metadata("SelnerexBuild"), out var build) ? build : 0, Environment.ProcessPath ?? "",
+			Paths.Updates, AppLog.Write) { Quit = () => ui.BeginInvoke(Quit) };
+		updates.ReadyChanged += (version, downloading, progress) =>
+			ui.BeginInvoke(() => bridge.UpdateReadyChanged(Bridge.Bridge.UpdateState(version, downloading, progress)));
+		if (UpdatedFrom is { } previous) AppLog.Write("Updates: updated from " + previous);
+		updates.AtLaunch();
+		updateTimer = new DispatcherTimer(TimeSpan.FromMinutes(1), DispatcherPriority.Background, (_, _) => updates.OnTick(), ui);
+		updateTimer.Start();
+		updates.OnTick();
 
 		// 8. Onboarding at its saved step, else the main window unless started in the background.
 		if (!bridge.Settings.Onboarded) onboarding.ShowAtStep(bridge.Settings.OnboardingStep);
@@ -336,7 +360,7 @@ public sealed class AppHost : IHostServices
 		AppLog.Write("Quit");
 		try
 		{
-			updates?.Dispose();
+			updateTimer?.Stop();
 			hub.Dispose();
 			pill.Dispose();
 			devices?.Dispose();
@@ -377,9 +401,10 @@ public sealed class AppHost : IHostServices
 	public IEnumerable<Microphone> Microphones() => Platform.Microphones.List();
 	public JsonArray InstructionKeysFailed() => hub.InstructionKeysFailed();
 	public JsonObject LaunchAtLogin() => LoginItem.Current();
-	public bool UpdatesConfigured() => updates is not null;
+	public bool UpdatesConfigured() => updates.Configured;
 	public JsonObject LastDictation() => hub.LastDictationState();
-	public JsonObject? UpdateReady() => updates?.Ready;
+	public JsonObject? UpdateReady() =>
+		updates.Ready is { } ready ? Bridge.Bridge.UpdateState(ready.Version, ready.Downloading, ready.Progress) : null;
 	public string? LocalSpeechStatus() => speech.Status;
 	public JsonNode LocalModels() => JsonSerializer.SerializeToNode(speech.ModelSizes())!;
 	public void CopyText(string text) => Clip.SetText(text);
@@ -489,8 +514,8 @@ public sealed class AppHost : IHostServices
 			? "saved" : "failed";
 	}
 
-	public bool CheckForUpdates() => updates?.CheckNow() ?? false;
-	public bool InstallUpdate() => updates?.Install() ?? false;
+	public bool CheckForUpdates() => updates.CheckForUpdates();
+	public bool InstallUpdate() => updates.InstallUpdate();
 
 	public async Task<string> ReportProblem(JsonObject args)
 	{

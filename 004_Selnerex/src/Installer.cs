@@ -497,7 +497,7 @@ public static partial class Installer
 
 	// the real Downloads folder through SHGetKnownFolderPath with
 	// FOLDERID_Downloads
-	static class KnownFolders
+	internal static class KnownFolders
 	{
 		static readonly Guid DownloadsId = new("374DE290-123F-4565-9164-39C4925E467B");
 
