@@ -63,7 +63,7 @@ internal sealed class PillSceneView : FrameworkElement
         }
     }
 
-    private static DropShadowEffect Shadow(PillShadow s)
+    internal static DropShadowEffect Shadow(PillShadow s)
     {
         var e = new DropShadowEffect
         {

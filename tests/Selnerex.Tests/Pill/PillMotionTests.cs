@@ -52,7 +52,9 @@ public class PillMotionTests
 
         var fade = new PillChannel(0, 0.001);
         fade.To(1, new PillAnim.Fade(PillFade.FadeOut, 0));
-        var fading = Settle(fade);
+        fade.Step(PillMetrics.FadeOut / 2);
+        Assert.AreEqual(PillMetrics.Ease.Evaluate(0.5), fade.Value, 1e-9);
+        var fading = PillMetrics.FadeOut / 2 + Settle(fade);
         Assert.AreEqual(1, fade.Value);
         Assert.AreEqual(PillMetrics.FadeOut, fading, 1 / 60.0);
 
