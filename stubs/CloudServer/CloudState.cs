@@ -20,6 +20,7 @@ public sealed class Mail
     internal string AccountId { get; init; } = "";
     internal string AuthCode { get; init; } = "";
     internal string? Challenge { get; init; }
+    internal bool Used { get; set; }
 }
 
 public sealed partial class CloudState
@@ -110,7 +111,7 @@ public sealed partial class CloudState
     {
         lock (gate)
         {
-            var mail = mails.FirstOrDefault(m => m.AuthCode == Str(body, "auth_code"));
+            var mail = mails.FirstOrDefault(m => !m.Used && m.AuthCode == Str(body, "auth_code"));
             if (mail?.Challenge is null || Str(body, "code_verifier") is not { } verifier
                 || Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))) != mail.Challenge)
                 return Error(400, "flow_state_not_found");
@@ -122,7 +123,7 @@ public sealed partial class CloudState
     {
         lock (gate)
         {
-            var mail = mails.FirstOrDefault(m => m.Type == Str(body, "type") && Same(m.Email, Str(body, "email"))
+            var mail = mails.FirstOrDefault(m => !m.Used && m.Type == Str(body, "type") && Same(m.Email, Str(body, "email"))
                 && m.Code == Str(body, "token"));
             return mail is null ? Error(403, "otp_expired") : Confirm(mail);
         }
@@ -131,7 +132,8 @@ public sealed partial class CloudState
     /// <summary>A used code or link: the address is confirmed and a new session answers.</summary>
     private Answer Confirm(Mail mail)
     {
-        mails.RemoveAll(m => m.Type == mail.Type && Same(m.Email, mail.Email));
+        // Every code of this kind sent to the address is spent with it.
+        foreach (var sent in mails.Where(m => m.Type == mail.Type && Same(m.Email, mail.Email))) sent.Used = true;
         if (!accounts.TryGetValue(mail.AccountId, out var account)) return Error(404, "user_not_found");
         if (mail.Type == "email_change")
         {
