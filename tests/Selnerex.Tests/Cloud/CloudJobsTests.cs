@@ -147,6 +147,31 @@ public sealed class CloudJobsTests
     });
 
     [TestMethod]
+    public Task AliasEditedOnTwoPCsKeepsTheFormsOfBoth() => With(new CloudState(), async server =>
+    {
+        using var first = new CloudClient(server);
+        using var second = new CloudClient(server);
+        first.Lists["aliases"] = new JsonObject { ["Selnerex"] = new JsonArray("селнерекс") };
+        await first.SignInAsync(server, "lev@example.org");
+        server.State.SetPlan("lev@example.org", "growth", DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeMilliseconds());
+        Assert.AreEqual("synced", await first.Account("syncNow"));
+        await second.SignInAsync(server, "lev@example.org");
+        Assert.AreEqual("synced", await second.Account("syncNow"));
+
+        // Both PCs change the alias before seeing the other's change: the later push overwrites a
+        // version it never saw, and the server's answer names what it overwrote.
+        first.Lists["aliases"] = new JsonObject { ["Selnerex"] = new JsonArray("селнерекс", "сельнерекс") };
+        second.Lists["aliases"] = new JsonObject { ["Selnerex"] = new JsonArray("селнерекс", "силнерекс") };
+        Assert.AreEqual("synced", await first.Account("syncNow"));
+        Assert.AreEqual("synced", await second.Account("syncNow"));
+        Assert.AreEqual(1, (int?)second.Services.Sync.State()["conflicts"]);
+        Assert.AreEqual("synced", await first.Account("syncNow"));
+        foreach (var pc in new[] { first, second })
+            CollectionAssert.AreEquivalent(new[] { "селнерекс", "сельнерекс", "силнерекс" },
+                pc.Lists["aliases"]!["Selnerex"]!.AsArray().Select(f => (string?)f).ToArray());
+    });
+
+    [TestMethod]
     public Task BillingStatusUnpaidAndACheckoutLink() => With(new CloudState { FreeWords = 500 }, async server =>
     {
         using var pc = new CloudClient(server);
