@@ -160,6 +160,14 @@ public sealed class AppHost : IHostServices
 		hub = new DictationHub(controller, () => bridge.Settings, bridge);
 		hub.Start();
 		pill.Menu += MenuAction;
+		// The pill's menu offers the last dictation as the hub knows it: a paste also restores a
+		// cancelled one, copy and "as said" need a kept dictation.
+		pill.Presenter.LastDictationMenu = () =>
+		{
+			var last = hub.LastDictationState();
+			bool any = last["available"]?.GetValue<bool>() == true, kept = last["preview"] is not null;
+			return new Selnerex.Pill.PillLastDictationMenu(any, kept, kept);
+		};
 		pill.SpotChanged += spot => bridge.UpdateSettings(new JsonObject { ["pillSpot"] = spot });
 		pill.MicrophoneChosen += id => bridge.UpdateSettings(new JsonObject { ["microphoneID"] = id });
 		ApplyPill(bridge.Settings);
@@ -237,7 +245,7 @@ public sealed class AppHost : IHostServices
 		// The stand-in server, or any other cloud, when the variable names one.
 		return Environment.GetEnvironmentVariable(CloudVariable) is { Length: > 0 } project
 			? new CloudServices(http, client, options, null, null, null, TimeProvider.System, project,
-				Environment.GetEnvironmentVariable(CloudVariable + "_KEY") ?? "local")
+				Environment.GetEnvironmentVariable(CloudVariable + "_KEY") ?? "stand-in-key")
 			: new CloudServices(http, client, options);
 	}
 
