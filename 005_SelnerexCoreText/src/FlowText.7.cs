@@ -495,7 +495,7 @@ internal sealed partial class FlowText {
 
     // A sentence-ending punctuation level, used to keep a `,` or `.` from
     // stacking with another close.
-    internal static int jd(in Token token)
+    internal static int Strength(in Token token)
     {
         string key = token.Key;
         if (key == "?" || key == "!")
