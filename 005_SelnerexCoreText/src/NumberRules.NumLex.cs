@@ -3,8 +3,6 @@ using System.Text;
 
 namespace Selnerex.Core.Text;
 
-internal enum NumTokKind { Word, Punct, Space, Num }
-
 // Токен лексера. Space — серия пробельных символов;
 // Newline — в этой серии есть перевод строки.
 internal sealed class NumTok
