@@ -5,10 +5,9 @@ namespace Selnerex.Tests.CoreText;
 [TestClass]
 public class FlowRulesTests
 {
-    // The flow rules as LocalText.Polish runs them: the settings' languages and the format
-    // switches' options, at the start of the text.
+    // The local clean-up that runs the flow rules, at the start of the text.
     private static string Flow(string text) =>
-        FlowRules.Apply(text, new TextSettings().Languages, FormatSwitches.Defaults.FlowOptions with { StartsText = true });
+        LocalText.Polish(text, LocalSpeechRoute.Whisper, DictationMode.Clean, new TextSettings(), []);
 
     [TestMethod]
     [DataRow("We should go to the — let's meet tomorrow.", "Let's meet tomorrow.")]

@@ -5,11 +5,10 @@ namespace Selnerex.Tests.CoreText;
 [TestClass]
 public class TermSpellingTests
 {
-    // As LocalText.Spoken calls it for a Whisper route with English configured: the user's words
-    // followed by the starter list, and the term switches' options.
+    // The local clean-up for a Whisper route with Russian and English, which matches the user's
+    // words and the starter list by sound.
     private static string Spell(string text, params string[] words) =>
-        TermSpelling.Apply(text, [.. words, .. TermSpelling.Starter], [], new HashSet<string>(),
-            new Dictionary<string, string>(), new Dictionary<string, IReadOnlyList<string>>(), TermSwitches.Defaults.Options);
+        LocalText.Polish(text, LocalSpeechRoute.Whisper, DictationMode.Clean, new TextSettings { Words = words }, []);
 
     [TestMethod]
     [DataRow("селнерекс работает", "Selnerex работает")]

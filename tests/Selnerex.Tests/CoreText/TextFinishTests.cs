@@ -1,0 +1,40 @@
+using Selnerex.Core.Text;
+
+namespace Selnerex.Tests.CoreText;
+
+[TestClass]
+public class TextFinishTests
+{
+    private static readonly TextSettings Settings = new() { Words = ["GitHub"] };
+
+    [TestMethod]
+    // A chat drops a short message's full stop, a code editor styles it too, an unknown app is
+    // left unstyled.
+    [DataRow("slack.exe", "Sounds good", "chat")]
+    [DataRow("Code.exe", "Sounds good", "code")]
+    [DataRow("notepad.exe", "Sounds good.", null)]
+    [DataRow(null, "Sounds good.", null)]
+    public void DictationStylesByTheAppItLandsIn(string? app, string text, string? style)
+    {
+        var context = new DictationContext { BundleID = app! };
+        var finished = TextFinish.Dictation(new Recognized("Sounds good.", "sounds good", TextSource.Local),
+            DictationMode.Clean, context, Settings, () => []);
+        Assert.AreEqual(text, finished.Text);
+        Assert.AreEqual(style, finished.StyleLog);
+    }
+
+    [TestMethod]
+    public async Task LocalDecodeLogsWhatTheTermAndNumberPassesDid()
+    {
+        var result = await TextFinish.LocalDecode("залей на гитхап двадцать пять файлов", "ru", LocalSpeechRoute.Whisper,
+            DictationMode.Clean, new DictationContext(), Settings, []);
+        Assert.AreEqual("залей на GitHub 25 файлов", result.Text);
+        Assert.AreEqual("terms (devoice 1)", result.TermsLog);
+        StringAssert.StartsWith(result.NumbersLog, "numbers (number 1; ");
+        // Nothing respelled or rewritten leaves no log.
+        var plain = await TextFinish.LocalDecode("привет", "ru", LocalSpeechRoute.Whisper,
+            DictationMode.Clean, new DictationContext(), Settings, []);
+        Assert.IsNull(plain.TermsLog);
+        Assert.IsNull(plain.NumbersLog);
+    }
+}
