@@ -4,9 +4,9 @@ namespace Selnerex.Core.Text;
 
 /// <summary>
 /// Which local model hears the configured languages, and what each route decodes: GigaAM (model
-/// "ru") for Russian alone, Parakeet ("en") for English alone, the Whisper mix for Russian with
-/// English, the full Whisper model ("full") for other languages Whisper knows, and the extended
-/// transducer ("extended") for languages Whisper does not know.
+/// "ru") for Russian alone, Parakeet ("en") for English alone, Whisper ("mix", or the full
+/// model "full" where it is installed) for any other set of languages Whisper knows, and the
+/// extended transducer ("extended") past Whisper's languages.
 /// </summary>
 public static class LocalSpeechRoutes
 {
@@ -48,14 +48,13 @@ public static class LocalSpeechRoutes
         return heard is "ru" or "en" && scriptFits ? script : heard;
     }
 
-    /// <summary>The route that hears the configured languages best.</summary>
+    /// <summary>The route of the model prepared for the configured languages.</summary>
     public static LocalSpeechRoute For(IReadOnlyList<string> languages)
     {
         var chosen = Codes(languages);
         if (chosen is ["ru"]) return LocalSpeechRoute.GigaAM;
         if (chosen is ["en"]) return LocalSpeechRoute.Parakeet;
-        if (chosen.All(l => l is "ru" or "en")) return LocalSpeechRoute.Whisper;
-        return chosen.All(WhisperCodes.Contains) ? LocalSpeechRoute.FullWhisper : LocalSpeechRoute.Extended;
+        return chosen.All(WhisperCodes.Contains) ? LocalSpeechRoute.Whisper : LocalSpeechRoute.Extended;
     }
 
     /// <summary>Whether a Whisper model hears this route, with Whisper's own habits in its text.</summary>

@@ -9,7 +9,6 @@ public class LocalSpeechRoutesTests
     [DataRow(new[] { "ru" }, LocalSpeechRoute.GigaAM, "ru")]
     [DataRow(new[] { "EN" }, LocalSpeechRoute.Parakeet, "en")]
     [DataRow(new[] { "ru", "en" }, LocalSpeechRoute.Whisper, "ru,en")]
-    [DataRow(new[] { "ru", "de" }, LocalSpeechRoute.FullWhisper, "ru,de")]
     [DataRow(new[] { "ru", "ky" }, LocalSpeechRoute.Extended, "ru,ky")]
     public void RouteForTheConfiguredLanguages(string[] languages, LocalSpeechRoute route, string decoded)
     {
