@@ -70,10 +70,10 @@ internal sealed partial class FlowText
 
     /// <summary>
     /// The last pass, once some step has edited the text: marks stacked by the edits become the
-    /// stronger one, a comma or colon left opening a line goes, spaces are single and stand
-    /// neither at the edges, around a line break, after an opening mark nor before a closing or
-    /// punctuation mark, a mark is followed by a space before a word, and a word after a full
-    /// stop, question or exclamation mark is capitalised.
+    /// stronger one, a comma or colon left opening a line (or the text, when it starts one) goes,
+    /// spaces are single and stand neither at the edges, around a line break, after an opening
+    /// mark nor before a closing or punctuation mark, a mark is followed by a space before a word,
+    /// and a word after a full stop, question or exclamation mark is capitalised.
     /// </summary>
     public void Tidy()
     {
@@ -91,7 +91,7 @@ internal sealed partial class FlowText
         for (int k = 0; k < t.Count; k++)
         {
             if (t[k].Kind != TokenKind.Mark || t[k].Key is not ("," or ";" or ":")) continue;
-            if (Prev(k) is int p && t[p].Kind != TokenKind.Newline) continue;
+            if (Prev(k) is int p ? t[p].Kind != TokenKind.Newline : !StartsText) continue;
             t.RemoveRange(k, k + 1);
             k--;
         }
