@@ -75,7 +75,7 @@ public sealed class ModelCatalog
             .Where(e => e.Repo is { Length: > 0 } && e.Commit is { Length: > 0 }
                 && e.Files.All(f => f.Bytes > 0 && f.Sha256 is { Length: 64 }))
             .Select(e => new SpeechModel(e.Key, e.Language, e.Repo!, e.Commit!,
-                e.Files.Select(f => new ModelFile(f.Name, f.Bytes!.Value, f.Sha256!)).ToList()))
+                e.Files.Select(f => new ModelFile(f.Name, f.Bytes!.Value, f.Sha256!.ToLowerInvariant())).ToList()))
             .ToList();
         return (entries.Select(e => e.Key).ToHashSet(StringComparer.Ordinal), offered);
     });

@@ -50,7 +50,8 @@ public class ModelDownloadTests
             [FileOf("encoder.int8.onnx", encoder), FileOf("tokens.txt", tokens)]);
         var catalog = new ModelCatalog(root, [model]);
         var opened = new ConcurrentQueue<string>();
-        await using var speech = new LocalSpeech(catalog, new ModelDownloads(server.Handler()),
+        await using var downloads = new ModelDownloads(server.Handler());
+        await using var speech = new LocalSpeech(catalog, downloads,
             (directory, key) => { opened.Enqueue(directory); return new CountingEngine(); }, _ => true, keepsEngines: false);
         var events = new ConcurrentQueue<ModelProgress>();
         speech.ModelProgressChanged += events.Enqueue;
@@ -100,7 +101,7 @@ public class ModelDownloadTests
         var model = new SpeechModel("full", "mul", "test/whisper", "feed", [FileOf("ggml-large-v3-q5_0.bin", body)]);
         var catalog = new ModelCatalog(root, [model]);
         var timings = new DownloadTimings { ParallelAbove = 64 * 1024, PieceBytes = 64 * 1024, FlushEvery = 1 << 30, ProgressEvery = 0 };
-        var downloads = new ModelDownloads(new HttpModelTransport(server.Handler()), new ModelDownloadSettings(2), timings, _ => null, () => true);
+        await using var downloads = new ModelDownloads(new HttpModelTransport(server.Handler()), new ModelDownloadSettings(2), timings, _ => null, () => true);
         await using var speech = new LocalSpeech(catalog, downloads, (_, _) => new CountingEngine(), _ => true, keepsEngines: false);
         var events = new ConcurrentQueue<ModelProgress>();
         speech.ModelProgressChanged += events.Enqueue;
@@ -135,7 +136,8 @@ public class ModelDownloadTests
         body[100] ^= 0xFF;
         server.Files["tokens.txt"] = body;
         var catalog = new ModelCatalog(root, [model]);
-        await using var speech = new LocalSpeech(catalog, new ModelDownloads(server.Handler()), (_, _) => new CountingEngine(), _ => true, keepsEngines: false);
+        await using var downloads = new ModelDownloads(server.Handler());
+        await using var speech = new LocalSpeech(catalog, downloads, (_, _) => new CountingEngine(), _ => true, keepsEngines: false);
         var events = new ConcurrentQueue<ModelProgress>();
         speech.ModelProgressChanged += events.Enqueue;
 
