@@ -8,6 +8,7 @@ public sealed class HistoryStoreTests
     private static readonly DateTimeOffset Now = new(2026, 5, 10, 12, 0, 0, TimeSpan.Zero);
     private string dir = "";
     private string file = "";
+    private readonly List<HistoryStore> stores = [];
 
     [TestInitialize]
     public void Init()
@@ -18,9 +19,20 @@ public sealed class HistoryStoreTests
     }
 
     [TestCleanup]
-    public void Cleanup() { AppLog.Flush(); Directory.Delete(dir, true); }
+    public void Cleanup()
+    {
+        // The queued writes finish before the folder goes.
+        stores.ForEach(s => s.Flush());
+        AppLog.Flush();
+        Directory.Delete(dir, true);
+    }
 
-    private HistoryStore Store(string retention = "latest500") => new(file, true, retention, () => Now);
+    private HistoryStore Store(string retention = "latest500")
+    {
+        var store = new HistoryStore(file, true, retention, () => Now);
+        stores.Add(store);
+        return store;
+    }
 
     private static HistoryItem Item(string clean, double daysAgo, string app = "Notepad") =>
         new() { Clean = clean, Raw = clean, AppName = app, Date = Now.AddDays(-daysAgo) };
