@@ -5,6 +5,7 @@ using Selnerex.Model;
 using Selnerex.Speech;
 using DictationContext = Selnerex.Core.Text.DictationContext;
 using WordCount = Selnerex.Core.Text.WordCount;
+using LocalSpeechRoute = Selnerex.Core.Text.LocalSpeechRoute;
 
 namespace Selnerex.Dictation;
 
