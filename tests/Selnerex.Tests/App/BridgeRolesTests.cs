@@ -37,5 +37,4 @@ public sealed class BridgeRolesTests
         foreach (var type in dropped.Split(','))
             Assert.IsFalse(BridgeType.Receives(role, type), $"{role} drops {type}");
     }
-
 }
