@@ -79,7 +79,7 @@ public sealed class CorrectionWatch
 			// verdict.
 			Commit();
 
-			// A run whose insertion never read back reports NoText, whatever end reason it was
+			// A run whose insertion never read back reports Unverified, whatever end reason it was
 			// given.
 			var result = Verified
 				? Check.Finish(end, Began.Elapsed.TotalSeconds)
@@ -193,7 +193,7 @@ public sealed class CorrectionWatch
 	/// has not been read back yet.
 	void Track(string text, Func<Sample, Task<Sample>> read, Action<EditCheck.Result> onEditCheck, Action<Replacement> onChange)
 	{
-		// Any earlier run is finished as Stopped before this one takes its place.
+		// Any earlier run is finished as NextDictation before this one takes its place.
 		Stop();
 		var r = new Run(text, onChange, onEditCheck);
 		run = r;
@@ -205,8 +205,8 @@ public sealed class CorrectionWatch
 			var baseStart = r.Began.Elapsed;
 			Sample baseline = null;
 			string lastObserved = null;
-			// The end stays TimedOut when the sixty seconds run out or when the text never reads
-			// back. In the second case Finish reports NoText, because Verified is false.
+			// The end stays Time when the sixty seconds run out or when the text never reads
+			// back. In the second case Finish reports Unverified, because Verified is false.
 			var end = EditCheck.End.Time;
 			try
 			{
@@ -261,7 +261,7 @@ public sealed class CorrectionWatch
 						// There is no fix now, the reading before had one, and the text extends
 						// that reading across a space or punctuation, so the user has typed past
 						// the insertion. For example, a fixed reading "abc" followed by an unfixed
-						// "abc, d" ends as ContinuedPast.
+						// "abc, d" ends as WroteOn.
 						if(fixedSentence == null && lastObserved != null
 							&& sample.Text.StartsWith(lastObserved, StringComparison.Ordinal) && sample.Text.Length > lastObserved.Length
 							&& (char.IsWhiteSpace(sample.Text[lastObserved.Length]) || char.IsPunctuation(sample.Text[lastObserved.Length])))
@@ -270,7 +270,7 @@ public sealed class CorrectionWatch
 							break;
 						}
 
-						// Only a reading that produced a fix is remembered, so ContinuedPast needs
+						// Only a reading that produced a fix is remembered, so WroteOn needs
 						// one immediately before it.
 						lastObserved = fixedSentence == null ? null : sample.Text;
 						if(r.Latest != fixedSentence)
@@ -316,7 +316,7 @@ public sealed class CorrectionWatch
 	///
 	/// The returned sample is compared to the previous one, and for the insertion it is interpreted in full. A field that hosts other controls around the one we typed
 	/// into, a chat box with the dictated sentence in the middle, resolves to a different document on every reading when interpreted in full: the healthy sentence then
-	/// looks longer than the screen while verification cannot land, the watch ends as FieldMoved, and Correct would stay enabled on a correction the reader can verify
+	/// looks longer than the screen while verification cannot land, the watch ends as LeftField, and Correct would stay enabled on a correction the reader can verify
 	/// says is not there. Against a baseline the only thing that has to stay the same is the band of document around the change, which a sibling's text above or below it
 	/// cannot disturb.
 	static Sample Read(int[] id, uint pid, int insertedLength, Sample baseline)
@@ -324,7 +324,7 @@ public sealed class CorrectionWatch
 		try
 		{
 			// A target in the background reads as null, and after the baseline the loop ends that
-			// as FieldMoved.
+			// as LeftField.
 			GetWindowThreadProcessId(GetForegroundWindow(), out var foreground);
 			if(foreground != pid)
 				return null;
@@ -373,7 +373,7 @@ public sealed class CorrectionWatch
 				// moves it. With a baseline tail of 5 and the document grown from 40 to 43, the
 				// end is at 38.
 				selectionEnd = documentLength - baseline.TailLength;
-				// A caret outside the span reads as null, which the loop ends as FieldMoved.
+				// A caret outside the span reads as null, which the loop ends as LeftField.
 				if(selectionEnd < start || after < start || after > selectionEnd)
 					return null;
 			}
