@@ -25,4 +25,11 @@ public sealed record DictationContext
     public FieldRead Read { get; init; }
     /// <summary>The UI Automation control type id, 0 when unknown.</summary>
     public int Role { get; init; }
+
+    /// <summary>This reading as InsertPlan decides with it.</summary>
+    public FieldFacts Facts => new()
+    {
+        Editable = Editable, Secure = Secure, Read = Read, Role = Role, ElementId = ElementId,
+        AppId = AppId, Selection = Selection, Before = Before, After = After,
+    };
 }
