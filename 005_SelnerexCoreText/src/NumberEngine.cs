@@ -167,11 +167,15 @@ internal sealed class NumberEngine
         int start = PrevWord(at);
         if (!AddressWord(start, true) || toks[at].Latin && toks[start].Cyrillic) return false;
         var local = toks[start].Key;
-        for (int j = Prev(start); j >= 0 && NumLexicon.LocalJoiners.TryGetValue(toks[j].Key, out var joiner) && !isKept[j]; j = Prev(start))
+        while (true)
         {
-            int w = PrevWord(j);
+            // A spoken joiner ("dot", "подчеркивание") or a written one right against both words.
+            int j = Prev(start), w = PrevWord(j);
+            if (j == start - 1 && toks[j].Text is "." or "_" or "-" && j > 0 && toks[j - 1].Kind is NumTokKind.Word or NumTokKind.Num)
+                w = j - 1;
+            else if (j < 0 || isKept[j] || !NumLexicon.LocalJoiners.ContainsKey(toks[j].Key)) break;
             if (!AddressWord(w, true)) break;
-            local = toks[w].Key + joiner + local;
+            local = toks[w].Key + NumLexicon.LocalJoiners.GetValueOrDefault(toks[j].Key, toks[j].Text) + local;
             start = w;
         }
         int end = Domain(NextWord(at), false, out var domain);
@@ -276,7 +280,8 @@ internal sealed class NumberEngine
         int last = -1;
         void Flush()
         {
-            if (comps.Count > 0)
+            // "hundred and fifty" with no number before "hundred" is no number to write.
+            if (comps.Count > 0 && comps[0].Entry is not { Cls: NumCls.HundredWord or NumCls.Scale, Bare: false })
             {
                 var run = new NumRun(comps, comps[0].En);
                 items.AddRange(Parse(comps).Select(v => new Item(run, v)));
@@ -668,7 +673,8 @@ internal sealed class NumberEngine
         // "page five", "version three", "около сорока"
         if ((isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
             ctx = true;
-        bool small = v.Single && (value < 10 || v.Oh);
+        // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is.
+        bool small = v.Single && (value < 10 || v.Oh || it.Run.Comps[v.Lo].Entry.Cls == NumCls.Scale);
         if (!ctx && (small || v.Weak && !NumLexicon.RuPreps.Contains(pk))) return k;
         if (v.Ordinal) text = Ordinal(it);
         if (Put(it.A, upto, text) && !it.Silent) Tally.Add(kind);

@@ -52,6 +52,7 @@ public class NumberRulesTests
 
     [TestMethod]
     [DataRow("write to ivan dot petrov at gmail dot com please", "write to ivan.petrov@gmail.com please", "email 1")]
+    [DataRow("My email is John.Smith at Gmail Dot Com", "My email is john.smith@gmail.com", "email 1")]
     [DataRow("пиши на иван собака яндекс точка ру", "пиши на иван@yandex.ru", "email 1")]
     [DataRow("open github dot com slash selnerex now", "open github.com/selnerex now", "url 1")]
     [DataRow("сайт гугл точка ком", "сайт google.com", "url 1")]
@@ -69,7 +70,7 @@ public class NumberRulesTests
             Run("book the four seasons for twenty five people", out var log, "Four Seasons"));
         Assert.AreEqual("number 1, kept 1", log);
         // Small numbers without a context, pronouns and "one of" stay words.
-        var plain = "one of them took two and left. Сорока летит, а я один";
+        var plain = "one of them took two and left, a hundred and fifty. Сорока летит, тысяча извинений";
         Assert.AreEqual(plain, Run(plain, out log));
         Assert.IsNull(log);
         // A written address keeps its number words.
