@@ -642,7 +642,8 @@ internal sealed class NumberEngine
         }
         else if (isEn && NumLexicon.EnSymbol.TryGetValue(nk, out var symbol))
         {
-            text = symbol + text;
+            // "$2.5" reads "$2.50".
+            text = symbol + text + (text.Length > 1 && text[^2] == '.' ? "0" : "");
             upto = n;
             suffix = K.Money;
             // "twenty dollars and fifty cents" → "$20.50"
@@ -668,7 +669,7 @@ internal sealed class NumberEngine
         if (suffix != K.Number)
         {
             ctx = true;
-            if (kind == K.Number) kind = suffix;
+            if (kind != K.Range) kind = suffix;
         }
         // "page five", "version three", "около сорока"
         if ((isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))

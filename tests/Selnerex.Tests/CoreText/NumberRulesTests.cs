@@ -34,6 +34,7 @@ public class NumberRulesTests
     [DataRow("growth of twenty percent", "growth of 20%", "percent 1")]
     [DataRow("скидка пять процентов", "скидка 5%", "percent 1")]
     [DataRow("it was twenty dollars and fifty cents", "it was $20.50", "money 1")]
+    [DataRow("two and a half dollars", "$2.50", "money 1")]
     [DataRow("двадцать рублей пятьдесят копеек", "20 рублей 50 копеек", "money 1")]
     [DataRow("five kilometers away", "5 kilometers away", "measure 1")]
     [DataRow("около трех тысяч километров", "около 3000 километров", "measure 1")]
