@@ -171,7 +171,7 @@ internal sealed class NumberEngine
         {
             // A spoken joiner ("dot", "подчеркивание") or a written one right against both words.
             int j = Prev(start), w = PrevWord(j);
-            if (j == start - 1 && toks[j].Text is "." or "_" or "-" && j > 0 && toks[j - 1].Kind is NumTokKind.Word or NumTokKind.Num)
+            if (j > 0 && j == start - 1 && toks[j].Text is "." or "_" or "-" && toks[j - 1].Kind is NumTokKind.Word or NumTokKind.Num)
                 w = j - 1;
             else if (j < 0 || isKept[j] || !NumLexicon.LocalJoiners.ContainsKey(toks[j].Key)) break;
             if (!AddressWord(w, true)) break;

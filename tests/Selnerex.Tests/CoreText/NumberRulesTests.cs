@@ -54,7 +54,7 @@ public class NumberRulesTests
     [TestMethod]
     [DataRow("write to ivan dot petrov at gmail dot com please", "write to ivan.petrov@gmail.com please", "email 1")]
     [DataRow("My email is John.Smith at Gmail Dot Com", "My email is john.smith@gmail.com", "email 1")]
-    [DataRow("пиши на иван собака яндекс точка ру", "пиши на иван@yandex.ru", "email 1")]
+    [DataRow("иван собака яндекс точка ру, пиши", "иван@yandex.ru, пиши", "email 1")]
     [DataRow("open github dot com slash selnerex now", "open github.com/selnerex now", "url 1")]
     [DataRow("сайт гугл точка ком", "сайт google.com", "url 1")]
     [DataRow("look at this dot and that", "look at this dot and that", null)]
