@@ -424,21 +424,14 @@ internal sealed class NumberEngine
         if (it.Run.En)
         {
             bool afterMonth = p >= 0 && toks[p].Cap && NumLexicon.EnMonths.ContainsKey(toks[p].Key);
+            bool day = afterMonth && Day(v, NumLexicon.EnMonths[toks[p].Key]);
+            // "March fifteenth, twenty twenty four" → "March 15, 2024"
+            if (day && After(items, k) is not null && Year(items, k + 1, out end) is > 0 and var y)
+                return Put(it.A, items[end].B, $"{v.Value}, {y}") ? Dated(end) : -1;
             // "March twenty twenty four", "in nineteen eighty four"
             if ((afterMonth || NumLexicon.YearPreps.Contains(Key(p))) && Year(items, k, out end) is > 0 and var year)
                 return Put(it.A, items[end].B, year.ToString(CultureInfo.InvariantCulture)) ? Dated(end) : -1;
-            // "March fifth, twenty twenty four" → "March 5, 2024"
-            if (afterMonth && Day(v, NumLexicon.EnMonths[toks[p].Key]))
-            {
-                var text = v.Value.ToString(CultureInfo.InvariantCulture);
-                end = k;
-                if (After(items, k) is not null && Year(items, k + 1, out int ye) is > 0 and var y)
-                {
-                    text += ", " + y.ToString(CultureInfo.InvariantCulture);
-                    end = ye;
-                }
-                return Put(it.A, items[end].B, text) ? Dated(end) : -1;
-            }
+            if (day) return Put(it.A, it.B, Digits(v)) ? Dated(k) : -1;
             // "the fifth of March"
             int mo = NextWord(n);
             if (v.Ordinal && Key(n) == "of" && mo >= 0 && toks[mo].Cap && NumLexicon.EnMonths.TryGetValue(toks[mo].Key, out int month)
@@ -484,9 +477,9 @@ internal sealed class NumberEngine
         {
             string? mm = null;
             int end = k + 1;
-            if ((m.V.Oh || m.V.Zero) && After(items, k + 1) is { V: { Single: true, Ordinal: false, Value: >= 1 and <= 9 } } d)
+            if ((m.V.Oh || m.V.Zero) && After(items, k + 1) is { V: { Single: true, Ordinal: false, Value: <= 9 } } d)
             {
-                mm = "0" + d.V.Value;
+                mm = "0" + Digits(d.V);
                 end = k + 2;
             }
             else if (!m.V.Ordinal && !m.V.Zero && !m.V.Oh && m.V.Value is >= 10 and <= 59) mm = Digits(m.V);
@@ -630,11 +623,11 @@ internal sealed class NumberEngine
         }
 
         n = NextWord(end);
-        nk = Key(n);
+        // An ordinal takes no percent, sum or unit: "the fifth kilometer" stays an ordinal.
+        nk = v.Ordinal ? "" : Key(n);
         int upto = end;
         var suffix = K.Number;
-        if (v.Ordinal) suffix = K.Number;
-        else if ((isEn ? NumLexicon.EnPercent : NumLexicon.RuPercent).Contains(nk))
+        if ((isEn ? NumLexicon.EnPercent : NumLexicon.RuPercent).Contains(nk))
         {
             text += "%";
             upto = n;
@@ -671,10 +664,11 @@ internal sealed class NumberEngine
             ctx = true;
             if (kind != K.Range) kind = suffix;
         }
-        // "page five", "version three", "около сорока"
+        // "page five", "version three"
         if ((isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
             ctx = true;
-        // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is.
+        // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is;
+        // "сорока" is a number only after a preposition ("около сорока") or a counted word.
         bool small = v.Single && (value < 10 || v.Oh || it.Run.Comps[v.Lo].Entry.Cls == NumCls.Scale);
         if (!ctx && (small || v.Weak && !NumLexicon.RuPreps.Contains(pk))) return k;
         if (v.Ordinal) text = Ordinal(it);
