@@ -167,11 +167,15 @@ internal sealed class NumberEngine
         int start = PrevWord(at);
         if (!AddressWord(start, true) || toks[at].Latin && toks[start].Cyrillic) return false;
         var local = toks[start].Key;
-        for (int j = Prev(start); j >= 0 && NumLexicon.LocalJoiners.TryGetValue(toks[j].Key, out var joiner) && !isKept[j]; j = Prev(start))
+        while (true)
         {
-            int w = PrevWord(j);
+            // A spoken joiner ("dot", "подчеркивание") or a written one right against both words.
+            int j = Prev(start), w = PrevWord(j);
+            if (j > 0 && j == start - 1 && toks[j].Text is "." or "_" or "-" && toks[j - 1].Kind is NumTokKind.Word or NumTokKind.Num)
+                w = j - 1;
+            else if (j < 0 || isKept[j] || !NumLexicon.LocalJoiners.ContainsKey(toks[j].Key)) break;
             if (!AddressWord(w, true)) break;
-            local = toks[w].Key + joiner + local;
+            local = toks[w].Key + NumLexicon.LocalJoiners.GetValueOrDefault(toks[j].Key, toks[j].Text) + local;
             start = w;
         }
         int end = Domain(NextWord(at), false, out var domain);
@@ -276,7 +280,8 @@ internal sealed class NumberEngine
         int last = -1;
         void Flush()
         {
-            if (comps.Count > 0)
+            // "hundred and fifty" with no number before "hundred" is no number to write.
+            if (comps.Count > 0 && comps[0].Entry is not { Cls: NumCls.HundredWord or NumCls.Scale, Bare: false })
             {
                 var run = new NumRun(comps, comps[0].En);
                 items.AddRange(Parse(comps).Select(v => new Item(run, v)));
@@ -419,21 +424,14 @@ internal sealed class NumberEngine
         if (it.Run.En)
         {
             bool afterMonth = p >= 0 && toks[p].Cap && NumLexicon.EnMonths.ContainsKey(toks[p].Key);
+            bool day = afterMonth && Day(v, NumLexicon.EnMonths[toks[p].Key]);
+            // "March fifteenth, twenty twenty four" → "March 15, 2024"
+            if (day && After(items, k) is not null && Year(items, k + 1, out end) is > 0 and var y)
+                return Put(it.A, items[end].B, $"{v.Value}, {y}") ? Dated(end) : -1;
             // "March twenty twenty four", "in nineteen eighty four"
             if ((afterMonth || NumLexicon.YearPreps.Contains(Key(p))) && Year(items, k, out end) is > 0 and var year)
                 return Put(it.A, items[end].B, year.ToString(CultureInfo.InvariantCulture)) ? Dated(end) : -1;
-            // "March fifth, twenty twenty four" → "March 5, 2024"
-            if (afterMonth && Day(v, NumLexicon.EnMonths[toks[p].Key]))
-            {
-                var text = v.Value.ToString(CultureInfo.InvariantCulture);
-                end = k;
-                if (After(items, k) is not null && Year(items, k + 1, out int ye) is > 0 and var y)
-                {
-                    text += ", " + y.ToString(CultureInfo.InvariantCulture);
-                    end = ye;
-                }
-                return Put(it.A, items[end].B, text) ? Dated(end) : -1;
-            }
+            if (day) return Put(it.A, it.B, Digits(v)) ? Dated(k) : -1;
             // "the fifth of March"
             int mo = NextWord(n);
             if (v.Ordinal && Key(n) == "of" && mo >= 0 && toks[mo].Cap && NumLexicon.EnMonths.TryGetValue(toks[mo].Key, out int month)
@@ -479,9 +477,9 @@ internal sealed class NumberEngine
         {
             string? mm = null;
             int end = k + 1;
-            if ((m.V.Oh || m.V.Zero) && After(items, k + 1) is { V: { Single: true, Ordinal: false, Value: >= 1 and <= 9 } } d)
+            if ((m.V.Oh || m.V.Zero) && After(items, k + 1) is { V: { Single: true, Ordinal: false, Value: <= 9 } } d)
             {
-                mm = "0" + d.V.Value;
+                mm = "0" + Digits(d.V);
                 end = k + 2;
             }
             else if (!m.V.Ordinal && !m.V.Zero && !m.V.Oh && m.V.Value is >= 10 and <= 59) mm = Digits(m.V);
@@ -625,11 +623,11 @@ internal sealed class NumberEngine
         }
 
         n = NextWord(end);
-        nk = Key(n);
+        // An ordinal takes no percent, sum or unit: "the fifth kilometer" stays an ordinal.
+        nk = v.Ordinal ? "" : Key(n);
         int upto = end;
         var suffix = K.Number;
-        if (v.Ordinal) suffix = K.Number;
-        else if ((isEn ? NumLexicon.EnPercent : NumLexicon.RuPercent).Contains(nk))
+        if ((isEn ? NumLexicon.EnPercent : NumLexicon.RuPercent).Contains(nk))
         {
             text += "%";
             upto = n;
@@ -637,7 +635,8 @@ internal sealed class NumberEngine
         }
         else if (isEn && NumLexicon.EnSymbol.TryGetValue(nk, out var symbol))
         {
-            text = symbol + text;
+            // "$2.5" reads "$2.50".
+            text = symbol + text + (text.Length > 1 && text[^2] == '.' ? "0" : "");
             upto = n;
             suffix = K.Money;
             // "twenty dollars and fifty cents" → "$20.50"
@@ -663,12 +662,14 @@ internal sealed class NumberEngine
         if (suffix != K.Number)
         {
             ctx = true;
-            if (kind == K.Number) kind = suffix;
+            if (kind != K.Range) kind = suffix;
         }
-        // "page five", "version three", "около сорока"
+        // "page five", "version three"
         if ((isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
             ctx = true;
-        bool small = v.Single && (value < 10 || v.Oh);
+        // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is;
+        // "сорока" is a number only after a preposition ("около сорока") or a counted word.
+        bool small = v.Single && (value < 10 || v.Oh || it.Run.Comps[v.Lo].Entry.Cls == NumCls.Scale);
         if (!ctx && (small || v.Weak && !NumLexicon.RuPreps.Contains(pk))) return k;
         if (v.Ordinal) text = Ordinal(it);
         if (Put(it.A, upto, text) && !it.Silent) Tally.Add(kind);
