@@ -173,7 +173,7 @@ public sealed class AppHost : IHostServices
 		ApplyPill(bridge.Settings);
 		devices = new DeviceWatch(ui, MicrophonesChanged);
 		devices.Start();
-		corrections = new CorrectionWatch(ui);
+		corrections = new CorrectionWatch();
 
 		// 6. Windows and the tray.
 		menu = new MenuPanel(bridge);
