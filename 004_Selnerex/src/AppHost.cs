@@ -45,7 +45,7 @@ public sealed class AppHost : IHostServices
 	DeviceWatch? devices;
 	CorrectionWatch? corrections;
 	readonly Selnerex.Core.Text.CorrectionLearner learner = new();
-	readonly Selnerex.Core.Text.LearningGate gate = new();
+	Selnerex.Core.Text.LearningGate gate = new();
 	MenuPanel menu = null!;
 	SubmenuPanel submenu = null!;
 	MainWindow main = null!;
@@ -146,7 +146,12 @@ public sealed class AppHost : IHostServices
 		speech.WatchDictations(() => controller.IsIdle);
 		controller.Inserted += WatchCorrection;
 		controller.VoiceEditInserted += () => corrections?.Stop();
-		controller.QuotaNotice += (kind, words) => AppLog.Write($"Quota: {kind} ({words} words)");
+		// A refused reservation: the limit reached shows the limit pill, anything else the offline one.
+		controller.QuotaNotice += (kind, limit) =>
+		{
+			AppLog.Write($"Quota: {kind} (limit {limit})");
+			if (kind == "limit") pill.Limit(); else pill.Offline();
+		};
 		controller.Busy += busy => { if (busy) corrections?.Pause(); else corrections?.Resume(); };
 		Microsoft.Win32.SystemEvents.PowerModeChanged += (_, e) =>
 		{
@@ -174,6 +179,9 @@ public sealed class AppHost : IHostServices
 		devices = new DeviceWatch(ui, MicrophonesChanged);
 		devices.Start();
 		corrections = new CorrectionWatch();
+		// The corrections seen once and waiting to be seen again are kept across launches.
+		try { if (File.Exists(LearningPath)) gate = Selnerex.Core.Text.LearningGate.FromJson(File.ReadAllText(LearningPath)); }
+		catch (Exception e) { AppLog.Write("Learning: the waiting corrections are unreadable (" + e.GetType().Name + ")"); }
 
 		// 6. Windows and the tray.
 		menu = new MenuPanel(bridge);
@@ -295,9 +303,14 @@ public sealed class AppHost : IHostServices
 			if (update.Aliases is { } aliases)
 				patch["aliases"] = new JsonObject(aliases.Select(a => KeyValuePair.Create(a.Key, (JsonNode?)new JsonArray([.. a.Value.Select(v => (JsonNode?)v)]))));
 			if (patch.Count > 0) bridge.UpdateSettings(patch);
+			if (update.GateChanged)
+				try { Files.WriteAtomic(LearningPath, gate.ToJson()); }
+				catch (Exception e) when (e is IOException or UnauthorizedAccessException) { AppLog.Write("Learning: not saved (" + e.GetType().Name + ")"); }
 			if (update.Announce is { } rule) hub.ShowLearned(Selnerex.Core.Text.LearnedRuleNotice.Text(rule));
 		});
 	}
+
+	static string LearningPath => Path.Combine(Paths.Root, "learning.json");
 
 	void ThemeChanged()
 	{
@@ -311,6 +324,8 @@ public sealed class AppHost : IHostServices
 	public void HandleArgs(string[] args)
 	{
 		if (args.Contains("--quit")) { Quit(); return; }
+		// These only say how this launch runs; they open nothing.
+		if (args.Any(a => a is "--background" or "--after" or "--updated" or "--data-dir")) return;
 		if (args.FirstOrDefault(a => a.StartsWith(DeepLinks.Scheme + "://", StringComparison.OrdinalIgnoreCase)) is { } link)
 		{
 			OpenLink(link);
@@ -374,6 +389,9 @@ public sealed class AppHost : IHostServices
 			devices?.Dispose();
 			corrections?.Stop();
 			if (tray is not null) { tray.Visible = false; tray.Dispose(); }
+			foreach (var window in new[] { main, onboarding, plans }) window.CloseForReal();
+			submenu.Close();
+			menu.Close();
 			cloud.Stop();
 			cloud.Dispose();
 			speech.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
@@ -402,7 +420,9 @@ public sealed class AppHost : IHostServices
 		if (lang != bridge.Lang) bridge.Lang = lang;
 		if (now.Theme != before.Theme) ThemeChanged();
 		if (!now.LearnCorrections && before.LearnCorrections) corrections?.StopLearning();
-		cloud.ListsChanged();
+		// The lists are what sync carries; a change to them is pushed.
+		JsonObject a = now.ToJson(), b = before.ToJson();
+		if (SyncedLists.Any(key => !JsonNode.DeepEquals(a[key], b[key]))) accounts.ListsChanged();
 	}
 
 	public JsonObject Permissions() => MicPermission.Permissions();
@@ -433,7 +453,7 @@ public sealed class AppHost : IHostServices
 		if (LoginItemDefault.AtOnboardingEnd(state.LoginItemDefaultApplied) == LoginItemDefault.Step.Apply
 			&& LoginItem.ApplyDefault())
 			state.LoginItemDefaultApplied = true;
-		onboarding.Hide();
+		onboarding.Close();
 		main.Open(null);
 	}
 
@@ -512,11 +532,13 @@ public sealed class AppHost : IHostServices
 		pillBack.Start();
 	}
 
+	static readonly string[] SyncedLists = ["words", "aliases", "replacements", "snippets", "instructions"];
+
 	public async Task<string> ExportLists()
 	{
 		var lists = bridge.Settings.ToJson();
 		var json = new JsonObject();
-		foreach (var key in new[] { "words", "aliases", "replacements", "snippets", "instructions" })
+		foreach (var key in SyncedLists)
 			json[key] = lists[key]?.DeepClone();
 		return await SaveFileAsync("Selnerex lists.json", System.Text.Encoding.UTF8.GetBytes(json.ToJsonString(new JsonSerializerOptions { WriteIndented = true })))
 			? "saved" : "failed";
