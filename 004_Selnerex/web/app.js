@@ -462,7 +462,10 @@
     var restore = el('input', { placeholder: 'Purchase code' }), refCode = el('input', { placeholder: 'Friend’s code' });
     function checkout(plan, period) {
       return button(plan + ' ' + period, function () {
-        call('billingCheckout', { plan: plan, period: period, currency: currency.value }).then(function (r) { show('Checkout: ' + JSON.stringify(r)); }, fail);
+        // The checkout page opens in the browser (WebView2 hands a new window outside).
+        call('billingCheckout', { plan: plan, period: period, currency: currency.value }).then(function (r) {
+          if (r && r.url) window.open(r.url, '_blank'); else show('Checkout unavailable');
+        }, fail);
       });
     }
     return el('div', { 'class': 'page' }, el('h2', { text: 'Plans' }), notice ? el('div', { 'class': 'notice', text: notice }) : null,
