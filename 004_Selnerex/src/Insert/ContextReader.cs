@@ -25,15 +25,16 @@ public static class ContextReader
 	/// The foreground window's process, its display name and its lower-case executable name.
 	static (uint Pid, string App, string AppId) Foreground()
 	{
+		GetWindowThreadProcessId(GetForegroundWindow(), out var pid);
 		try
 		{
-			GetWindowThreadProcessId(GetForegroundWindow(), out var pid);
 			using var process = System.Diagnostics.Process.GetProcessById((int)pid);
 			var exe = Path.GetFileName(process.MainModule?.FileName ?? process.ProcessName + ".exe").ToLowerInvariant();
 			var name = process.MainModule?.FileVersionInfo.FileDescription is { Length: > 0 } description ? description : process.ProcessName;
 			return (pid, name, exe);
 		}
-		catch (Exception) { return (0, "", ""); }
+		// An elevated or closing process keeps its name to itself.
+		catch (Exception) { return (pid, "", ""); }
 	}
 
 	static DictationContext Read(uint pid, string app, string appId)
