@@ -358,10 +358,11 @@ internal sealed class ModelDownloadJob
         {
             throw DownloadFault.Checksum;
         }
-        // The verified partial takes the file's own name, and its sidecar goes with it.
+        // The verified partial takes the file's own name; what is left of the partial, its
+        // sidecar, goes the way every partial goes.
         var published = Path.Combine(this.Directory, file.Name);
         File.Move(partialPath, published, overwrite: true);
-        ModelStorage.TryDelete(ModelPartial.SidecarPath(file.Name, this.Directory));
+        ModelPartial.Remove(file.Name, this.Directory);
         return new FileOutcome(ModelMarker.Stamp.Of(published) ?? throw DownloadFault.Disk,
             SpeechLog.Ms(run.NetworkSeconds), SpeechLog.Ms(Now - run.NetworkEnd));
     }

@@ -20,6 +20,9 @@ public abstract record PillMark
     public sealed record Symbol(PillSymbol Glyph, PillTone Tone) : PillMark;
 }
 
+// Older forms of types that PillTypes.cs, PillPoint.cs, PillMath.cs, PillGeometry.2.cs, PillStage.cs and
+// PillShapeTarget.cs hold in full; they stay out of the build, PillMark above is built.
+#if PILL_OLDER_FORMS
 public enum PillSymbol { Warning, Lock, Key, MagicWand }
 public enum PillTone { Neutral, Warning, Accent, Error, Success }
 
@@ -94,3 +97,4 @@ public readonly record struct PillShapeTarget(PillRect Frame)
     /// </summary>
     public PillSize Size => new(Frame.Width, Frame.Height);
 }
+#endif

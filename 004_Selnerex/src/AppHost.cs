@@ -24,8 +24,8 @@ namespace Selnerex;
 /// </summary>
 public sealed class AppHost : IHostServices
 {
-	/// The environment variable that points the cloud client at another project URL (a stand-in
-	/// server on this machine), in the style of WebHost's SELNEREX_WEB.
+	/// The environment variable that points the cloud client at a project URL on this machine (the
+	/// stand-in server), in the style of WebHost's SELNEREX_WEB.
 	public const string CloudVariable = "SELNEREX_CLOUD";
 
 	public string? UpdatedFrom { get; init; }
@@ -91,13 +91,11 @@ public sealed class AppHost : IHostServices
 		if (UpdateFeedCache.Load(path) is not { } cache) { note["cached"] = false; return note; }
 		note["cached"] = true;
 		note["feedAgeHours"] = Math.Round((DateTime.UtcNow - File.GetLastWriteTimeUtc(path)).TotalHours, 1);
-		try { note["feedVersion"] = UpdateFeed.Parse(cache.Feed, RuntimeArch())?.Version; }
+		try { note["feedVersion"] = UpdateFeed.Parse(cache.Feed, WindowsUpdateEngine.MachineArch)?.Version; }
 		catch (UpdateFeedException e) { note["feedError"] = e.Reason; }
 		return note;
 	}
 
-	static string RuntimeArch() =>
-		System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "win-arm64" : "win-x64";
 
 	// -------------------------------------------------------------------- start
 
@@ -250,9 +248,13 @@ public sealed class AppHost : IHostServices
 		};
 		var http = new HttpClient();
 		var client = "selnerex/" + Version();
-		// The stand-in server, or any other cloud, when the variable names one.
-		return Environment.GetEnvironmentVariable(CloudVariable) is { Length: > 0 } project
-			? new CloudServices(http, client, options, null, null, null, TimeProvider.System, project,
+		// The variable points the client at a cloud on this machine (the stand-in server); any
+		// other address is not taken from it.
+		var project = Environment.GetEnvironmentVariable(CloudVariable);
+		var local = Uri.TryCreate(project, UriKind.Absolute, out var url) && url.IsLoopback;
+		if (!string.IsNullOrEmpty(project) && !local) AppLog.Write("Cloud: " + CloudVariable + " is not on this machine, ignored");
+		return local
+			? new CloudServices(http, client, options, null, null, null, TimeProvider.System, project!,
 				Environment.GetEnvironmentVariable(CloudVariable + "_KEY") ?? "stand-in-key")
 			: new CloudServices(http, client, options);
 	}
@@ -264,8 +266,7 @@ public sealed class AppHost : IHostServices
 	{
 		try
 		{
-			var folder = Installer.KnownFolders.Downloads() ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-			await File.WriteAllBytesAsync(Path.Combine(folder, Path.GetFileName(name)), bytes);
+			await File.WriteAllBytesAsync(Path.Combine(Downloads(), Path.GetFileName(name)), bytes);
 			return true;
 		}
 		catch (Exception e)
@@ -274,6 +275,10 @@ public sealed class AppHost : IHostServices
 			return false;
 		}
 	}
+
+	/// Where what the app saves for the user goes: the Downloads folder, else the documents.
+	static string Downloads() =>
+		Installer.KnownFolders.Downloads() ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
 	void ApplyPill(Settings s)
 	{
@@ -483,8 +488,7 @@ public sealed class AppHost : IHostServices
 	{
 		try
 		{
-			var folder = Installer.KnownFolders.Downloads() ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-			var path = Path.Combine(folder, $"Selnerex {kind} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.zip");
+			var path = Path.Combine(Downloads(), $"Selnerex {kind} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.zip");
 			using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
 			{
 				var source = kind == "recordings" ? Paths.Recordings : Paths.Logs;

@@ -25,7 +25,7 @@ public static class ContextReader
 	/// The foreground window's process, its display name and its lower-case executable name.
 	static (uint Pid, string App, string AppId) Foreground()
 	{
-		GetWindowThreadProcessId(GetForegroundWindow(), out var pid);
+		GetWindowThreadProcessId(Selnerex.Shell.Native.GetForegroundWindow(), out var pid);
 		try
 		{
 			using var process = System.Diagnostics.Process.GetProcessById((int)pid);
@@ -88,9 +88,6 @@ public static class ContextReader
 			return new DictationContext { AppName = app, AppId = appId, ProcessId = pid, Read = FieldRead.RpcFailure };
 		}
 	}
-
-	[DllImport("user32.dll")]
-	static extern nint GetForegroundWindow();
 
 	[DllImport("user32.dll")]
 	static extern uint GetWindowThreadProcessId(nint hwnd, out uint pid);

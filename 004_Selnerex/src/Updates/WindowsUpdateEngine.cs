@@ -55,7 +55,9 @@ public sealed class WindowsUpdateEngine
     }
 
     /// <summary>This machine's package in the feed.</summary>
-    public string Arch { get; init; } = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
+    public string Arch { get; init; } = MachineArch;
+
+    public static string MachineArch => RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
 
     /// <summary>Starts a process with these arguments; true when one was created.</summary>
     public Func<string, string[], bool> Start { get; init; } = StartProcess;

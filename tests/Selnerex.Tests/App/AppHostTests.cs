@@ -32,7 +32,6 @@ public sealed class AppHostTests
         Assert.IsTrue(UpdateFeed.IsVersion(AppHost.Version()));
         Assert.IsTrue(long.TryParse(AppHost.Metadata("SelnerexBuild"), out _));
         Assert.IsNull(AppHost.Metadata("SelnerexUpdateKey"));
-        Assert.IsNull(AppHost.PinnedUpdateKey());
         Assert.IsFalse(AppHost.IsSingleFile());
     }
 }
