@@ -484,7 +484,11 @@ public sealed class AppHost : IHostServices
 		});
 	}
 
-	public Task<JsonNode?> Export(string kind) => Task.Run<JsonNode?>(() =>
+	public Task<JsonNode?> Export(string kind) => Export(kind, flagged: false);
+
+	/// The zip of logs (with a settings summary, and the dictations marked wrong when asked) or of
+	/// recordings, saved to Downloads.
+	Task<JsonNode?> Export(string kind, bool flagged) => Task.Run<JsonNode?>(() =>
 	{
 		try
 		{
@@ -500,6 +504,17 @@ public sealed class AppHost : IHostServices
 					var entry = zip.CreateEntry("settings.json");
 					using var writer = new StreamWriter(entry.Open());
 					writer.Write(ProblemReport.SettingsSummary(bridge.Settings.ToJson()).ToJsonString());
+				}
+				if (flagged)
+				{
+					var rows = history.Items.Where(i => i.Flagged).Select(i => (JsonNode?)ProblemReport.FlaggedItem(i.Id,
+						HistoryItem.Iso(i.Date), i.Mode, i.Inserted, i.Raw, i.Clean,
+						File.Exists(Recordings.PathOf(i.Id)) ? Path.GetFileName(Recordings.PathOf(i.Id)) : null));
+					using (var writer = new StreamWriter(zip.CreateEntry("flagged.json").Open()))
+						writer.Write(new JsonArray([.. rows]).ToJsonString());
+					// The recordings the rows name go with them.
+					foreach (var item in history.Items.Where(i => i.Flagged && File.Exists(Recordings.PathOf(i.Id))))
+						System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, Recordings.PathOf(item.Id), Path.GetFileName(Recordings.PathOf(item.Id)));
 				}
 			}
 			return new JsonObject { ["kind"] = "saved", ["path"] = path };
@@ -555,7 +570,7 @@ public sealed class AppHost : IHostServices
 	{
 		var report = ProblemReport.From(args);
 		var ru = bridge.Lang == "ru";
-		if (report.AttachDiagnostics && await Export("diagnostics") is JsonObject { } saved && (string?)saved["kind"] != "saved")
+		if (report.AttachDiagnostics && await Export("diagnostics", report.IncludeFlagged) is JsonObject { } saved && (string?)saved["kind"] != "saved")
 			return "failed";
 		var mail = "mailto:?subject=" + Uri.EscapeDataString(report.Subject(Version(), ru))
 			+ "&body=" + Uri.EscapeDataString(report.Text($"Selnerex {Version()}, {MachineCheck.Describe()}", ru));
