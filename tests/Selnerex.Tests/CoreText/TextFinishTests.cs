@@ -1,4 +1,5 @@
 using Selnerex.Core.Text;
+using Selnerex.Dictation;
 
 namespace Selnerex.Tests.CoreText;
 
@@ -36,5 +37,25 @@ public class TextFinishTests
             DictationMode.Clean, new DictationContext(), Settings, []);
         Assert.IsNull(plain.TermsLog);
         Assert.IsNull(plain.NumbersLog);
+    }
+
+    [TestMethod]
+    // The app's settings become TextSettings as a dictation finishes them: a spoken trigger that
+    // is the whole dictation expands alone, and one on its own line expands beside text whose
+    // replacements apply.
+    public void SpokenSnippetsExpandAndReplacementsApply()
+    {
+        var settings = TextSteps.Settings(new Selnerex.Model.Settings
+        {
+            Snippets = [new("my address", "221B Baker Street")],
+            Replacements = [new("teh", "the")],
+        });
+        var context = TextSteps.Context(Selnerex.Insert.DictationContext.Empty);
+        var whole = TextFinish.Dictation(new Recognized("My address.", "my address", TextSource.Local),
+            DictationMode.Clean, context, settings);
+        Assert.AreEqual(("221B Baker Street", "whole"), (whole.Text, whole.SnippetLog));
+        var mixed = TextFinish.Dictation(new Recognized("Teh office is at\nmy address", "teh office is at my address",
+            TextSource.Local), DictationMode.Clean, context, settings);
+        Assert.AreEqual(("The office is at\n221B Baker Street", "1 in the text"), (mixed.Text, mixed.SnippetLog));
     }
 }
