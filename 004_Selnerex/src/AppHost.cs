@@ -44,7 +44,6 @@ public sealed class AppHost : IHostServices
 	PillAdapter pill = null!;
 	DeviceWatch? devices;
 	CorrectionWatch? corrections;
-	readonly Selnerex.Core.Text.CorrectionLearner learner = new();
 	Selnerex.Core.Text.LearningGate gate = new();
 	MenuPanel menu = null!;
 	SubmenuPanel submenu = null!;
@@ -299,6 +298,9 @@ public sealed class AppHost : IHostServices
 	void WatchCorrection(string text, DictationContext context)
 	{
 		if (!bridge.Settings.LearnCorrections || corrections is null) return;
+		// One learner a watch: it tracks the one rule this dictation's correction installs, while
+		// the gate, shared by all, decides when a correction seen again is learned.
+		var learner = new Selnerex.Core.Text.CorrectionLearner();
 		corrections.Watch(text, context, _ => { }, change =>
 		{
 			var update = learner.Report(change, TextSteps.Settings(bridge.Settings), gate);
