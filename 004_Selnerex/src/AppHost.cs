@@ -331,16 +331,17 @@ public sealed class AppHost : IHostServices
 	public void HandleArgs(string[] args)
 	{
 		if (args.Contains("--quit")) { Quit(); return; }
+		// The downloaded copy started the installed one: its original goes (it comes with --after).
+		if (Selnerex.Install.InstallRules.InstalledFromPath(args) is { } original)
+		{
+			Installer.AfterInstall(original);
+			return;
+		}
 		// These only say how this launch runs; they open nothing.
 		if (args.Any(a => a is "--background" or "--after" or "--updated" or "--data-dir")) return;
 		if (args.FirstOrDefault(a => a.StartsWith(DeepLinks.Scheme + "://", StringComparison.OrdinalIgnoreCase)) is { } link)
 		{
 			OpenLink(link);
-			return;
-		}
-		if (Selnerex.Install.InstallRules.InstalledFromPath(args) is { } original)
-		{
-			Installer.AfterInstall(original);
 			return;
 		}
 		// A plain second launch brings the app forward.
@@ -399,14 +400,17 @@ public sealed class AppHost : IHostServices
 			foreach (var window in new[] { main, onboarding, plans }) window.CloseForReal();
 			submenu.Close();
 			menu.Close();
-			cloud.Stop();
 			cloud.Dispose();
 			speech.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
+		}
+		catch (Exception e) { AppLog.Write("Quit: " + e.GetType().Name); }
+		finally
+		{
+			// What the user keeps is written whatever failed above.
 			history.Flush();
 			store.Flush();
 			stats.Flush();
 		}
-		catch (Exception e) { AppLog.Write("Quit: " + e.GetType().Name); }
 		AppLog.Flush();
 		Application.Current.Shutdown();
 	}
@@ -536,7 +540,7 @@ public sealed class AppHost : IHostServices
 	public string DownloadModel(string model) => speech.DownloadModel(model);
 	public string StopModelDownload(string model) => speech.StopModelDownload(model);
 	public void OpenWindow(string? section) => main.Open(section);
-	public void OpenOnboarding() => onboarding.ShowAtStep(null);
+	public void OpenOnboarding() => onboarding.ShowAtStep(0);
 	public JsonNode SetLaunchAtLogin(bool on) => LoginItem.Set(on);
 
 	public void HidePillForAnHour()
@@ -622,5 +626,9 @@ public sealed class AppHost : IHostServices
 	{
 		hub.ForgetLast();
 		stats.Flush();
+		// The corrections waiting to be learned are pieces of the user's text too.
+		gate = new();
+		try { File.Delete(LearningPath); }
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { AppLog.Write("Learning: not deleted (" + e.GetType().Name + ")"); }
 	}
 }

@@ -54,16 +54,20 @@ public static class ContextReader
 			if (!secure && element.TryGetCurrentPattern(TextPattern.Pattern, out var p))
 			{
 				var text = (TextPattern)p;
-				editable = !(element.GetCurrentPropertyValue(ValuePattern.IsReadOnlyProperty, true) is true);
 				var ranges = text.GetSelection();
+				// Without a value pattern the caret's own text says whether it can be written.
+				editable = element.GetCurrentPropertyValue(ValuePattern.IsReadOnlyProperty, true) is bool readOnly
+					? !readOnly
+					: ranges.Length > 0 && ranges[0].GetAttributeValue(TextPattern.IsReadOnlyAttribute) is false;
 				if (ranges.Length > 0)
 				{
 					var caret = ranges[0];
 					selection = caret.GetText(MaxSelection);
-					var head = text.DocumentRange.Clone();
+					// Only the stretch before the caret is read, so a long document stays within the budget.
+					var head = caret.Clone();
 					head.MoveEndpointByRange(TextPatternRangeEndpoint.End, caret, TextPatternRangeEndpoint.Start);
-					var whole = head.GetText(-1);
-					before = whole.Length > MaxBefore ? whole[^MaxBefore..] : whole;
+					head.MoveEndpointByUnit(TextPatternRangeEndpoint.Start, TextUnit.Character, -MaxBefore);
+					before = head.GetText(MaxBefore);
 					var tail = text.DocumentRange.Clone();
 					tail.MoveEndpointByRange(TextPatternRangeEndpoint.Start, caret, TextPatternRangeEndpoint.End);
 					after = tail.GetText(MaxAfter);

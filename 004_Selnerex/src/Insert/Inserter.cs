@@ -40,9 +40,13 @@ public static class Inserter
 		if (restores) ticket = keeper.WriteForPaste(text);
 		else if (!keeper.WritePlain(text))
 		{
+			await ModifiersUp();
 			Type(text);
 			return InsertOutcome.Inserted with { Pasted = text };
 		}
+		// A shortcut that started this (Ctrl+Alt+V and the like) may still be held: with it, the
+		// paste would be that shortcut again.
+		await ModifiersUp();
 		if (restores && ticket is null)
 		{
 			// The clipboard wouldn't take the text: it is typed instead.
@@ -67,8 +71,16 @@ public static class Inserter
 		var env = InsertPlan.Environment(saved.Facts, now.Facts, now.ProcessId == saved.ProcessId, PasteTargets.Listed(saved.AppId));
 		if (saved.Selection.Length == 0 || env.Focus != FocusVerdict.Same || !env.OriginalCaret)
 			return InsertOutcome.Refused("editFailed");
+		await ModifiersUp();
 		Keys((VK_DELETE, false), (VK_DELETE, true));
 		return InsertOutcome.Inserted;
+	}
+
+	/// Waits, a second at most, until Shift, Ctrl, Alt and Win are let go.
+	static async Task ModifiersUp()
+	{
+		for (var i = 0; i < 50 && new[] { 0x10, 0x11, 0x12, 0x5B, 0x5C }.Any(vk => (GetAsyncKeyState(vk) & 0x8000) != 0); i++)
+			await Task.Delay(20);
 	}
 
 	/// Types text as Unicode keystrokes, a group at a time; a line break is the Enter key.
@@ -105,6 +117,9 @@ public static class Inserter
 
 	[StructLayout(LayoutKind.Sequential)]
 	struct MOUSEPAD { public int dx, dy; public uint data, flags, time; public nint extra; }
+
+	[DllImport("user32.dll")]
+	static extern short GetAsyncKeyState(int vk);
 
 	[DllImport("user32.dll", SetLastError = true)]
 	static extern uint SendInput(uint count, INPUT[] inputs, int size);
