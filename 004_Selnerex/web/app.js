@@ -192,7 +192,7 @@
           var m = models[k], p = progress[k];
           var state = p ? p.state + (p.total ? ' ' + Math.round(100 * p.done / p.total) + '%' : '') + (p.error ? ' (' + p.error + ')' : '')
             : m.complete ? 'on this PC, ' + bytes(m.bytes) : m.bytes ? 'partly downloaded' : 'not downloaded';
-          var busy = p && (p.state === 'downloading' || p.state === 'verifying' || p.state === 'waiting');
+          var busy = p && (p.state === 'downloading' || p.state === 'verifying' || p.state === 'waiting' || p.state === 'connecting');
           return el('div', { 'class': 'item' }, el('b', { text: k }), ' ', el('span', { 'class': 'meta', text: state }),
             el('div', { 'class': 'actions' },
               busy ? button('Stop', function () { call('stopModelDownload', { model: k }).catch(fail); })
@@ -204,7 +204,7 @@
     },
     account: function () { return accountView(); },
     stats: function () {
-      if (!stats) { call('getStats').then(function (r) { stats = r.days || []; render(); }, fail); return [el('p', { text: 'Loading…' })]; }
+      if (!stats) { call('getStats').then(function (r) { stats = r.days || []; render(); }, function (e) { stats = []; fail(e); }); return [el('p', { text: 'Loading…' })]; }
       var keys = stats.length ? Object.keys(stats[0]) : [];
       return [
         el('table', {}, el('tr', {}, keys.map(function (k) { return el('th', { text: k }); })),
@@ -338,13 +338,17 @@
     return out;
   }
 
-  function windowView() {
-    var chrome = window.__sdrWindow ? el('div', { 'class': 'chrome', onmousedown: function (e) { if (e.target === e.currentTarget) window.__sdrWindow.startDrag(); } },
+  // The frameless windows' own controls: minimise, maximise, close, and a bar to drag them by.
+  function chromeBar() {
+    return window.__sdrWindow ? el('div', { 'class': 'chrome', onmousedown: function (e) { if (e.target === e.currentTarget) window.__sdrWindow.startDrag(); } },
       button('—', function () { window.__sdrWindow.control('minimize'); }),
       button('▢', function () { window.__sdrWindow.control('maximize'); }),
       button('✕', function () { window.__sdrWindow.control('close'); })) : null;
+  }
+
+  function windowView() {
     var body = (sections[section] || sections.general)();
-    return [chrome, el('div', { 'class': 'layout' },
+    return [chromeBar(), el('div', { 'class': 'layout' },
       el('nav', {}, SECTIONS.map(function (s) {
         return el('a', { href: '#', 'class': s[0] === section ? 'on' : null, text: s[1], onclick: function (e) { e.preventDefault(); go(s[0]); } });
       })),
@@ -375,7 +379,8 @@
     return el('div', { 'class': 'menu' },
       last.preview ? el('div', { 'class': 'item muted', style: 'padding:4px 14px', text: '“' + last.preview + '”' }) : null,
       el('button', { text: 'Paste last dictation', disabled: !last.available, onclick: action('pasteLast') }),
-      el('button', { text: 'Copy last dictation', disabled: !last.available, onclick: action('copyLast') }),
+      el('button', { text: 'Copy last dictation', disabled: !last.preview, onclick: action('copyLast') }),
+      el('button', { text: 'Paste it as said', disabled: !last.preview, onclick: action('replaceAsSaid') }),
       el('hr'),
       button('Microphone ▸', sub('mic')),
       button('Languages ▸', sub('langs')),
@@ -445,7 +450,7 @@
           button('Finish', function () { call('finishOnboarding').then(function (s) { S.settings = s; }, fail); }, 'primary')];
       },
     ];
-    return el('div', { 'class': 'page' }, notice ? el('div', { 'class': 'notice', text: notice }) : null, views[Math.min(step, views.length - 1)]());
+    return [chromeBar(), el('div', { 'class': 'page' }, notice ? el('div', { 'class': 'notice', text: notice }) : null, views[Math.min(step, views.length - 1)]())];
   }
   function setStep(n) {
     if (step === 2 && n !== 2) call('micTest', { on: false }).catch(function () {});
@@ -468,8 +473,8 @@
         }, fail);
       });
     }
-    return el('div', { 'class': 'page' }, el('h2', { text: 'Plans' }), notice ? el('div', { 'class': 'notice', text: notice }) : null,
-      el('p', { text: billing ? 'Your plan: ' + (billing.plan || 'free') + (billing.currentPeriodEnd ? ' until ' + new Date(billing.currentPeriodEnd * 1000).toLocaleDateString() : '') : 'Loading…' }),
+    return [chromeBar(), el('div', { 'class': 'page' }, el('h2', { text: 'Plans' }), notice ? el('div', { 'class': 'notice', text: notice }) : null,
+      el('p', { text: billing ? 'Your plan: ' + (billing.plan || 'free') + (billing.currentPeriodEnd ? ' until ' + new Date(billing.currentPeriodEnd).toLocaleDateString() : '') : 'Loading…' }),
       row('Currency', currency),
       el('div', { 'class': 'actions' }, checkout('pro', 'monthly'), checkout('pro', 'yearly'), checkout('growth', 'monthly'), checkout('growth', 'yearly')),
       el('div', { 'class': 'row' }, restore, button('Restore a purchase', function () {
@@ -479,9 +484,9 @@
       referral ? el('p', { text: 'Your code: ' + referral.code + (referral.link ? ' · ' + referral.link : '') }) : null,
       referral ? button('Copy the link', function () { call('referralShare', { via: 'copy' }).then(function () { show('Copied'); }, fail); }) : null,
       referral && referral.canApply ? el('div', { 'class': 'row' }, refCode, button('Apply', function () {
-        call('referralApply', { code: refCode.value }).then(function (r) { referral = r || referral; show('Applied'); }, fail);
+        call('referralApply', { code: refCode.value }).then(function (r) { billing = r || billing; loadPlans(); show('Applied'); }, fail);
       })) : null,
-      button('Contact support', function () { call('contactSupport', { topic: 'billing' }).catch(fail); }));
+      button('Contact support', function () { call('contactSupport', { topic: 'billing' }).catch(fail); }))];
   }
 
   // ------------------------------------------------------------------ common
@@ -495,16 +500,23 @@
     if (route.name === 'menu') call('resizeMenu', { height: document.body.scrollHeight }).catch(function () {});
     if (route.name === 'submenu') call('submenuHeight', { height: document.body.scrollHeight }).catch(function () {});
   }
+  // The page's colours follow the Theme setting; 'auto' follows the system.
+  function applyTheme() {
+    var t = (S.settings && S.settings.theme) || window.__sdrTheme || 'auto';
+    document.documentElement.dataset.theme = t === 'auto'
+      ? (window.matchMedia && window.matchMedia('(prefers-color-scheme: light)').matches ? 'light' : 'dark') : t;
+  }
   function reload() {
     return call('getState').then(function (s) {
       S = s;
+      applyTheme();
       document.documentElement.lang = s.lang || 'en';
       if (route.name === 'onboarding' && !route.params.get('step')) step = s.settings.onboardingStep || 0;
       render();
     }, fail);
   }
 
-  on.settings = function (e) { S.settings = e.settings; render(); };
+  on.settings = function (e) { S.settings = e.settings; applyTheme(); render(); };
   on.microphones = function (e) { if (e.microphones) S.microphones = e.microphones; render(); };
   on.account = function (e) { S.account = e.account; render(); };
   on.updateReady = function (e) { updateReady = e.update; render(); };
@@ -525,22 +537,36 @@
   on.openSettingsPage = function (e) { go(e.page); };
   on.openHelpSheet = function (e) { section = 'help'; show('Help: ' + e.sheet); };
   on.submenuShow = function (e) { submenuOpen = e.open; render(); };
-  on.shown = reload;
+  // A closed window only hides: the mic test it ran stops, and starts again when it shows at that step.
+  on.hidden = function () {
+    if (micTesting || route.name === 'onboarding') call('micTest', { on: false }).catch(function () {});
+    micTesting = false;
+  };
+  on.shown = function () {
+    reload();
+    if (route.name === 'onboarding' && step === 2) call('micTest', { on: true }).catch(fail);
+  };
 
   window.addEventListener('hashchange', function () {
     route = parseRoute();
     if (route.name === 'window') go(route.params.get('section') || route.params.get('page') || section);
-    if (route.name === 'onboarding' && route.params.get('step')) step = +route.params.get('step');
+    if (route.name === 'onboarding' && route.params.get('step')) {
+      step = +route.params.get('step');
+      call('micTest', { on: step === 2 }).catch(function () {});
+    }
     reload();
   });
 
   if (route.name === 'onboarding') step = +(route.params.get('step') || 0);
+  // The plans' status is read whenever the window comes forward: it may have changed since.
+  function loadPlans() {
+    call('billingStatus').then(function (r) { billing = r || {}; render(); }, fail);
+    call('referralStatus').then(function (r) { referral = r; render(); }, function () {});
+  }
+  window.addEventListener('focus', function () { if (route.name === 'plans') loadPlans(); });
+
   reload().then(function () {
-    if (route.name === 'onboarding' && step === 2) call('micTest', { on: true }).catch(fail);
     if (route.name === 'window' && section === 'history') loadHistory();
-    if (route.name === 'plans') {
-      call('billingStatus').then(function (r) { billing = r || {}; render(); }, fail);
-      call('referralStatus').then(function (r) { referral = r; render(); }, function () {});
-    }
+    if (route.name === 'plans') loadPlans();
   });
 })();
