@@ -48,17 +48,19 @@ internal sealed partial class FlowText
             || IsBareToken(last) || IsBareToken(next) || RepliesOnly(k)) return null;
         var key = t[last].Key;
         if (!(dash ? DanglingWords.Contains(key) || DanglingVerbs.Contains(key) : UnfinishedWords.Contains(key))) return null;
-        // The given-up phrase runs back over words and spaces only, at most six words.
+        // The given-up phrase runs back over words and spaces only, at most six words; a longer
+        // clause is never taken back whole, only from a word the restart repeats.
         int lo = last, words = 0;
+        bool whole = true;
         for (int j = last; j >= 0 && t[j].Kind is TokenKind.Word or TokenKind.Space or TokenKind.Literal; j--)
         {
             if (t[j].Kind == TokenKind.Space) continue;
-            if (++words > 6) return null;
+            if (++words > 6) { whole = false; break; }
             lo = j;
         }
         for (int j = last; j >= lo; j--)
             if (t[j].Kind == TokenKind.Word && t[j].Key == t[next].Key) return j;
-        if (DanglingWords.Contains(t[next].Key) || WordsToSentenceEnd(next, 2) < 2) return null;
+        if (!whole || DanglingWords.Contains(t[next].Key) || WordsToSentenceEnd(next, 2) < 2) return null;
         return lo;
     }
 

@@ -243,6 +243,7 @@ internal sealed class NumberEngine
             int m = Phone(items, k);
             if (m < 0) m = Date(items, k);
             if (m < 0) m = Time(items, k);
+            if (m < 0) m = BareYear(items, k);
             if (m < 0) m = Plain(items, k);
             k = Math.Max(k, m);
         }
@@ -425,8 +426,10 @@ internal sealed class NumberEngine
         {
             bool afterMonth = p >= 0 && toks[p].Cap && NumLexicon.EnMonths.ContainsKey(toks[p].Key);
             bool day = afterMonth && Day(v, NumLexicon.EnMonths[toks[p].Key]);
-            // "March fifteenth, twenty twenty four" → "March 15, 2024"
-            if (day && After(items, k) is not null && Year(items, k + 1, out end) is > 0 and var y)
+            // "March fifteenth, twenty twenty four" → "March 15, 2024", the comma dictated or not
+            bool yearNext = After(items, k) is not null
+                || Next(it.B) is var comma and >= 0 && toks[comma].Text == "," && k + 1 < items.Count && items[k + 1].A == Next(comma);
+            if (day && yearNext && Year(items, k + 1, out end) is > 0 and var y)
                 return Put(it.A, items[end].B, $"{v.Value}, {y}") ? Dated(end) : -1;
             // "March twenty twenty four", "in nineteen eighty four"
             if ((afterMonth || NumLexicon.YearPreps.Contains(Key(p))) && Year(items, k, out end) is > 0 and var year)
@@ -456,6 +459,17 @@ internal sealed class NumberEngine
         if (v.Ordinal && (dayWord || yearWord) || linked)
             return Put(it.A, it.B, Digits(v)) ? Dated(k) : -1;
         return -1;
+    }
+
+    // "it was twenty twenty four": an English year said in two halves, with no month or
+    // preposition before it, unless a counted word follows ("twenty thirty people").
+    private int BareYear(List<Item> items, int k)
+    {
+        var it = items[k];
+        if (!it.Run.En || it.V.Ordinal || it.V.Value is not (19 or 20)) return -1;
+        int year = Year(items, k, out int end);
+        if (year <= 0 || end == k || Counts(Key(NextWord(items[end].B)), true)) return -1;
+        return Put(it.A, items[end].B, year.ToString(CultureInfo.InvariantCulture)) ? Dated(end) : -1;
     }
 
     private int Dated(int k)
@@ -664,8 +678,8 @@ internal sealed class NumberEngine
             ctx = true;
             if (kind != K.Range) kind = suffix;
         }
-        // "page five", "version three"
-        if ((isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
+        // "page five", "version three"; an ordinal after such a word stays a word ("at first").
+        if (!v.Ordinal && (isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
             ctx = true;
         // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is;
         // "сорока" is a number only after a preposition ("около сорока") or a counted word.

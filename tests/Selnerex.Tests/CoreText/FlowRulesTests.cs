@@ -12,6 +12,9 @@ public class FlowRulesTests
     [TestMethod]
     [DataRow("We should go to the — let's meet tomorrow.", "Let's meet tomorrow.")]
     [DataRow("I went to the — to the store.", "I went to the store.")]
+    // Past six words only a repeated word says where the given-up phrase began.
+    [DataRow("Yesterday I really wanted to go to the — to the store.", "Yesterday I really wanted to go to the store.")]
+    [DataRow("Yesterday I really wanted to go to the — let's meet tomorrow.", "Yesterday I really wanted to go to the — let's meet tomorrow.")]
     [DataRow("Я хочу — давай лучше завтра встретимся.", "Давай лучше завтра встретимся.")]
     [DataRow("Я пошёл в… в магазин.", "Я пошёл в магазин.")]
     // A dash after a finished word, a one-word reply and a range are no false starts.

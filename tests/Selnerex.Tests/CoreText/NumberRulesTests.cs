@@ -26,6 +26,8 @@ public class NumberRulesTests
     [DataRow("я сделал две трети", "я сделал 2/3", "decimal 1")]
     [DataRow("we met on March fifth twenty twenty four", "we met on March 5, 2024", "date 1")]
     [DataRow("born in nineteen oh five", "born in 1905", "date 1")]
+    [DataRow("it was twenty twenty four already", "it was 2024 already", "date 1")]
+    [DataRow("March fifteenth, twenty twenty four", "March 15, 2024", "date 1")]
     [DataRow("пятого марта две тысячи двадцать четвертого года", "5 марта 2024 года", "date 1")]
     [DataRow("в две тысячи двадцатом году", "в 2020 году", "date 1")]
     [DataRow("call me at five thirty tomorrow", "call me at 5:30 tomorrow", "time 1")]
@@ -71,7 +73,7 @@ public class NumberRulesTests
             Run("book the four seasons for twenty five people", out var log, "Four Seasons"));
         Assert.AreEqual("number 1, kept 1", log);
         // Small numbers without a context, pronouns and "one of" stay words.
-        var plain = "one of them took two and left, a hundred and fifty. Сорока летит, тысяча извинений";
+        var plain = "one of them took two and left, a hundred and fifty. Сорока летит, тысяча извинений. At first I thought";
         Assert.AreEqual(plain, Run(plain, out log));
         Assert.IsNull(log);
         // A written address keeps its number words.
