@@ -94,7 +94,8 @@ public static class Inserter
 		}
 	}
 
-	static void Keys(params (ushort Vk, bool Up)[] keys)
+	/// Sends these keys down or up, in order, as one input.
+	internal static void Keys(params (ushort Vk, bool Up)[] keys)
 	{
 		var inputs = keys.Select(k => Key(k.Vk, '\0', k.Up ? KEYEVENTF_KEYUP : 0)).ToArray();
 		SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
