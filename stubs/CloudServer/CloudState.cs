@@ -1,6 +1,6 @@
 // Stand-in: the in-memory state of the stand-in cloud server (see CloudServer.cs) and its sign-in
 // service: anonymous accounts, refresh tokens that are used once, e-mail codes and links (kept here,
-// where the test that asked for one reads it, since no mail is sent), and three-part access tokens
+// where the test that asked for one reads it, and handed to Mailed, since no mail is sent), and three-part access tokens
 // signed with a key of its own.
 using System.Security.Cryptography;
 using System.Text;
@@ -36,6 +36,8 @@ public sealed partial class CloudState
     /// <summary>How long before another mail of one kind goes to one address.</summary>
     public TimeSpan MailInterval { get; init; } = TimeSpan.FromSeconds(60);
     public int AccessSeconds { get; init; } = 3600;
+    /// <summary>Told of each mail as it is "sent"; the program prints it.</summary>
+    public Action<Mail>? Mailed { get; init; }
 
     private readonly object gate = new();
     private readonly Dictionary<string, Account> accounts = new(StringComparer.Ordinal);
@@ -198,7 +200,7 @@ public sealed partial class CloudState
     private void Send(string email, string type, Account account, string? challenge, string? redirect)
     {
         var authCode = Token();
-        mails.Add(new Mail
+        var mail = new Mail
         {
             Email = email,
             Type = type,
@@ -207,7 +209,9 @@ public sealed partial class CloudState
             AccountId = account.Id,
             AuthCode = authCode,
             Challenge = challenge,
-        });
+        };
+        mails.Add(mail);
+        Mailed?.Invoke(mail);
     }
 
     // ------------------------------------------------------------ sessions and tokens
