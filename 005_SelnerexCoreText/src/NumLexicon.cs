@@ -122,6 +122,8 @@ internal static class NumLexicon
     /// </summary>
     public static readonly HashSet<string> AtWordsRU = Words("собака"), AtWordsEN = Words("at");
     public static readonly HashSet<string> DotWords = Words("точка dot");
+    // Decimal marks between two numbers ("three point five"); "point" is no address joiner.
+    public static readonly HashSet<string> DecimalWords = Words("точка dot point");
     public static readonly HashSet<string> SlashWords = Words("slash слэш слеш");
 
     /// <summary>

@@ -616,7 +616,7 @@ internal sealed class NumberEngine
             {
                 var dotted = Digits(v);
                 int dots = 0;
-                for (int d = n; d >= 0 && NumLexicon.DotWords.Contains(toks[d].Key) && AfterWord(items, last, d) is not null; d = NextWord(end))
+                for (int d = n; d >= 0 && NumLexicon.DecimalWords.Contains(toks[d].Key) && AfterWord(items, last, d) is not null; d = NextWord(end))
                 {
                     dotted += ".";
                     for (last++; ; last++)
@@ -680,7 +680,16 @@ internal sealed class NumberEngine
         }
         // "page five", "version three"; an ordinal after such a word stays a word ("at first").
         if (!v.Ordinal && (isEn && NumLexicon.DigitLabels.Contains(pk) || NumLexicon.VersionWords.Contains(pk)) && !NumLexicon.LabelStops.Contains(nk))
+        {
             ctx = true;
+            // Digits said one by one make one number: "at one two three Main Street" → "at 123".
+            if (text.Length == 1 && v.Single)
+                for (; After(items, last) is { V: { Single: true, Ordinal: false } } d && Digits(d.V).Length == 1; last++)
+                {
+                    text += Digits(d.V);
+                    upto = d.B;
+                }
+        }
         // A lone "тысяча" or "миллион" is a word until something counts it, as a small number is;
         // "сорока" is a number only after a preposition ("около сорока") or a counted word.
         bool small = v.Single && (value < 10 || v.Oh || it.Run.Comps[v.Lo].Entry.Cls == NumCls.Scale);

@@ -22,6 +22,7 @@ public class NumberRulesTests
     [DataRow("двадцать первого ряда", "21-го ряда", "number 1")]
     [DataRow("it costs two and a half", "it costs 2.5", "decimal 1")]
     [DataRow("три с половиной", "3,5", "decimal 1")]
+    [DataRow("Interest is three point five percent.", "Interest is 3.5%.", "percent 1")]
     [DataRow("three quarters of them", "3/4 of them", "decimal 1")]
     [DataRow("я сделал две трети", "я сделал 2/3", "decimal 1")]
     [DataRow("we met on March fifth twenty twenty four", "we met on March 5, 2024", "date 1")]
@@ -45,6 +46,7 @@ public class NumberRulesTests
     [DataRow("plus seven nine one six one two three four five six seven", "+79161234567", "phone 1")]
     [DataRow("мой номер восемь девятьсот шестнадцать сто двадцать три сорок пять шестьдесят семь", "мой номер 8 916 123 45 67", "phone 1")]
     [DataRow("version two dot one dot three", "version 2.1.3", "number 1")]
+    [DataRow("I live at one two three Main Street.", "I live at 123 Main Street.", "number 1")]
     [DataRow("twelve thousand five hundred", "12,500", "number 1")]
     [DataRow("двенадцать тысяч пятьсот", "12\u00A0500", "number 1")]
     public void WritesEachKind(string spoken, string written, string log)
