@@ -218,11 +218,13 @@ public sealed class HistoryStore
         // Serialized now on the caller's thread, so later changes to stored can't alter this
         // queued write.
         var json = new JsonObject { ["items"] = new JsonArray(stored.Select(i => (JsonNode)i.ToJson()).ToArray()), ["version"] = 1 }.ToJsonString();
-        // One queued writer, in order; an unreadable file is moved aside first.
+        // One queued writer, in order; an unreadable file is moved aside first, and nothing is
+        // written once saving is off.
         disk.Post(() =>
         {
             lock (diskLock)
             {
+                if (!SavingEnabled) return;
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -84,6 +84,18 @@ public sealed class HistoryStoreTests
     }
 
     [TestMethod]
+    public void TurningSavingOffLeavesNoFileBehindAQueuedSave()
+    {
+        var store = Store();
+        // Saves still queued, as a settings change applies them: the retention's rewrite, then saving off.
+        for (var i = 0; i < 20; i++) store.Append(Item("kept " + i, 1));
+        store.SetRetention("days30");
+        store.SetSavingEnabled(false);
+        store.Flush();
+        Assert.IsFalse(File.Exists(file));
+    }
+
+    [TestMethod]
     public void ListSearchesAndPages()
     {
         var store = Store();
