@@ -217,7 +217,7 @@ public sealed class AppHost : IHostServices
 			long.TryParse(Metadata("SelnerexBuild"), out var build) ? build : 0, Environment.ProcessPath ?? "",
 			Paths.Updates, AppLog.Write) { Quit = () => ui.BeginInvoke(Quit) };
 		updates.ReadyChanged += (version, downloading, progress) =>
-			ui.BeginInvoke(() => bridge.UpdateReadyChanged(Bridge.Bridge.UpdateState(version, downloading, progress)));
+			ui.BeginInvoke(() => bridge.UpdateReadyChanged(version is null ? null : Bridge.Bridge.UpdateState(version, downloading, progress)));
 		if (UpdatedFrom is { } previous) AppLog.Write("Updates: updated from " + previous);
 		updates.AtLaunch();
 		updateTimer = new DispatcherTimer(TimeSpan.FromMinutes(1), DispatcherPriority.Background, (_, _) => updates.OnTick(), ui);

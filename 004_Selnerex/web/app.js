@@ -519,7 +519,7 @@
   on.settings = function (e) { S.settings = e.settings; applyTheme(); render(); };
   on.microphones = function (e) { if (e.microphones) S.microphones = e.microphones; render(); };
   on.account = function (e) { S.account = e.account; render(); };
-  on.updateReady = function (e) { updateReady = e.update; render(); };
+  on.updateReady = function (e) { updateReady = S.updateReady = e.update; render(); };
   on.modelProgress = function (e) { progress[e.progress.model] = e.progress; if (e.progress.state === 'ready') reload(); else render(); };
   on.micLevel = function (e) { level = e.level; render(); };
   on.holdKey = function (e) { holdDown = e.down; render(); };

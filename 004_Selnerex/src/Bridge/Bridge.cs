@@ -298,7 +298,7 @@ public sealed class Bridge
          Send(Event("tryDictation", ("result", result)), "onboarding");
    }
 
-   public void UpdateReadyChanged(JsonObject update) =>
+   public void UpdateReadyChanged(JsonObject? update) =>
       Send(Event("updateReady", ("update", update)));
 
    /// <summary>

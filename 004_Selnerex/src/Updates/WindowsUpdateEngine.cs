@@ -73,7 +73,8 @@ public sealed class WindowsUpdateEngine
     /// <summary>The update the app shows: its version, and the progress while it downloads.</summary>
     public (string Version, bool Downloading, double? Progress)? Ready { get; private set; }
 
-    public event Action<string, bool, double?>? ReadyChanged;
+    /// <summary>Raised as <see cref="Ready"/> changes; a null version when it is cleared.</summary>
+    public event Action<string?, bool, double?>? ReadyChanged;
 
     /// <summary>At launch: removes the images and extractions an earlier update left behind.</summary>
     public void AtLaunch()
@@ -127,7 +128,7 @@ public sealed class WindowsUpdateEngine
         {
             release = null;
             downloaded = null;
-            Ready = null;
+            Show(null, false, null);
             downloader.Prune(null);
             return;
         }
@@ -196,14 +197,14 @@ public sealed class WindowsUpdateEngine
         {
             policy.DownloadFailed();
             release = null;
-            Ready = null;
+            Show(null, false, null);
             log("Updates: the download failed (" + (e is UpdateDownloadException d ? d.Reason : e.GetType().Name) + ")");
         }
     }
 
-    void Show(string v, bool downloading, double? progress)
+    void Show(string? v, bool downloading, double? progress)
     {
-        Ready = (v, downloading, progress);
+        Ready = v is null ? null : (v, downloading, progress);
         ReadyChanged?.Invoke(v, downloading, progress);
     }
 

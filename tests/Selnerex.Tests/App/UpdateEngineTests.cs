@@ -173,8 +173,11 @@ public class UpdateEngineTests
         using var server = new Server { Feed = SignedFeed(), Package = tampered };
         var exe = OldExe();
         var engine = Engine(server, exe);
+        string? shown = "";
+        engine.ReadyChanged += (v, _, _) => shown = v;
         await engine.CheckAsync(true);
         Assert.IsNull(engine.Ready);
+        Assert.IsNull(shown, "the page is told the failed download is gone");
         Assert.IsFalse(engine.InstallUpdate());
         Assert.AreEqual("old", File.ReadAllText(exe));
         CollectionAssert.Contains(log, "Updates: the download failed (sha256)");
