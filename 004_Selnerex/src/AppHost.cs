@@ -95,6 +95,10 @@ public sealed class AppHost : IHostServices
 		return note;
 	}
 
+	/// The model the chosen languages resolve to is made ready; when none fits, null puts local
+	/// speech back to automatic.
+	public static void PrepareSpeech(LocalSpeech speech, IReadOnlyList<string> languages) =>
+		speech.Prepare(LocalSpeechRoute.Resolve(languages, speech));
 
 	// -------------------------------------------------------------------- start
 
@@ -126,10 +130,15 @@ public sealed class AppHost : IHostServices
 		cloud.Changed += account => ui.BeginInvoke(() => bridge.AccountChanged(account));
 		cloud.Start();
 
-		// 3. Local speech.
+		// 3. Local speech; a model that has just arrived may be the one the languages want.
+		SpeechLog.Sink = AppLog.Write;
 		speech = LocalSpeech.Create(Paths.Models);
 		speech.ModelProgressChanged += progress => ui.BeginInvoke(() =>
-			bridge.ModelProgress(JsonSerializer.SerializeToNode(progress)!.AsObject()));
+		{
+			bridge.ModelProgress(JsonSerializer.SerializeToNode(progress)!.AsObject());
+			if (progress.State == ModelProgressState.Ready) PrepareSpeech(speech, bridge.Settings.Languages);
+		});
+		PrepareSpeech(speech, settings.Languages);
 
 		// 4. The dictation controller and the pill.
 		controller = new DictationController(ui, () => bridge.Settings, new SpeechAdapter(speech),
@@ -137,7 +146,6 @@ public sealed class AppHost : IHostServices
 		{
 			Quota = cloud.Quota,
 			Pill = pill = new PillAdapter(bridge.Lang),
-			Suppressed = () => DateTime.UtcNow < pillHiddenUntil,
 			BeforePress = () => menu.HideMenu(),
 		};
 		speech.WatchDictations(() => controller.IsIdle);
@@ -426,9 +434,10 @@ public sealed class AppHost : IHostServices
 	public void OnSettingsChanged(Settings now, Settings before)
 	{
 		hub.SettingsChanged(now, before);
-		ApplyPill(now);
 		var lang = now.NativeLanguage(SystemLanguage());
-		if (lang != bridge.Lang) bridge.Lang = lang;
+		if (lang != bridge.Lang) bridge.Lang = pill.Presenter.Language = lang;
+		ApplyPill(now);
+		if (!now.Languages.SequenceEqual(before.Languages)) PrepareSpeech(speech, now.Languages);
 		if (now.Theme != before.Theme) ThemeChanged();
 		if (!now.LearnCorrections && before.LearnCorrections) corrections?.StopLearning();
 		// The lists are what sync carries; a change to them is pushed.
@@ -531,11 +540,16 @@ public sealed class AppHost : IHostServices
 		}
 	});
 
-	public async Task<JsonNode?> DeleteModels() =>
-		await speech.DeleteModelsAsync() is { } left ? JsonSerializer.SerializeToNode(left) : null;
+	public async Task<JsonNode?> DeleteModels() => Deleted(await speech.DeleteModelsAsync());
+	public async Task<JsonNode?> DeleteModel(string model) => Deleted(await speech.DeleteModelAsync(model));
 
-	public async Task<JsonNode?> DeleteModel(string model) =>
-		await speech.DeleteModelAsync(model) is { } left ? JsonSerializer.SerializeToNode(left) : null;
+	/// A delete changes what is installed, so the model the languages resolve to is prepared again.
+	JsonNode? Deleted(IReadOnlyList<LocalModel>? left)
+	{
+		if (left is null) return null;
+		PrepareSpeech(speech, bridge.Settings.Languages);
+		return JsonSerializer.SerializeToNode(left);
+	}
 
 	public string DownloadModel(string model) => speech.DownloadModel(model);
 	public string StopModelDownload(string model) => speech.StopModelDownload(model);
@@ -598,7 +612,7 @@ public sealed class AppHost : IHostServices
 		{
 			case "pasteLast": menu.HideMenu(); hub.RunLast(paste: true, "menu"); break;
 			case "copyLast": hub.RunLast(paste: false, "menu"); break;
-			case "replaceAsSaid": hub.RunLast(paste: true, "menu", asSaid: true); break;
+			case "replaceAsSaid": menu.HideMenu(); hub.RunLast(paste: true, "menu", asSaid: true); break;
 			case "hideForAnHour": HidePillForAnHour(); break;
 			case "openSettings": menu.HideMenu(); main.Open(null); break;
 			case "quit": Quit(); break;

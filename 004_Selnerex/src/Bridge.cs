@@ -119,7 +119,7 @@ public sealed class PillAdapter : IPillView, IDisposable {
 		// Captures the dispatcher of the constructing thread. The timers below run there, so this
 		// must be built on the UI thread.
 		ui = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-		presenter = new Selnerex.Pill.PillPresenter(language);
+		presenter = new Selnerex.Pill.PillPresenter(language) { IsDragEnabled = true };
 		// The hold's hide callback ends the listening state before hiding, so the hands-free
 		// ticker stops too.
 		hold = new PillResultHold((delay, action) => After(delay, action), () => { Done(); presenter.Hide(); });

@@ -1,4 +1,7 @@
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using Selnerex.Speech;
+using Selnerex.Tests.Speech;
 using Selnerex.Updates;
 
 namespace Selnerex.Tests.App;
@@ -33,5 +36,29 @@ public sealed class AppHostTests
         Assert.IsTrue(long.TryParse(AppHost.Metadata("SelnerexBuild"), out _));
         Assert.IsNull(AppHost.Metadata("SelnerexUpdateKey"));
         Assert.IsFalse(AppHost.IsSingleFile());
+    }
+
+    /// The app's join to local speech: the model the chosen languages resolve to is prepared, so a
+    /// press finds it ready rather than ending in "noModel".
+    [TestMethod]
+    public async Task TheModelTheLanguagesResolveToIsMadeReady()
+    {
+        var root = Directory.CreateTempSubdirectory("selnerex-prepare-").FullName;
+        try
+        {
+            byte[] body = [1];
+            var catalog = new ModelCatalog(root, [new SpeechModel("ru", "ru", "test/ru", "1",
+                [new ModelFile("m.bin", 1, Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant())])]);
+            var directory = catalog.DirectoryOf(catalog["ru"]!);
+            Directory.CreateDirectory(directory);
+            File.WriteAllBytes(Path.Combine(directory, "m.bin"), body);
+            await using var downloads = new ModelDownloads();
+            await using var speech = new LocalSpeech(catalog, downloads, (_, _) => new CountingEngine(), _ => true, keepsEngines: false);
+
+            AppHost.PrepareSpeech(speech, ["ru"]);
+            for (var waited = 0; speech.Status != "ru:ready" && waited < 10_000; waited += 20) await Task.Delay(20);
+            Assert.AreEqual("ru:ready", speech.Status);
+        }
+        finally { Directory.Delete(root, true); }
     }
 }
