@@ -31,12 +31,13 @@ public sealed class ClipboardKeeper
         object? prior = null;
         string? skip = null;
         uint preWrite = board.Sequence;
-        // If the sequence still equals our last write, reading now would capture our own text. The
-        // held prior keeps the user's clipboard instead.
+        // If the sequence still equals our last write or restore, reading now would capture our own
+        // text, or the user's clipboard as put back (marked hidden, so read as concealed). The held
+        // prior keeps the user's clipboard instead.
         if (pending is { } held && held.Ours == preWrite)
         {
-            // A paste still in flight holds the board: what it will give back
-            // is the user's clipboard, not our text.
+            // A paste still in flight, or one just given back, holds the board:
+            // what it gives back is the user's clipboard, not our text.
             prior = held.Prior;
         }
         else
@@ -99,6 +100,8 @@ public sealed class ClipboardKeeper
         }
 
         board.Restore(held.Prior);
+        // What went back stays held under its new sequence, for the next paste to give back again.
+        pending = (board.Sequence, held.Prior);
         // A null prior means the clipboard had nothing to give back, so restoring it leaves the
         // clipboard empty.
         return held.Prior is null ? Outcome.Cleared : Outcome.Restored;

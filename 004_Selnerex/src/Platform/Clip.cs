@@ -125,7 +125,8 @@ public static class Clip
                 else
                 {
                     // Restored content is always marked hidden, so putting it back skips clipboard
-                    // history and cloud sync.
+                    // history and cloud sync; Snapshot then reads it as concealed, and ClipboardKeeper
+                    // knows it as the user's by its sequence instead.
                     Hide(snapshot);
                     Clipboard.SetDataObject(snapshot, copy: true);
                 }

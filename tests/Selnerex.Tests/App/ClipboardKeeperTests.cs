@@ -40,6 +40,21 @@ public sealed class ClipboardKeeperTests
         Assert.AreEqual("mine", board.Text);
     }
 
+    /// What a restore put back is marked hidden, so the board reads it as concealed: the next paste
+    /// still gives it back, while what another app concealed since is not kept.
+    [TestMethod]
+    public void WhatARestorePutBackIsGivenBackAgain()
+    {
+        var board = new Board { Text = "mine" };
+        var keeper = new ClipboardKeeper(board);
+        keeper.Restore(keeper.WriteForPaste("one")!);
+        board.Skip = "concealed";
+        Assert.AreEqual(ClipboardKeeper.Outcome.Restored, keeper.Restore(keeper.WriteForPaste("two")!));
+        Assert.AreEqual("mine", board.Text);
+        board.Write("password", true);
+        Assert.IsFalse(keeper.WriteForPaste("three")!.Restores);
+    }
+
     [TestMethod]
     public void WhatTheUserCopiedMeanwhileStays()
     {
