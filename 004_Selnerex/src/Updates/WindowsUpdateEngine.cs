@@ -204,6 +204,8 @@ public sealed class WindowsUpdateEngine
 
     void Show(string? v, bool downloading, double? progress)
     {
+        // Clearing what was already clear changes nothing, and the page is not redrawn for it.
+        if (v is null && Ready is null) return;
         Ready = v is null ? null : (v, downloading, progress);
         ReadyChanged?.Invoke(v, downloading, progress);
     }
