@@ -621,10 +621,13 @@ internal sealed class NumberEngine
                     dotted += ".";
                     for (last++; ; last++)
                     {
-                        dotted += Digits(items[last].V);
-                        if (items[last].V.Ordinal || After(items, last) is null) break;
+                        var x = items[last];
+                        // "two point five million" → "2.5 million": the scale word stays a word, as after "and a half".
+                        bool scaled = x.V.Hi > x.V.Lo && x.Run.Comps[x.V.Hi].Entry.Cls == NumCls.Scale;
+                        dotted += scaled ? (x.V.Value / x.Run.Comps[x.V.Hi].Entry.Value).ToString(CultureInfo.InvariantCulture) : Digits(x.V);
+                        end = x.Run.Comps[scaled ? x.V.Hi - 1 : x.V.Hi].Tok;
+                        if (scaled || x.V.Ordinal || After(items, last) is null) break;
                     }
-                    end = items[last].B;
                     dots++;
                 }
                 if (dots > 0)

@@ -23,6 +23,7 @@ public class NumberRulesTests
     [DataRow("it costs two and a half", "it costs 2.5", "decimal 1")]
     [DataRow("три с половиной", "3,5", "decimal 1")]
     [DataRow("Interest is three point five percent.", "Interest is 3.5%.", "percent 1")]
+    [DataRow("The city has two point five million people.", "The city has 2.5 million people.", "decimal 1")]
     [DataRow("three quarters of them", "3/4 of them", "decimal 1")]
     [DataRow("я сделал две трети", "я сделал 2/3", "decimal 1")]
     [DataRow("we met on March fifth twenty twenty four", "we met on March 5, 2024", "date 1")]
