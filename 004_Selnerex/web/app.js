@@ -102,7 +102,11 @@
         accessibility: 'Специальные возможности', speech: 'Распознавание речи', downloading: 'скачивается',
         verifying: 'проверяется', waiting: 'ждёт', paused: 'на паузе', ready: 'готова', connecting: 'подключение',
         off: 'выключена', idle: 'ожидает', syncing: 'идёт', error: 'ошибка', monthly: 'помесячно', yearly: 'на год',
-        free: 'бесплатный' },
+        free: 'бесплатный', sent: 'отправлено', rateLimited: 'слишком много попыток, попробуйте позже',
+        invalidEmail: 'неверный адрес', invalidCode: 'неверный код', nothingPending: 'вход не начат', pending: 'ждёт подтверждения',
+        signedIn: 'вход выполнен', signedOut: 'выход выполнен', signInRequired: 'нужно войти', deleted: 'удалено',
+        notConfigured: 'не настроено', offline: 'нет сети', planRequired: 'нужен тариф', linkExpired: 'ссылка устарела',
+        linkFailed: 'ссылка не сработала', synced: 'синхронизировано' },
       failed: 'Ошибка: {1}', none: 'Нет', gb: '{1} ГБ', mb: '{1} МБ', remove: 'Удалить', add: 'Добавить', loading: 'Загрузка…',
       holdKey: 'Удерживать для диктовки', handsFreeKey: 'Клавиша диктовки без рук', noneDoubleTap: 'Нет (двойное нажатие)',
       languages: 'Языки (до 5, например ru, en)', interfaceLanguage: 'Язык интерфейса', system: 'Как в системе',
@@ -457,7 +461,7 @@
   function accountView() {
     var a = S.account;
     if (!S.cloudConfigured || !a) return [el('p', { 'class': 'muted', text: t('noAccount') })];
-    function run(cmd, args) { return function () { call(cmd, args ? args() : {}).then(function (r) { show(cmd + ': ' + wording(r.result)); }, fail); }; }
+    function run(cmd, args) { return function () { call(cmd, args ? args() : {}).then(function (r) { show(wording(r.result)); }, fail); }; }
     var out = [];
     if (a.email) out.push(el('p', { text: t('signedInAs', a.email) + (a.plan ? t('planIs', wording(a.plan)) : '') }));
     else out.push(el('p', { 'class': 'muted', text: t('notSignedIn') }));
@@ -480,7 +484,7 @@
         button(t('signOut'), run('accountSignOut')),
         button(t('deleteAccount'), function () { if (confirm(t('deleteAccountAsk'))) run('accountDelete')(); })));
     }
-    if (a.notice) out.push(el('div', { 'class': 'notice', text: a.notice }));
+    if (a.notice) out.push(el('div', { 'class': 'notice', text: wording(a.notice) }));
     return out;
   }
 
