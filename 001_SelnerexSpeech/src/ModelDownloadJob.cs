@@ -611,8 +611,6 @@ internal sealed class ModelDownloadJob
 
         public int Strikes;
 
-        public bool RenewedAfterRefusal;
-
         public double NotBefore = double.NegativeInfinity;
     }
 
@@ -1189,6 +1187,7 @@ internal sealed class ModelDownloadJob
         // Set only after a refusal, so the next resolution can tell whether another worker has
         // already renewed the URL.
         double? usedAt = null;
+        var renewedAfterRefusal = false;
         while (true)
         {
             var (url, resolvedAt) = await ResolvedAsync(run, source, refresh: false, usedAt: usedAt, cancellation)
@@ -1203,11 +1202,11 @@ internal sealed class ModelDownloadJob
             {
                 // A refused URL is renewed; a second refusal with no bytes in between ends the
                 // source for this file.
-                if (piece.Offset == progress && source.RenewedAfterRefusal)
+                if (piece.Offset == progress && renewedAfterRefusal)
                 {
                     throw new SourceFailure(DownloadFault.Http(signal.Status));
                 }
-                source.RenewedAfterRefusal = true;
+                renewedAfterRefusal = true;
                 usedAt = resolvedAt;
             }
             catch (PieceSignal signal)
