@@ -288,9 +288,9 @@ internal static class PillPaint
         var fit = PillLiveText.Fit(words, width, s => PillFonts.Width(s, 13.5, 500));
         var (confirmed, hypothesis) = fit;
 
-        // The placeholder is drawn whenever the hypothesis is empty, even if there are confirmed
+        // The placeholder is drawn only when there are neither confirmed nor hypothesis
         // words.
-        if (hypothesis.Length == 0)
+        if (confirmed.Length == 0 && hypothesis.Length == 0)
         {
             var holder = PillFonts.Text(placeholder, 13.5, 500, Brush(PillPalette.Muted));
             dc.DrawText(holder, new Point(x, baseline - holder.Baseline));
