@@ -185,6 +185,7 @@ public sealed record PillSpec : IEquatable<PillSpec>
                     TimerWidth = timerW,
                     StopLabel = text.Stop,
                     Width = PillLayout.PillWidth(width),
+                    Announcement = announcement,
                     AccessibleName = $"{text.HandsFree}, {timer} {text.HandsFreeLeft}, {text.HandsFreeEnds}",
                 };
             }
