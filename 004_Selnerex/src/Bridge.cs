@@ -113,6 +113,7 @@ public sealed class PillAdapter : IPillView, IDisposable {
 	float level;
 	bool handsFree;
 	bool listening;
+	bool voiceEdit;
 	string liveText = "";
 
 	public PillAdapter(string language) {
@@ -166,6 +167,7 @@ public sealed class PillAdapter : IPillView, IDisposable {
 		liveText = words;
 		listening = true;
 		this.handsFree = handsFree;
+		this.voiceEdit = voiceEdit;
 		// Voice edit wins over hands-free and stops any running ticker.
 		if (voiceEdit) {
 			StopTicker();
@@ -200,11 +202,11 @@ public sealed class PillAdapter : IPillView, IDisposable {
 		level = value;
 		// Only push-to-talk redraws on level changes. Hands-free is redrawn by the ticker, and
 		// after Done nothing redraws.
-		if (!listening || handsFree) return;
+		if (!listening || handsFree || voiceEdit) return;
 		Show(new Selnerex.Pill.PillState.Listening(liveText, value), false);
 	}
 
-	void Done() { listening = false; handsFree = false; StopTicker(); }
+	void Done() { listening = false; handsFree = false; voiceEdit = false; StopTicker(); }
 	void StopTicker() => ticker?.Stop();
 
 	public void Polishing() { Done(); Show(new Selnerex.Pill.PillState.Polishing()); }
