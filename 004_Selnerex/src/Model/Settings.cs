@@ -306,7 +306,8 @@ public sealed class Settings
         // is taken as 3, while 2.5 and the string "3" are ignored. The range check makes the int
         // cast exact.
         if (d["onboardingStep"] is JsonValue osv && osv.GetValueKind() == System.Text.Json.JsonValueKind.Number
-            && osv.TryGetValue<double>(out double osd) && osd == Math.Truncate(osd) && osd is >= 0 and <= 6)
+            && double.TryParse(osv.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double osd)
+            && osd == Math.Truncate(osd) && osd is >= 0 and <= 6)
             OnboardingStep = (int)osd;
 
         if (ReadBool("learnCorrections", ref source) is bool lc) LearnCorrections = lc;

@@ -46,6 +46,7 @@ public sealed class SettingsStoreRulesTests
             ["theme"] = "dark",
             ["handsFreeKey"] = "f13",
             ["microphoneID"] = "",
+            ["onboardingStep"] = 3,
         });
         store.Save(s);
         store.Flush();
@@ -56,6 +57,7 @@ public sealed class SettingsStoreRulesTests
         CollectionAssert.AreEqual(new[] { "джира" }, back.Aliases["Jira"]);
         Assert.AreEqual("f13", back.HandsFreeKey);
         Assert.IsNull(back.MicrophoneID);
+        Assert.AreEqual(3, back.OnboardingStep);
     }
 
     [TestMethod]
