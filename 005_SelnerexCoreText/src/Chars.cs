@@ -141,6 +141,9 @@ internal static class Chars
         char n = s[i + 1];
         if (n < 0x300) return true;                            // ASCII / Latin-1-Ext
         if (char.IsSurrogate(n)) return false;
+        // Hangul jamo/syllables and the Thai/Lao and Indic blocks may join the preceding code unit.
+        if ((n >= 0x1100 && n <= 0x11FF) || (n >= 0xAC00 && n <= 0xD7AF)) return false;
+        if ((n >= 0xE00 && n <= 0xEFF) || (n >= 0x900 && n <= 0xDFF)) return false;
         var u = CharUnicodeInfo.GetUnicodeCategory(n);
         return u is not (UnicodeCategory.NonSpacingMark or UnicodeCategory.SpacingCombiningMark or
                     UnicodeCategory.EnclosingMark or UnicodeCategory.Format);
