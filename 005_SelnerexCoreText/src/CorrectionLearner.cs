@@ -29,8 +29,8 @@ public sealed class CorrectionLearner
         var changed = false;
         if (pair is not null)
         {
-            // The gate judges each pair once.
-            if (!counted.TryGetValue(pair, out var was))
+            // The gate judges each pair again until it admits it.
+            if (!counted.TryGetValue(pair, out var was) || !was)
             {
                 was = gate.Admit(pair);
                 counted[pair] = was;

@@ -22,6 +22,11 @@ public sealed class CorrectionLearnerTests
         var second = new CorrectionLearner().Report(pair, TextSteps.Settings(s), gate);
         CollectionAssert.AreEqual(new[] { new Replacement("colour", "color"), pair }, second.Replacements);
         Assert.AreEqual(pair, second.Announce);
+        // Within one launch the same learner asks the gate again, so the second sighting is learned.
+        var learner = new CorrectionLearner();
+        var seen = new LearningGate();
+        learner.Report(pair, TextSteps.Settings(s), seen);
+        Assert.AreEqual(pair, learner.Report(pair, TextSteps.Settings(s), seen).Announce);
 
         s.LearnCorrections = false;
         var off = new LearningGate([pair]);
