@@ -5,10 +5,8 @@ internal sealed partial class FlowText
     // A hand-written repeat of the record struct SentenceFlags in FlowText.8.cs, whose generated
     // members already do this; only that copy is built.
 #if SENTENCE_FLAGS_BY_HAND
-    internal readonly partial struct SentenceFlags : IEquatable<FlowText.SentenceFlags>
+    internal readonly partial record struct SentenceFlags : IEquatable<FlowText.SentenceFlags>
     {
-        public override bool Equals(object? obj) => obj is SentenceFlags other && Equals(other);
-
         /// <summary>
         /// Equality compares the four stored fields and nothing else, so any field added later must
         /// also be added here.
