@@ -245,7 +245,6 @@ public static class TextJoin
             or >= '\u3400' and <= '\u4DBF'                    // CJK extension A
             or >= '\u3000' and <= '\u303F'                    // CJK symbols and punctuation
             or >= '\u3040' and <= '\u30FF'                    // Kana
-            or >= '\uAC00' and <= '\uD7AF'                    // Hangul
             or >= '\uF900' and <= '\uFAFF' or >= '\uFF00' and <= '\uFFEF'; // CJK compatibility, fullwidth forms
     }
 }
