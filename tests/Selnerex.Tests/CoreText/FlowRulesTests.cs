@@ -40,6 +40,11 @@ public class FlowRulesTests
         Assert.AreEqual(expected, Flow(spoken));
 
     [TestMethod]
+    // A repeated word past the start of the text goes with its space, and only they go.
+    public void StutteredWordGoes() =>
+        Assert.AreEqual("Then I went home.", Flow("Then I I went home."));
+
+    [TestMethod]
     public void TidyFixesSpacingAndCapitalsAfterEdits()
     {
         // The removed hesitation leaves no double space, and the sentence after the full stop
