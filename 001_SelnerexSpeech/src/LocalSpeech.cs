@@ -768,16 +768,16 @@ public sealed partial class LocalSpeech : ILocalSpeech, IAsyncDisposable
 		}
 		try
 		{
-			var model_ = catalog[model];
+			var entry = catalog[model];
 			// For a model it does not offer there is nothing to delete, and sizes are returned
 			// unchanged.
-			if (model_ == null || !available(model)) return ModelSizes();
+			if (entry == null || !available(model)) return ModelSizes();
 			if (!await WaitForIdleAsync().ConfigureAwait(false))
 			{
 				SpeechLog.Write($"LocalSpeech: {model} not deleted (a dictation runs)");
 				return null;
 			}
-			var directory = catalog.DirectoryOf(model_)!;
+			var directory = catalog.DirectoryOf(entry)!;
 			EngineSlot? kept = null;
 			lock (gate)
 			{
@@ -800,8 +800,8 @@ public sealed partial class LocalSpeech : ILocalSpeech, IAsyncDisposable
 			lock (gate)
 			{
 				// These are cleared so a reinstalled copy is not treated as already checked.
-				checkedRevisions.Remove(model_.Revision);
-				uncheckedFiles.Remove(model_.Revision);
+				checkedRevisions.Remove(entry.Revision);
+				uncheckedFiles.Remove(entry.Revision);
 				retryAfter.Remove(model);
 			}
 			var result = await Task.Run(() => ModelStorage.DeleteFolder(directory)).ConfigureAwait(false);

@@ -771,7 +771,7 @@ internal sealed class ModelDownloadJob
         string? error = null,
         bool force = false)
     {
-        ModelProgress event_;
+        ModelProgress progress;
         lock (gate)
         {
             var now = Now;
@@ -811,7 +811,7 @@ internal sealed class ModelDownloadJob
             }
 
             lastEmit = (now, state, error);
-            event_ = new ModelProgress(
+            progress = new ModelProgress(
                 Model: this.spec.Model,
                 Done: loaded,
                 Total: total,
@@ -822,7 +822,7 @@ internal sealed class ModelDownloadJob
         }
         // The handler runs outside the lock, so it never holds up writers or other callers of
         // Emit.
-        this.env.Progress(event_);
+        this.env.Progress(progress);
     }
 
     private void Log(FileRun run, string outcome)

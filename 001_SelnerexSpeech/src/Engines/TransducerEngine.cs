@@ -353,15 +353,15 @@ internal sealed class TransducerEngine : ISpeechEngine, IDisposable
         }
         const int Limit = Rate * 18;
         const int Back = Rate * 6;
-        const int Argument = 480;  // 30 ms
+        const int Frame = 480;  // 30 ms
         var best = float.MaxValue;
         var cut = Limit;
         // Frames run from 12 s to the last one ending by 18 s, which is 200 frames of 480 samples.
         // With <= the later frame wins a tie, so the cut falls between 12.015 s and 17.985 s.
-        for (var at = Limit - Back; at + Argument <= Limit; at += Argument)
+        for (var at = Limit - Back; at + Frame <= Limit; at += Frame)
         {
             var energy = 0f;
-            for (var i = 0; i < Argument; i++)
+            for (var i = 0; i < Frame; i++)
             {
                 // offset + at + i stays below offset + 18 s, inside the buffer because more than
                 // 20 s remain.
@@ -370,7 +370,7 @@ internal sealed class TransducerEngine : ISpeechEngine, IDisposable
             if (energy <= best)
             {
                 best = energy;
-                cut = at + Argument / 2;
+                cut = at + Frame / 2;
             }
         }
         return cut;
