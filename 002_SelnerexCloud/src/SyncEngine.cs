@@ -379,11 +379,11 @@ public sealed partial class SyncEngine
         List<PulledItem> list = pulled.Values.ToList();
         // Items known here but absent from the full pull are added as deletions at their last
         // known version, so local copies of items removed on the server are not kept.
-        foreach ((string key, SyncBase base_) in record.Items)
+        foreach ((string key, SyncBase @base) in record.Items)
         {
             if (pulled.ContainsKey(key)) continue;
             (SyncKind kind, string id)? split = SyncLists.Split(key);
-            if (split != null) list.Add(new PulledItem(split.Value.kind, split.Value.id, base_.V ?? 0, null, true));
+            if (split != null) list.Add(new PulledItem(split.Value.kind, split.Value.id, @base.V ?? 0, null, true));
         }
         ApplyPulled(list, record, run);
         record.Cursor = cursor;

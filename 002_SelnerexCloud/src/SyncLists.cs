@@ -156,7 +156,7 @@ internal static class SyncLists
         ISet<string>? rejected = null)
     {
         static List<PushItem> Sorted(List<PushItem> items) =>
-            [.. items.OrderBy(by => Array.IndexOf(SyncKinds.All, by.Kind)).ThenBy(@or => @or.Id, StringComparer.Ordinal)];
+            [.. items.OrderBy(item => Array.IndexOf(SyncKinds.All, item.Kind)).ThenBy(item => item.Id, StringComparer.Ordinal)];
 
         var deletions = new List<PushItem>();
         foreach (var (d, e) in bases)
@@ -171,10 +171,10 @@ internal static class SyncLists
         foreach (var (s, payload) in local)
         {
             // The base version rides along; it is null when no base is recorded.
-            bases.TryGetValue(s, out var @as);
-            if (payload.Fingerprint == @as?.H) continue;
+            bases.TryGetValue(s, out var @base);
+            if (payload.Fingerprint == @base?.H) continue;
             if (rejected != null && rejected.Contains(s)) continue; // poison item: push the rest of the batch, not it
-            upserts.Add(new PushItem(payload.Kind, payload.Id, payload, @as?.V));
+            upserts.Add(new PushItem(payload.Kind, payload.Id, payload, @base?.V));
         }
 
         // Deletions always precede upserts. Each group is ordered by the kind's position in
