@@ -437,11 +437,11 @@ public sealed partial class SyncEngine
         bool pullNeeded = false;
         Dictionary<string, (string word, List<string> forms)> unions = new(StringComparer.Ordinal);
         int refused = 0;
-        // Sends at most PullLimit items per request. For example, 1,234 dirty items go out as 500,
-        // 500 and 234.
-        for (int start = 0; start < dirty.Count; start += PullLimit)
+        // Sends at most SyncLists.MaxPushItems items per request. For example, 1,234 dirty items go
+        // out as 500, 500 and 234.
+        for (int start = 0; start < dirty.Count; start += SyncLists.MaxPushItems)
         {
-            List<PushItem> batch = dirty.Skip(start).Take(PullLimit).ToList();
+            List<PushItem> batch = dirty.Skip(start).Take(SyncLists.MaxPushItems).ToList();
             JsonObject body = new()
             {
                 ["action"] = "push",
