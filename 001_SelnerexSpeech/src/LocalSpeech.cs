@@ -44,10 +44,9 @@ public sealed partial class LocalSpeech : ILocalSpeech, IAsyncDisposable
 
 	private static ISpeechEngine OpenNative(string directory, string model)
 	{
-		var hearer = LocalSpeechRoute.UsesWhisper(model)
-			? (ISpeechEngine)WhisperEngine.Open(directory, null, model == "full")
+		return LocalSpeechRoute.UsesWhisper(model)
+			? WhisperEngine.Open(directory, null, model == "full")
 			: TransducerEngine.Open(directory, model, 4);
-		return hearer;
 	}
 
 	internal LocalSpeech(
@@ -63,7 +62,7 @@ public sealed partial class LocalSpeech : ILocalSpeech, IAsyncDisposable
 		this.catalog = catalog;
 		// Only a downloads instance made here is paused as owned and disposed by DisposeAsync.
 		ownsDownloads = downloads is null;
-		this.downloads = downloads ?? new ModelDownloads((HttpMessageHandler?)null);
+		this.downloads = downloads ?? new ModelDownloads();
 		this.open = open;
 		this.available = available ?? (_ => true);
 		this.backoff = backoff ?? TimeSpan.FromSeconds(30);

@@ -463,7 +463,6 @@ internal sealed class ModelDownloadJob
             }
             catch (Exception first)
             {
-                object? reason = first;
                 // Stop the others first: the reason below must not be another worker's
                 // cancellation.
                 stop.Cancel();
@@ -486,11 +485,7 @@ internal sealed class ModelDownloadJob
                 {
                     throw workFault;
                 }
-                if (reason is not Exception starting)
-                {
-                    throw (Exception)reason;
-                }
-                ExceptionDispatchInfo.Capture(starting).Throw();
+                ExceptionDispatchInfo.Capture(first).Throw();
             }
         }
         finally
