@@ -269,7 +269,7 @@ public sealed partial class SyncEngine
             // record gets a first sync, which builds a new record from cursor 0 and pushes on its
             // own.
             SyncRecord record = existing != null && !existing.Paused
-                ? record = existing
+                ? existing
                 : await FirstSyncAsync(account, run).ConfigureAwait(false);
             if (existing != null && !existing.Paused) await LoopAsync(account, record, run).ConfigureAwait(false);
 

@@ -180,9 +180,7 @@ internal static class SyncLists
         // Deletions always precede upserts. Each group is ordered by the kind's position in
         // SyncKinds.All, then by ordinal id, so the same state always yields the same order.
         // Rejected keys filter upserts only.
-        var sortedDeletions = Sorted(deletions);
-        var sortedUpserts = Sorted(upserts);
-        return [.. sortedDeletions, .. sortedUpserts];
+        return [.. Sorted(deletions), .. Sorted(upserts)];
     }
 
     /// <summary>

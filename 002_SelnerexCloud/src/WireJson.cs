@@ -77,7 +77,7 @@ internal static class WireJson
 
         if (lastSyncedAt is not null)
         {
-            state["lastSyncedAt"] = (long)lastSyncedAt;
+            state["lastSyncedAt"] = lastSyncedAt;
         }
 
         state["conflicts"] = conflicts;
