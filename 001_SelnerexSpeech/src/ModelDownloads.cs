@@ -30,7 +30,7 @@ public sealed class ModelDownloads : IAsyncDisposable
 	public ModelDownloads(HttpMessageHandler? handler = null)
 		: this(new HttpModelTransport(handler), ModelDownloadSettings.FromEnvironment(), new DownloadTimings(), null, null) =>
 		SpeechLog.Write($"LocalSpeech: model downloads use up to {environment.Settings.Connections} connection(s) per file" +
-			(environment.Settings.Connections == 4 ? "" : " (SDR_DL_CONNECTIONS)"));
+			(environment.Settings.Connections == ModelDownloadSettings.DefaultConnections ? "" : " (SDR_DL_CONNECTIONS)"));
 
 	internal ModelDownloads(IModelTransport transport, ModelDownloadSettings settings, DownloadTimings timings,
 		Func<string, long?>? freeSpace, Func<bool>? networkAvailable)

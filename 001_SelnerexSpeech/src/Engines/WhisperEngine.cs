@@ -155,7 +155,7 @@ internal sealed partial class WhisperEngine : ISpeechEngine, IDisposable
         var cancellation = budget?.Token ?? CancellationToken.None;
         int length = samples.Length;
         // Up to 30 seconds at 16 kHz: sized window, token cap and the hooks apply.
-        bool shortInput = length <= 480000;
+        bool shortInput = length <= WhisperRules.WindowSamples;
         var codes = WhisperRules.Languages(languages,
             code => native?.LanguageId(code) >= 0
                     || (native == null && LocalSpeechRoute.WhisperCodes.Contains(code)));
@@ -223,7 +223,7 @@ internal sealed partial class WhisperEngine : ISpeechEngine, IDisposable
                     // The budget is 600 ms or the deadline, whichever is smaller, minus the time
                     // already spent. With no deadline and 450 ms used it leaves 150. With a 400 ms
                     // deadline and 300 used it leaves 100.
-                    int remaining = Math.Min(600, deadlineMs ?? int.MaxValue) - (int)overall.ElapsedMilliseconds;
+                    int remaining = Math.Min(WhisperRules.GuardDeadlineMs, deadlineMs ?? int.MaxValue) - (int)overall.ElapsedMilliseconds;
                     if (bounded && remaining <= 0)
                     {
                         onDeadline = true;
@@ -265,7 +265,7 @@ internal sealed partial class WhisperEngine : ISpeechEngine, IDisposable
         string finalText = chosen.Text;
         // 32,000 samples is two seconds. A negative noSpeech means the pass took no measurement,
         // so the gate is skipped.
-        if (shortInput && length >= 32000 && finalText.Length > 0 && noSpeech >= 0f)
+        if (shortInput && length >= WhisperRules.NoSpeechMinSamples && finalText.Length > 0 && noSpeech >= 0f)
         {
             bool heardNothing = WhisperRules.HeardNothing(noSpeech, chosen.Logprob);
             if (NoSpeechCheckOn)

@@ -76,7 +76,7 @@ internal static class WhisperRules
     /// worth, never fewer than 4 and never more than PlainLoopRepeats.
     /// </summary>
     public static int PlainLoopRepeatsFor(int n) =>
-        Math.Min(PlainLoopRepeats, Math.Max(4, (PlainLoopTokens + n - 1) / Math.Max(n, 1)));
+        Math.Min(PlainLoopRepeats, Math.Max(PlainLoopMinRepeats, (PlainLoopTokens + n - 1) / Math.Max(n, 1)));
     public const int PlainLoopMinRepeats = 4;
     /// <summary>
     /// At period 32 that floor of 4 means 128 tokens before the plain check can fire.
