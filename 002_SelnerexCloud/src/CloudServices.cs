@@ -58,7 +58,7 @@ public sealed class CloudServices : IDisposable
         // Each sign-in starts a background plan refresh so that quota reflects the new account's
         // billing.
         accounts.SignedIn += RefreshBillingAfterSignIn;
-        dictate = new DictateClient(session, online, 7.5);
+        dictate = new DictateClient(session, online, DictateClient.DefaultBudget);
     }
 
     public bool IsConfigured => session.IsConfigured;

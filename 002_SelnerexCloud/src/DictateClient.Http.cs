@@ -110,7 +110,7 @@ public sealed class DictateClient
             // Example: an Elapsed of 1.3 logs 600 ms left. EditFixMs still gives (1.9 - 1.3 -
             // 0.25) × 1000 = 350 ms, below the 500 ms floor, so nothing is sent. A NaN or infinite
             // Elapsed logs "no time".
-            double left = 1.9 - request.Elapsed;
+            double left = DictateRequest.EditBudget - request.Elapsed;
             string spare = double.IsFinite(left) ? $"{left * 1000:0} ms" : "no time";
             session.Log($"dictate: {mode}, not sent ({spare} left of the edit budget)");
             throw new DictateException(DictateError.Timeout, 0, null);
@@ -166,11 +166,11 @@ public sealed class DictateClient
         // and never behind a full dictation's allowance. 0.25 s is the grace on
         // top of the fix box.
         if (IsTextEdit(request))
-            return EditFixMs(request) is { } ms ? Math.Min(Budget, ms / 1000.0 + 0.25) : 0;
+            return EditFixMs(request) is { } ms ? Math.Min(Budget, ms / 1000.0 + DictateRequest.NetworkAllowance) : 0;
 
         // BudgetMs is not clamped here. Example: BudgetMs 10000 gives min(7.5, 10.25) = 7.5 s, and
         // BudgetMs 800 gives 1.05 s.
-        return Math.Min(Budget, (request.BudgetMs ?? TextBudgetMs) / 1000.0 + 0.25);
+        return Math.Min(Budget, (request.BudgetMs ?? TextBudgetMs) / 1000.0 + DictateRequest.NetworkAllowance);
     }
 
     /// <summary>
@@ -192,7 +192,7 @@ public sealed class DictateClient
             return null;
         // A negative Elapsed counts as zero, so the largest box is 1650 ms. Example: an Elapsed of
         // 0.4 gives 1250 ms, then BudgetMs caps it (3000 when unset).
-        double promised = (1.9 - Math.Max(0, r.Elapsed) - 0.25) * 1000;
+        double promised = (DictateRequest.EditBudget - Math.Max(0, r.Elapsed) - DictateRequest.NetworkAllowance) * 1000;
         if (promised < MinEditFixMs)
             return null;
         int box = Math.Min(
@@ -609,7 +609,7 @@ public sealed class DictateClient
         BackendFailure.Offline => new DictateException(DictateError.Offline, 0, null),
         BackendFailure.Timeout => new DictateException(DictateError.Timeout, 0, null),
         BackendFailure.Busy => new DictateException(DictateError.Server, (int)HttpStatusCode.TooManyRequests, null),
-        BackendFailure.SignupDisabled => new DictateException(DictateError.Server, 422 /* UnprocessableEntity */, null),
+        BackendFailure.SignupDisabled => new DictateException(DictateError.Server, (int)HttpStatusCode.UnprocessableEntity, null),
         _ => new DictateException(DictateError.Server, 0, null),
     };
 }
