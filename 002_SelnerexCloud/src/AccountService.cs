@@ -787,7 +787,7 @@ public sealed class AccountService
     /// does not accept it, and a request is never sent twice.
     /// </summary>
     private async Task<(JsonObject Json, string Account, byte[] Bytes)> AccountCallAsync(
-        JsonObject body, int limit = 64 * 1024)
+        JsonObject body, int limit = CloudSession.SmallReply)
     {
         string? stale = null;
         // At most two sends. A 401 on the first renews the token once; a 401 on the second, or any
