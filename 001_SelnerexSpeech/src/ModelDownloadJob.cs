@@ -37,7 +37,7 @@ internal sealed class ModelDownloadJob
         clock = Stopwatch.StartNew();
     }
 
-    private DownloadTimings T => env.Timings;
+    private DownloadTimings Timings => env.Timings;
 
     public ModelDownloadSpec Spec => spec;
 
@@ -227,7 +227,7 @@ internal sealed class ModelDownloadJob
         {
             attempts = this.failures;
         }
-        var delay = T.BackoffAfterFailures(attempts);
+        var delay = Timings.BackoffAfterFailures(attempts);
         var start = Now;
         // A wake left over from an earlier wait is dropped, so it cannot end this one at once.
         this.wake = false;
@@ -242,7 +242,7 @@ internal sealed class ModelDownloadJob
             // The wait ends for one of four reasons. RetryNow was called, or the network came back
             // after being seen offline. Or the delay passed while online. Or BackoffAfter passed,
             // whatever the network says.
-            if (this.wake || wasOffline && !offline || (!offline && elapsed >= delay) || elapsed >= T.BackoffAfter)
+            if (this.wake || wasOffline && !offline || (!offline && elapsed >= delay) || elapsed >= Timings.BackoffAfter)
             {
                 this.wake = false;
                 return;
@@ -432,10 +432,10 @@ internal sealed class ModelDownloadJob
         await ResolvedAsync(run, state, refresh: false, usedAt: null, cancellation).ConfigureAwait(false);
 
         // Only files above ParallelAbove are split. A single connection takes the gaps whole.
-        var width = file.Bytes > this.T.ParallelAbove ? this.env.Settings.Connections : 1;
+        var width = file.Bytes > this.Timings.ParallelAbove ? this.env.Settings.Connections : 1;
         run.SetPieces(ModelDownloadJob.Pieces(
             run.Gaps(),
-            width <= 1 ? null : this.T.PieceBytes));
+            width <= 1 ? null : this.Timings.PieceBytes));
         // There are never more connections than pieces. With width 4 and 2 pieces, 2 workers run;
         // with 0 pieces there is nothing to fetch.
         var connections = Math.Min(width, run.PieceCount);
@@ -541,11 +541,11 @@ internal sealed class ModelDownloadJob
             // clamped, or 60 s without one. Either way the source fails.
             if (exception.Status >= 500)
             {
-                source.NotBefore = Now + this.T.BackoffAfterFailures(1);
+                source.NotBefore = Now + this.Timings.BackoffAfterFailures(1);
             }
             else if (exception.Status == 429)
             {
-                source.NotBefore = Now + this.T.ClampWait(exception.RetryAfter ?? 60);
+                source.NotBefore = Now + this.Timings.ClampWait(exception.RetryAfter ?? 60);
             }
             throw new SourceFailure(DownloadFault.Http(exception.Status));
         }
@@ -571,7 +571,7 @@ internal sealed class ModelDownloadJob
         {
             throw new SourceFailure(DownloadFault.Timeout);
         }
-        if (count >= this.T.StrikesPerSource)
+        if (count >= this.Timings.StrikesPerSource)
         {
             throw new SourceFailure(kind switch
             {
@@ -613,7 +613,7 @@ internal sealed class ModelDownloadJob
     {
         // Hugging Face waits StallSeconds for the first byte; a mirror waits
         // MirrorFirstByteSeconds. The watch covers the request and every read.
-        var firstByteWaitSeconds = source.Source.IsHuggingFace ? this.T.StallSeconds : this.T.MirrorFirstByteSeconds;
+        var firstByteWaitSeconds = source.Source.IsHuggingFace ? this.Timings.StallSeconds : this.Timings.MirrorFirstByteSeconds;
         using var watch = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         RangeResponse response;
         watch.CancelAfter(TimeSpan.FromSeconds(firstByteWaitSeconds));
@@ -653,7 +653,7 @@ internal sealed class ModelDownloadJob
                     throw Signal(response.Status, response.RetryAfter);
             }
 
-            var buffer = new byte[Math.Min(this.T.ReadBytes, 256 * 1024)];
+            var buffer = new byte[Math.Min(this.Timings.ReadBytes, 256 * 1024)];
             var gotByte = false;
             while (true)
             {
@@ -672,7 +672,7 @@ internal sealed class ModelDownloadJob
                 }
                 gotByte = true;
                 // Progress, not a finished transfer: only sustained silence is a stall.
-                watch.CancelAfter(TimeSpan.FromSeconds(this.T.StallSeconds));
+                watch.CancelAfter(TimeSpan.FromSeconds(this.Timings.StallSeconds));
                 Write(buffer.AsSpan(0, count), piece, run);
             }
             // A body that ended because of cancellation must not count as a finished piece.
@@ -720,7 +720,7 @@ internal sealed class ModelDownloadJob
     {
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var size = run.File.Bytes;
-        var buffer = new byte[this.T.ReadBytes];
+        var buffer = new byte[this.Timings.ReadBytes];
         long hashed = 0;
         SafeFileHandle? handle = null;
         try
@@ -772,7 +772,7 @@ internal sealed class ModelDownloadJob
             var now = Now;
             var changed = lastEmit is not { } last || last.State != state || last.Fault != error;
             // Only unforced repeats of the same state and fault within ProgressEvery are dropped.
-            if (!force && !changed && now - (lastEmit?.At ?? double.NegativeInfinity) < this.T.ProgressEvery)
+            if (!force && !changed && now - (lastEmit?.At ?? double.NegativeInfinity) < this.Timings.ProgressEvery)
             {
                 return;
             }
@@ -783,7 +783,7 @@ internal sealed class ModelDownloadJob
             var missingNow = this.wanted.Where(f => !this.done.Contains(f.Name))
                 .Sum(f => Math.Max(0L, this.missing.TryGetValue(f.Name, out var m) ? m : f.Bytes));
             var loaded = Math.Max(0L, total - missingNow);
-            if (rateSample is { } sample && now - sample.At >= this.T.ProgressEvery)
+            if (rateSample is { } sample && now - sample.At >= this.Timings.ProgressEvery)
             {
                 var instant = (fetchedInRun - sample.Fetched) / (now - sample.At);
                 // The rate is a moving average with a 5 s time constant. Samples 1 s apart give
@@ -1017,7 +1017,7 @@ internal sealed class ModelDownloadJob
                 var total = Ranges.Total;
                 // Nothing is saved when no bytes exist or nothing is new. An unforced save also
                 // waits for FlushEvery new bytes.
-                if (total == 0 || total == Flushed || !force && total - Flushed < job.T.FlushEvery)
+                if (total == 0 || total == Flushed || !force && total - Flushed < job.Timings.FlushEvery)
                 {
                     return;
                 }
@@ -1209,7 +1209,7 @@ internal sealed class ModelDownloadJob
                 // A 429 counts as a stall strike. The piece then waits Retry-After, clamped, or 60
                 // s without one.
                 Strike(StrikeKind.Stall, run, source);
-                await Task.Delay(TimeSpan.FromSeconds(this.T.ClampWait(signal.RetryAfterSeconds ?? 60)), cancellation)
+                await Task.Delay(TimeSpan.FromSeconds(this.Timings.ClampWait(signal.RetryAfterSeconds ?? 60)), cancellation)
                     .ConfigureAwait(false);
             }
             catch (StrikeException strike)

@@ -166,17 +166,17 @@ public static partial class ModelStorage
                         TryDelete(path);
                     continue;
                 }
-                var owns = name + ".json";
+                var marker = name + ".json";
                 // Age comes from the newer of the partial and its marker. A missing file reads as
                 // DateTime.MinValue so it never makes the pair look recent.
-                var edited = Enumerable.Max([path, Path.Combine(directory, owns)],
+                var edited = Enumerable.Max([path, Path.Combine(directory, marker)],
                     file => File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue);
                 // A partial survives only if its folder is active, it has a marker, and it is
                 // within PartialMaxAge.
-                if (active && present.Contains(owns) && now - edited <= PartialMaxAge)
+                if (active && present.Contains(marker) && now - edited <= PartialMaxAge)
                     continue;
                 TryDelete(path);
-                TryDelete(Path.Combine(directory, owns));
+                TryDelete(Path.Combine(directory, marker));
                 // Counts partials only, not markers or temporary files.
                 removed++;
             }
