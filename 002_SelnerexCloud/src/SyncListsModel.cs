@@ -87,8 +87,8 @@ sealed class SyncListsModel
                     RemoveAliases(id);
                 break;
             case SyncKind.Replacement:
-                if (payload is ReplacementPayload rep)
-                    Upsert(Replacements, x => x.Id == id, rep);
+                if (payload is ReplacementPayload replacement)
+                    Upsert(Replacements, x => x.Id == id, replacement);
                 else if (payload == null)
                     Replacements.RemoveAll(x => x.Id == id);
                 break;

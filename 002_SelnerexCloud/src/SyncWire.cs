@@ -119,8 +119,8 @@ internal abstract record SyncPayload
                 return CloudJson.String(o, "from") is { } from && CloudJson.String(o, "to") is { } to
                     ? new ReplacementPayload(from, to) : null;
             case SyncKind.Snippet:
-                return CloudJson.String(o, "trigger") is { } trig && CloudJson.String(o, "text") is { } text
-                    ? new SnippetPayload(trig, text) : null;
+                return CloudJson.String(o, "trigger") is { } trigger && CloudJson.String(o, "text") is { } text
+                    ? new SnippetPayload(trigger, text) : null;
             default:
                 // A missing name becomes empty and a missing or malformed key only drops the
                 // shortcut; only a missing instruction rejects the payload.
