@@ -2,7 +2,7 @@ namespace Selnerex.Core.Text;
 
 internal sealed partial class FlowText
 {
-    // A hand-written repeat of the record struct SentenceFlags in FlowText.8.cs, whose generated
+    // A hand-written repeat of the record struct SentenceFlags in FlowText.Records.cs, whose generated
     // members already do this; only that copy is built.
 #if SENTENCE_FLAGS_BY_HAND
     internal readonly partial record struct SentenceFlags : IEquatable<FlowText.SentenceFlags>
