@@ -57,10 +57,10 @@ public static class FlowRules {
 
     static string[][] BuildFillerPhrases() {
         HashSet<string> seen = [];
-        // The third-wave lists come first, so a phrase repeated in a later list keeps its first
+        // The extra lists come first, so a phrase repeated in a later list keeps its first
         // entry. The descending sort is stable, so phrases of equal length keep this list order.
-        return FlowText.Wave3RuFillers
-            .Concat(FlowText.Wave3EnFillers)
+        return FlowText.ExtraRuFillers
+            .Concat(FlowText.ExtraEnFillers)
             .Concat(FlowText.RuFillers)
             .Concat(FlowText.EnFillers)
             .Select(f => f.Words)
@@ -96,8 +96,8 @@ public static class FlowRules {
             // Each pass reparses the previous pass's output, so one pass's removals can expose
             // patterns the next pass can act on.
             FlowText run = new(current, ru, en) {
-                Wave3Fillers = options.Fillers,
-                Wave3Backtrack = options.Backtrack,
+                ExtraFillers = options.Fillers,
+                ExtraBacktrack = options.Backtrack,
                 StartsText = options.StartsText
             };
             run.DropHesitations();

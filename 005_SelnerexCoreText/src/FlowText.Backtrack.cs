@@ -18,7 +18,7 @@ internal sealed partial class FlowText
         bool before = BarePause(d);
         bool after = BarePause(e);
         bool toIt = t[e].Kind == TokenKind.Word && t[e].Key != "это";
-        bool restart = Wave3Backtrack && c.Words is ["зачеркни"]
+        bool restart = ExtraBacktrack && c.Words is ["зачеркни"]
             ? t[d].Key == "."
             : false;
         // With a pause before the command, or a restart after a full stop, the next token must be

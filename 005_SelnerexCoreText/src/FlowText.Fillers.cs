@@ -158,7 +158,7 @@ partial class FlowText
   // The word after the filler phrase at `y`.
   private int? WordAfterFiller(int y)
   {
-    if (!FillersByFirstWave3.TryGetValue(t[y].Key, out var fillers)) return null;
+    if (!AllFillersByFirst.TryGetValue(t[y].Key, out var fillers)) return null;
     // Only the first filler that matches decides.
     foreach (var filler in fillers)
       if (Phrase(filler.Words, y) is { } end)
@@ -173,14 +173,14 @@ partial class FlowText
 
   private bool IsFiller(int y)
   {
-    return FillersByFirstWave3.TryGetValue(t[y].Key, out var fillers)
+    return AllFillersByFirst.TryGetValue(t[y].Key, out var fillers)
            && fillers.Any(
-             filler => Phrase(filler.Words, y) is { } end && Wave3Classify(filler.Joined, y, end) != null);
+             filler => Phrase(filler.Words, y) is { } end && ClassifyFiller(filler.Joined, y, end) != null);
   }
 
   private bool FollowingFillerGoes(int y, int cluster)
   {
-    if (!FillersByFirstWave3.TryGetValue(t[y].Key, out var fillers)) return false;
+    if (!AllFillersByFirst.TryGetValue(t[y].Key, out var fillers)) return false;
     foreach (var filler in fillers)
       if (Phrase(filler.Words, y) is { } end && Next(end) is { } n && t[n].IsSoft)
         switch (filler.Joined)
@@ -190,7 +190,7 @@ partial class FlowText
           case "в общем":
             return WordAfter(n) is { } w && WordsToSentenceEnd(w, 2) >= 2;
           default:
-            return !Wave3Phrases.Contains(filler.Joined);
+            return !ExtraFillerPhrases.Contains(filler.Joined);
         }
     return false;
   }
@@ -237,8 +237,8 @@ partial class FlowText
            && !MayBeVerb(obj) && !ClauseAdverbs.Contains(obj);
   }
 
-  // Whether a wave-3 filler from `l` to `r` takes a comma; null when undecided.
-  private bool? Wave3Comma(int l, int r)
+  // Whether an extra filler from `l` to `r` takes a comma; null when undecided.
+  private bool? ExtraFillerComma(int l, int r)
   {
     if (WordBefore(l) is not { } before) return null;
     var word = t[before].Key;
@@ -318,8 +318,8 @@ partial class FlowText
     }
   }
 
-  // Whether the wave-3 filler from `a` to `b` may be dropped.
-  private bool Wave3Allows(string words, int a, int b)
+  // Whether the extra filler from `a` to `b` may be dropped.
+  private bool ExtraFillerGoes(string words, int a, int b)
   {
     var wordAfterIndex = Next(b);
     int? wordAfter = wordAfterIndex is { } after && t[after].IsSoft

@@ -12,9 +12,9 @@ internal sealed partial class FlowText
     /// Null when the phrase is not a listed filler or runs on inside its clause, as "вот" does in
     /// "вот здесь".
     /// </summary>
-    private FillerKind? Wave3Classify(string joined, int a, int b)
+    private FillerKind? ClassifyFiller(string joined, int a, int b)
     {
-        var filler = Wave3RuFillers.Concat(Wave3EnFillers).Concat(RuFillers).Concat(EnFillers)
+        var filler = ExtraRuFillers.Concat(ExtraEnFillers).Concat(RuFillers).Concat(EnFillers)
             .FirstOrDefault(f => f.Joined == joined);
         if (filler is null) return null;
         bool start = SentenceStart(a);

@@ -50,10 +50,10 @@ internal sealed partial class FlowText {
         new Filler(new[] { "so" }, FillerKind.StartOnly),
     };
 
-    // Wave 3 Russian fillers.
+    // Extra Russian fillers.
     // "ну вот не работает" -> "ну вот" at the start is a lead-in (StartOrEnd);
     // "вот здесь" mid clause stays; trailing "ну вот" is also removed.
-    internal static readonly Filler[] Wave3RuFillers =
+    internal static readonly Filler[] ExtraRuFillers =
     {
         new Filler(new[] { "ну", "вот" }, FillerKind.StartOrEnd),
         new Filler(new[] { "вот" }, FillerKind.StartOrEnd),
@@ -64,8 +64,8 @@ internal sealed partial class FlowText {
         new Filler(new[] { "собственно" }, FillerKind.BetweenOnly),
     };
 
-    // Wave 3 English fillers.
-    internal static readonly Filler[] Wave3EnFillers =
+    // Extra English fillers.
+    internal static readonly Filler[] ExtraEnFillers =
     {
         new Filler(new[] { "basically" }, FillerKind.BetweenOnly),
         new Filler(new[] { "kind", "of" }, FillerKind.BetweenOnly),

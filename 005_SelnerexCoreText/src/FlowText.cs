@@ -18,9 +18,9 @@ internal sealed partial class FlowText
     /// </summary>
     private static HashSet<string>? latinOpeners;
 
-    private static HashSet<string>? wave3Phrases;
+    private static HashSet<string>? extraFillerPhrases;
     private static Dictionary<string, Filler[]>? fillersByFirst;
-    private static Dictionary<string, Filler[]>? fillersByFirstWave3;
+    private static Dictionary<string, Filler[]>? allFillersByFirst;
     private static HashSet<string>? clauseOpeners;
     private static HashSet<string>? stutters;
     private static Dictionary<string, Command[]>? commandsByFirst;
@@ -39,8 +39,8 @@ internal sealed partial class FlowText
     private static HashSet<string>? afterCorrection;
     private static HashSet<string>? tallyWords;
 
-    public bool Wave3Fillers = true;
-    public bool Wave3Backtrack = true;
+    public bool ExtraFillers = true;
+    public bool ExtraBacktrack = true;
 
     // Whether the text starts a sentence at all; defaults on.
     public bool StartsText = true;
@@ -259,7 +259,7 @@ internal sealed partial class FlowText
     private bool IsContent(int k) => t[k].Kind is TokenKind.Word or TokenKind.Literal;
 
     // A filler that opened its sentence gives its capital to the next word, if that word is all
-    // lower case. Across scripts only with Wave3Fillers, and only onto a Cyrillic word or a Latin
+    // lower case. Across scripts only with ExtraFillers, and only onto a Cyrillic word or a Latin
     // sentence opener.
     private void CarryCapital(Token removed, int i)
     {
@@ -268,7 +268,7 @@ internal sealed partial class FlowText
         int? next = i < t.Count && t[i].Kind == TokenKind.Word ? i : Next(i - 1);
         // A word with any capital already keeps its own casing.
         if (next is not int k || k >= t.Count || t[k].Kind != TokenKind.Word || !t[k].AllLower) return;
-        bool opener = Wave3Fillers && (t[k].Cyrillic || LatinOpeners.Contains(t[k].Key));
+        bool opener = ExtraFillers && (t[k].Cyrillic || LatinOpeners.Contains(t[k].Key));
         if (t[k].Cyrillic != removed.Cyrillic && !opener) return;
         Capitalize(k);
     }
@@ -361,8 +361,8 @@ internal sealed partial class FlowText
         }
     }
 
-    private static HashSet<string> Wave3Phrases =>
-        wave3Phrases ??= new(Wave3RuFillers.Concat(Wave3EnFillers).Select(f => f.Joined));
+    private static HashSet<string> ExtraFillerPhrases =>
+        extraFillerPhrases ??= new(ExtraRuFillers.Concat(ExtraEnFillers).Select(f => f.Joined));
 
     private static Dictionary<string, Filler[]> Group(IEnumerable<Filler> fillers) =>
         fillers.GroupBy(f => f.Words[0]).ToDictionary(g => g.Key, g => g.ToArray());
@@ -370,8 +370,8 @@ internal sealed partial class FlowText
     private static Dictionary<string, Filler[]> FillersByFirst =>
         fillersByFirst ??= Group(RuFillers.Concat(EnFillers));
 
-    private static Dictionary<string, Filler[]> FillersByFirstWave3 =>
-        fillersByFirstWave3 ??= Group(Wave3RuFillers.Concat(Wave3EnFillers).Concat(RuFillers).Concat(EnFillers));
+    private static Dictionary<string, Filler[]> AllFillersByFirst =>
+        allFillersByFirst ??= Group(ExtraRuFillers.Concat(ExtraEnFillers).Concat(RuFillers).Concat(EnFillers));
 
     /// <summary>Stock filler phrases: every phrase starting with the current word is tried, and
     /// the first one that can be removed is.</summary>
@@ -380,7 +380,7 @@ internal sealed partial class FlowText
         for (int i = 0; i < t.Count;)
         {
             if (t[i].Kind != TokenKind.Word || !Applies(t[i])
-                || !(Wave3Fillers ? FillersByFirstWave3 : FillersByFirst).TryGetValue(t[i].Key, out var fillers))
+                || !(ExtraFillers ? AllFillersByFirst : FillersByFirst).TryGetValue(t[i].Key, out var fillers))
             {
                 i++;
                 continue;
@@ -393,9 +393,9 @@ internal sealed partial class FlowText
                 if (f.Joined == "короче" && !SentenceStart(i) && BesideComparative(i)) continue;
                 // An "i mean" that may introduce a correction stays.
                 if (f.Joined == "i mean" && MayCorrect(i, p)) continue;
-                bool wave3 = Wave3Phrases.Contains(f.Joined);
-                if (wave3 && !Wave3Allows(f.Joined, i, p)) continue;
-                next = RemoveFiller(i, p, f.Kind, wave3);
+                bool extraFiller = ExtraFillerPhrases.Contains(f.Joined);
+                if (extraFiller && !ExtraFillerGoes(f.Joined, i, p)) continue;
+                next = RemoveFiller(i, p, f.Kind, extraFiller);
                 if (next is not null) break;
             }
             // Fillers are tried in table order, and the first one that can be removed wins.
@@ -453,16 +453,16 @@ internal sealed partial class FlowText
             || Word(Next(i), Next) is int b && IsComparative(t[b].Key);
     }
 
-    private int? RemoveFiller(int first, int last, FillerKind kind, bool wave3 = false)
+    private int? RemoveFiller(int first, int last, FillerKind kind, bool extraFiller = false)
     {
         int count = t.Count;
-        var next = RemoveFillerCore(first, last, kind, wave3);
+        var next = RemoveFillerCore(first, last, kind, extraFiller);
         // A null result changes nothing, so a change in count means tokens were removed.
         if (t.Count != count) Edited = true;
         return next;
     }
 
-    private int? RemoveFillerCore(int first, int last, FillerKind kind, bool wave3)
+    private int? RemoveFillerCore(int first, int last, FillerKind kind, bool extraFiller)
     {
         int? before = Prev(first);
         int? after = Next(last);
@@ -489,8 +489,8 @@ internal sealed partial class FlowText
                 MarkAfterFiller(first, cluster);
                 return first;
             }
-            bool keep = wave3
-                ? Wave3Comma(left, right) ?? (KeepComma(left, right) && !SplitsObject(left, right))
+            bool keep = extraFiller
+                ? ExtraFillerComma(left, right) ?? (KeepComma(left, right) && !SplitsObject(left, right))
                 : KeepComma(left, right);
             if (keep)
             {
