@@ -29,6 +29,6 @@ internal sealed partial class FlowText
 
     internal readonly partial record struct SentenceFlags(int Lo, int Hi, bool Quote, bool Question);
 
-    /// <summary>The words that iu matches a pattern against.</summary>
-    private struct bt { public string[] k; }
+    /// <summary>The words that MatchesRuns matches a pattern against.</summary>
+    private struct MatchedWords { public string[] Words; }
 }

@@ -44,7 +44,7 @@ internal sealed partial class FlowText
     private int? FalseStart(int k)
     {
         bool dash = IsDash(k);
-        if (WordBefore(k) is not int last || WordAfter(k) is not int next || !je(last) || !je(next)
+        if (WordBefore(k) is not int last || WordAfter(k) is not int next || !AppliesAt(last) || !AppliesAt(next)
             || IsBareToken(last) || IsBareToken(next) || RepliesOnly(k)) return null;
         var key = t[last].Key;
         if (!(dash ? DanglingWords.Contains(key) || DanglingVerbs.Contains(key) : UnfinishedWords.Contains(key))) return null;

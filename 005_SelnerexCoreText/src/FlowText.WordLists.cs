@@ -461,7 +461,7 @@ internal sealed partial class FlowText {
 
     // Whether the words consist of the pattern's words in order, each repeated
     // at least its minimum number of times, with nothing left over.
-    private static bool iu((string, int)[] pattern, ref bt state)
+    private static bool MatchesRuns((string, int)[] pattern, ref MatchedWords state)
     {
         // Worked example: pattern (("да",1),("нет",0)) against "да да нет" takes two "да", then
         // one "нет", and ends at index 3 of 3, so it returns true. Against "нет" alone it finds
@@ -474,7 +474,7 @@ internal sealed partial class FlowText {
             // entries with the same word in a row never share a run: the first takes all copies,
             // the second sees none and fails if its minimum is above zero. String == is ordinal
             // and case-sensitive, so the words must already be in the same case as the pattern.
-            while (index < state.k.Length && state.k[index] == word)
+            while (index < state.Words.Length && state.Words[index] == word)
             {
                 index++;
                 n++;
@@ -488,7 +488,7 @@ internal sealed partial class FlowText {
         }
         // Words left after the last pattern entry fail the match. An empty pattern matches only
         // empty input. Empty input matches only when every minimum is zero or less.
-        return index == state.k.Length;
+        return index == state.Words.Length;
     }
 
     // --- Placement helpers ---------------------------------------------
@@ -525,5 +525,5 @@ internal sealed partial class FlowText {
     /// <summary>
     /// The index is used as given, so callers must keep it inside the bounds of t.
     /// </summary>
-    private bool je(int index) => Applies(in t[index]);
+    private bool AppliesAt(int index) => Applies(in t[index]);
 }
