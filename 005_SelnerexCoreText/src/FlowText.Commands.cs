@@ -293,7 +293,7 @@ internal sealed partial class FlowText
     {
         int? p = Prev(a);
         int? n = Next(b);
-        bool cy = t[a].Cyrillic;
+        bool cyrillic = t[a].Cyrillic;
 
         if (WordBefore(a) is { } l)
         {
@@ -306,10 +306,10 @@ internal sealed partial class FlowText
                 return false;
 
             // A Russian adjective or predicate before the command agrees with it as a word.
-            if (cy && Agrees(k, c.Gender)) return false;
-            if (cy && (t[l].AllLower || SentenceStart(l)) && PredicateBinds(l, c.Gender)) return false;
+            if (cyrillic && Agrees(k, c.Gender)) return false;
+            if (cyrillic && (t[l].AllLower || SentenceStart(l)) && PredicateBinds(l, c.Gender)) return false;
 
-            if (!cy)
+            if (!cyrillic)
             {
                 if (Determiners.Contains(k)) return false;
                 // A determiner two words back binds the command, unless a backtrack follows a value that is not a name.
@@ -329,7 +329,7 @@ internal sealed partial class FlowText
         {
             var k = t[ln].Key;
             if (BindsAfter.Contains(k)) return false;
-            if (cy && (Agrees(k, c.Gender) || PastAgrees(k, c.Gender))) return false;
+            if (cyrillic && (Agrees(k, c.Gender) || PastAgrees(k, c.Gender))) return false;
         }
 
         switch (c.Kind)
@@ -351,7 +351,7 @@ internal sealed partial class FlowText
                 break;
             case ActionKind.Newline:
                 // A lower-case noun form after a gendered command goes with it.
-                if (cy && c.Gender != Gender.None && WordAfter(b) is { } ln15 && t[ln15].AllLower &&
+                if (cyrillic && c.Gender != Gender.None && WordAfter(b) is { } ln15 && t[ln15].AllLower &&
                     Ends(t[ln15].Key, "а", "я", "ы", "и") && !FrequentWords.Contains(t[ln15].Key)) return false;
                 // A phrase starting with "с" after a word needs a word to follow it.
                 if (c.Words[0] == "с" && WordBefore(a) is not null && WordAfter(b) is null) return false;

@@ -8,8 +8,8 @@ internal sealed partial class FlowText
         #region Отмена
 
         if (Prev(s.Lo) is not int a || Next(s.Hi) is not int b) return null;
-        bool ba = BarePause(a), bb = BarePause(b);
-        if ((ba ? Prev(a) : a) is not int pa || (bb ? Next(b) : b) is not int nb
+        bool pauseBefore = BarePause(a), pauseAfter = BarePause(b);
+        if ((pauseBefore ? Prev(a) : a) is not int pa || (pauseAfter ? Next(b) : b) is not int nb
             || !IsContent(pa) || !IsContent(nb)) return null;
         SentenceFlags f = SentenceFlagsAround(s.Lo, flags);
         // Flags are handed back so the caller can reuse them for later signals in the same
@@ -52,10 +52,10 @@ internal sealed partial class FlowText
                 Negations.Contains(t[x].Key) || t[x].Key.EndsWith("n't", StringComparison.Ordinal)
                     || FrameWords.Contains(t[x].Key))) return null;
         if (slots.Any(x => BackReferences.Contains(t[x].Key))) return null;
-        if (s.Comparative && !ba && CorrectedValueAt(pa) == null) return null;
+        if (s.Comparative && !pauseBefore && CorrectedValueAt(pa) == null) return null;
         // "no one" with no pause is a pronoun, not a correction.
-        if (!bb && t[s.Hi].Key == "no" && t[nb].Key == "one") return null;
-        bool both = ba && bb;
+        if (!pauseAfter && t[s.Hi].Key == "no" && t[nb].Key == "one") return null;
+        bool both = pauseBefore && pauseAfter;
         (int n, Replaced r)? best = null;
         // Try cutting back 1 to 6 words. The first cut whose replacement covers every slot wins.
         // Otherwise the smallest cut that replaces anything is kept.
@@ -156,23 +156,23 @@ internal sealed partial class FlowText
         return Next(item) is int e && t[e].Key is "," or ":" or "–" or "—" or "-";
     }
 
-    private bool FollowsLink(int o0)
+    private bool FollowsLink(int first)
     {
-        if (Prev(o0) is not int comma || !BarePause(comma) || Prev(comma) is not int before
+        if (Prev(first) is not int comma || !BarePause(comma) || Prev(comma) is not int before
             || t[before].Kind != TokenKind.Word) return false;
-        int cu = before;
+        int at = before;
         // Only words count toward the limit of 4. Commas are stepped over for free.
         for (int skipped = 0; skipped < 4;)
         {
-            if (t[cu].Kind == TokenKind.Word && SignalAt(cu) is Signal s && s.Hi == before)
+            if (t[at].Kind == TokenKind.Word && SignalAt(at) is Signal s && s.Hi == before)
             {
                 if (SentenceStart(s.Lo) || Prev(s.Lo) is not int q) return false;
                 return (BarePause(q) ? Prev(q) : q) is int r && IsContent(r);
             }
 
-            if (Prev(cu) is not int dx || (t[dx].Kind != TokenKind.Word && t[dx].Key != ",")) return false;
-            if (t[dx].Kind == TokenKind.Word) skipped += 1;
-            cu = dx;
+            if (Prev(at) is not int prev || (t[prev].Kind != TokenKind.Word && t[prev].Key != ",")) return false;
+            if (t[prev].Kind == TokenKind.Word) skipped += 1;
+            at = prev;
         }
 
         return false;

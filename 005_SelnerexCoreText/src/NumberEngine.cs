@@ -436,8 +436,8 @@ internal sealed class NumberEngine
                 return Put(it.A, items[end].B, year.ToString(CultureInfo.InvariantCulture)) ? Dated(end) : -1;
             if (day) return Put(it.A, it.B, Digits(v)) ? Dated(k) : -1;
             // "the fifth of March"
-            int mo = NextWord(n);
-            if (v.Ordinal && Key(n) == "of" && mo >= 0 && toks[mo].Cap && NumLexicon.EnMonths.TryGetValue(toks[mo].Key, out int month)
+            int monthWord = NextWord(n);
+            if (v.Ordinal && Key(n) == "of" && monthWord >= 0 && toks[monthWord].Cap && NumLexicon.EnMonths.TryGetValue(toks[monthWord].Key, out int month)
                 && Day(v, month))
                 return Put(it.A, it.B, Ordinal(it)) ? Dated(k) : -1;
             return -1;

@@ -115,15 +115,15 @@ internal static class NumLex
                 // Пробел разряда между цифрами пробельным токеном не становится.
                 && !(IsGroupSpace(c) && i > 0 && IsDigit(u[i - 1]) && GroupFollows(u, i + 1)))
             {
-                int j = i; bool nl = false;
+                int j = i; bool newline = false;
                 while (j < u.Length && IsSpaceScalar(u[j]))
                 {
                     // Only LF, CR, LS and PS set Newline; tabs and other spaces do not.
-                    if (u[j] is 0x0A or 0x0D or 0x2028 or 0x2029) nl = true;
+                    if (u[j] is 0x0A or 0x0D or 0x2028 or 0x2029) newline = true;
                     j++;
                 }
                 string t = Text(u, i, j);
-                out_.Add(new NumTok { Kind = NumTokKind.Space, Text = t, Key = t, Newline = nl });
+                out_.Add(new NumTok { Kind = NumTokKind.Space, Text = t, Key = t, Newline = newline });
                 i = j;
                 continue;
             }

@@ -184,11 +184,11 @@ public static partial class TermSpelling
         {
             // Only the first two lowercased letters of each candidate word are kept, so a held
             // input counts as present when a candidate starts with the same two letters.
-            var seen = new HashSet<string>(words.Where(w => w.Candidate).Select(w => lw(s[w.Start..w.End])));
+            var seen = new HashSet<string>(words.Where(w => w.Candidate).Select(w => FirstTwoLower(s[w.Start..w.End])));
             foreach (var (input, term) in holding)
             {
                 var held = Chars.Scalars(input);
-                if (!seen.Contains(lw(held))) continue;
+                if (!seen.Contains(FirstTwoLower(held))) continue;
                 // The held input is tokenised alone and must come out as exactly one candidate
                 // word before it is matched.
                 var solo = Tokens(held, devoice, false);
@@ -935,7 +935,7 @@ public static partial class TermSpelling
         ("au", new[] { "o", "au" }), ("aw", new[] { "o", "au" }), ("eu", new[] { "yu", "u", "eu" }), ("ew", new[] { "yu", "u", "eu" }),
         ("ui", new[] { "u", "ui", "i" }), ("oa", new[] { "o", "ou" }),
     };
-    internal static string lw(IEnumerable<int> w) => Chars.FromScalars(w.Take(2).Select(Lower));
+    internal static string FirstTwoLower(IEnumerable<int> w) => Chars.FromScalars(w.Take(2).Select(Lower));
 
     /// <summary>The edit distance a key of this length may be off by.</summary>
     private static int Allowance(int length) => length <= 7 ? 0 : length <= 10 ? 1 : length <= 13 ? 2 : 3;
