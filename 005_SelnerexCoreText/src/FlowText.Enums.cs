@@ -12,7 +12,7 @@ internal sealed partial class FlowText
         /// also be added here.
         /// </summary>
         public bool Equals(SentenceFlags other) =>
-            xq == other.xq && xr == other.xr && xt == other.xt && xu == other.xu;
+            Lo == other.Lo && Hi == other.Hi && Quote == other.Quote && Question == other.Question;
 
         /// <summary>
         /// The out order is Lo, Hi, Quote, Question, and positional patterns and tuple
