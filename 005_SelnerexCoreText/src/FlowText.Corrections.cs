@@ -147,7 +147,7 @@ internal sealed partial class FlowText
         "\ndo does did will would can could should may might must shall too also only works suits")];
 
     // An integer written in ASCII digits, optionally signed.
-    private static int? SwiftInt(string s) =>
+    private static int? AsciiInt(string s) =>
         int.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var v) &&
         s.All(c => c < 128) ? v : default;
 
@@ -157,7 +157,7 @@ internal sealed partial class FlowText
         if (CorrectedValueAt(x) is { } a && a == CorrectedValueAt(y))
         {
             var digits = Chars.Of(t[x].Key).Any(Chars.IsNumber) == Chars.Of(t[y].Key).Any(Chars.IsNumber);
-            var h = new[] { SwiftInt(t[x].Key), SwiftInt(t[y].Key) }.Where(v => v.HasValue).Select(v => v!.Value).ToArray();
+            var h = new[] { AsciiInt(t[x].Key), AsciiInt(t[y].Key) }.Where(v => v.HasValue).Select(v => v!.Value).ToArray();
             var clock = h.Length == 2 && Math.Abs(h[0] - h[1]) == 12 && h.All(v => v >= 0 && v <= 24);
             if (!s.SameThing || a != CorrectedValue.Name && digits && !clock) return Diff.Value;
         }
