@@ -262,7 +262,7 @@ internal static class Chars
     /// <summary>The first UTF-32 scalar of a cluster (0 for an empty string; large planes included).</summary>
     public static int FirstScalar(string c) =>
         c.Length == 0 ? 0
-                      : char.IsHighSurrogate(c[0]) && c.Length > 1 && char.IsLowSurrogate(c[1]) ? char.ConvertToUtf32(c[0], c[1]) : (int)c[0];
+                      : char.IsHighSurrogate(c[0]) && c.Length > 1 && char.IsLowSurrogate(c[1]) ? char.ConvertToUtf32(c[0], c[1]) : c[0];
 
     /// <summary>
     /// Null or empty input is false for every predicate in this group.

@@ -127,10 +127,9 @@ internal sealed partial class FlowText
         if (!IsPreposition(first_word) && !same_place) return false;
 
         bool notes = before || restart;
-        bool movedTo = after;
         // Names count as a change only when there is no pause or restart before the command, or
         // there is a pause after it. Otherwise only numbers and days count.
-        var horizon = !notes || movedTo
+        var horizon = !notes || after
             ? new HashSet<ValueKind> { ValueKind.Number, ValueKind.Day, ValueKind.Name }
             : new HashSet<ValueKind> { ValueKind.Number, ValueKind.Day };
         return NewValue(lo, hi, fix, horizon);
@@ -286,7 +285,7 @@ internal sealed partial class FlowText
         int? first = null;
         for (int i = back.Lo; i < back.Hi; i++) if (IsContent(i)) { first = i; break; }
         if (first == null) return null;
-        int firstWord = first!.Value;
+        int firstWord = first.Value;
         if (fresh.Any(x => t[x].Kind == TokenKind.Word && t[x].Key is "сколько" or "какой"))
             return null;
         int? second = fresh.Count > 1 && t[fresh[1]].Kind == TokenKind.Word

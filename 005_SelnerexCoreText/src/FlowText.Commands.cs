@@ -22,14 +22,13 @@ internal sealed partial class FlowText
         if (MayBeVerb(t[x].Key)) return false;
 
         // walk back to the start of the sentence, at most four words
-        int lo = x; int n = 1; int l;
+        int lo = x; int n = 1;
         while (WordBefore(lo) is { } below)
         {
-            l = below;
             // n counts x itself, so at most three words may precede it in its sentence; a longer
             // run means x is not the subject.
             if (++n > 4) return false;
-            lo = l;
+            lo = below;
         }
         if (!SentenceStart(lo)) return false;
         // Every word before x must be Cyrillic and a determiner or adjective. The only exception
@@ -379,29 +378,29 @@ internal sealed partial class FlowText
                 if (TakenBack(a) is not { } back) return false;
                 // True when the token before the command does not end a sentence, so the command
                 // interrupts an open sentence.
-                var @punct = !t[e].IsTerminal;
+                var punct = !t[e].IsTerminal;
 
                 var correction = Correction(b);
                 if (correction is { } said && RequestTail.Contains(t[said.First].Key)) return false;
 
                 // A phrase that needs more must follow an open sentence and have a correction after it.
-                if (c.NeedsMore && (!@punct || correction is null)) return false;
+                if (c.NeedsMore && (!punct || correction is null)) return false;
 
                 // A request needs what follows it to restart what it takes back.
                 if (c.Request)
                 {
                     // After a closed question a request is never accepted.
-                    if (!@punct && t[e].Key == "?") return false;
+                    if (!punct && t[e].Key == "?") return false;
                     // A correction is preferred. When the sentence before is closed, the next
                     // sentence stands in for it.
-                    var next = correction ?? (!@punct ? NextSentence(b) : null);
+                    var next = correction ?? (!punct ? NextSentence(b) : null);
                     if (next is { } nx)
                     {
                         if (RequestTail.Contains(t[nx.First].Key)) return false;
-                        if (Restart(back, nx, @punct) is null)
+                        if (Restart(back, nx, punct) is null)
                             return false;
                     }
-                    else if (@punct) return false;
+                    else if (punct) return false;
                 }
 
                 // Something must be left outside the range taken back.
@@ -489,8 +488,7 @@ internal sealed partial class FlowText
         for (int k = s.Lo; k < s.Hi; k++)
             if (k > s.First && BareCommand(k)) { clearer = k; break; }
         if (clearer is not { } cut) return s;
-        int cut2 = cut;
-        while (cut2 > s.First && (t[cut2 - 1].Kind == TokenKind.Space || BarePause(cut2 - 1))) cut2--;
-        return new Span(s.Lo, cut2, s.First);
+        while (cut > s.First && (t[cut - 1].Kind == TokenKind.Space || BarePause(cut - 1))) cut--;
+        return new Span(s.Lo, cut, s.First);
     }
 }

@@ -88,7 +88,7 @@ partial class FlowText
       {
         // The command words stay, and the scan resumes after them.
         if (TakenBack(a) is not { } r) return b + 1; // nothing to take back
-        var target = BacktrackRange(a, b, r, c.Request!);
+        var target = BacktrackRange(a, b, r, c.Request);
         var word = t[target.Lo];
         // Read before removal. A word after an opening bracket or quote also passes its capital
         // on.
@@ -147,8 +147,7 @@ partial class FlowText
   // True when the filler ending at `b` is followed by narration.
   private bool NarrativeAfter(int b)
   {
-    var n = Next(b);
-    if (n is { } f && t[f].IsSoft && WordAfter(f) is { } word
+    if (Next(b) is { } f && t[f].IsSoft && WordAfter(f) is { } word
         && Narrators.Contains(t[word].Key)
         && WordsToSentenceEnd(word, 4) >= 4)
       return true;
@@ -165,7 +164,7 @@ partial class FlowText
       {
         if (Next(end) is not { } n) return null;
         // After a non-soft mark, only a word counts. A following mark gives null.
-        if (!t[n].IsSoft) return (int?)(t[n].Kind == TokenKind.Word ? n : null);
+        if (!t[n].IsSoft) return t[n].Kind == TokenKind.Word ? n : null;
         return WordAfter(n);
       }
     return null;

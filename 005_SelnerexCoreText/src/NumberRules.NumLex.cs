@@ -67,7 +67,7 @@ internal static class NumLex
     {
         switch (v)
         {
-            case >= (int)'A' and <= (int)'Z':
+            case >= 'A' and <= 'Z':
                 sb.Append((char)(v + 32));
                 break;
             case >= 0x0410 and <= 0x042F: // А–Я

@@ -772,7 +772,7 @@ public static class WhisperHallucinations
                 {
                     var last = char.IsLowSurrogate(part[part.Length - 1]) && part.Length > 1
                         ? char.ConvertToUtf32(part[part.Length - 2], part[part.Length - 1])
-                        : (int)part[part.Length - 1];
+                        : part[part.Length - 1];
                     if (Chars.IsWhiteSpaceScalar(last) || (last <= 0xFFFF && ",;:-–—«\"“(".Contains((char)last)))
                     {
                         part = Chars.DropLast(part, 1);
