@@ -42,7 +42,7 @@ public sealed class AutomaticWordCorrection
         // At most 200 rules, and none whose trigger is already taken.
         if (
             pair is not null
-            && edited.Count < 200
+            && edited.Count < TextSettings.MaxReplacements
             && !edited.Any(
                 r => SameTrigger(r.From, pair.From)
             )

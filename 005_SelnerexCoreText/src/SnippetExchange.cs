@@ -222,7 +222,7 @@ public sealed class SnippetImport
         seen = new HashSet<string>(existing.Select(s => global::Selnerex.Core.Text.Snippets.Key(s.Trigger)));
         // Only the remainder of the 200 limit is offered, and it never goes below zero. With 185
         // saved, 15 fit; with 210 saved, none do.
-        room = Math.Max(0, 200 - existing.Count);
+        room = Math.Max(0, TextSettings.MaxSnippets - existing.Count);
     }
 
     /// <summary>
@@ -237,9 +237,9 @@ public sealed class SnippetImport
         // trimming but measured for length as given, so 4001 characters including padding is
         // LongText. The first rule that fails is the one reported.
         if (global::Selnerex.Core.Text.Snippets.Key(t).Length == 0) return Problem.EmptyTrigger;
-        if (Chars.Count(t) > 60) return Problem.LongTrigger;
+        if (Chars.Count(t) > TextSettings.MaxSnippetTriggerLength) return Problem.LongTrigger;
         if (Chars.Trim(text).Length == 0) return Problem.EmptyText;
-        if (Chars.Count(text) > 4000) return Problem.LongText;
+        if (Chars.Count(text) > TextSettings.MaxSnippetTextLength) return Problem.LongText;
         return null;
     }
 

@@ -11,7 +11,7 @@ public static class SpeechPrep
     /// <summary>
     /// 24 dB as a factor, about 15.85, which keeps it in step with MaxGainDb.
     /// </summary>
-    internal static readonly float MaxGain = (float)Math.Pow(10.0, 24 / 20.0);
+    internal static readonly float MaxGain = (float)Math.Pow(10.0, MaxGainDb / 20.0);
     private static float Max(float x, float y) => y >= x ? y : x;
     private static float Min(float x, float y) => y < x ? y : x;
     public const double FloorPercentile = 0.05;

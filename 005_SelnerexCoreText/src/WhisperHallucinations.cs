@@ -721,7 +721,7 @@ public static class WhisperHallucinations
                 }
                 // A comma, semicolon or colon in the chunk, or more than eight words with letters
                 // from label to end, is read as prose, not a credit.
-                if (chunk.IndexOfAny([',', ';', ':']) >= 0 || uppercased > 8)
+                if (chunk.IndexOfAny([',', ';', ':']) >= 0 || uppercased > MaxTokenCreditWords)
                 {
                     return null;
                 }

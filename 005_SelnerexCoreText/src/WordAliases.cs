@@ -20,7 +20,7 @@ public static class WordAliases
         if (
             to.Length == 0
             || form.Length == 0
-            || Chars.Count(form) > 64
+            || Chars.Count(form) > TextSettings.MaxWordLength
             || !Chars.Of(form).Any(Chars.IsLetter)
             || Folded(form) == Folded(to)
         )
