@@ -711,17 +711,17 @@ public static class WhisperHallucinations
                     }
                 }
                 var chunk = body[labelStart..(token.Start + token.Length)];
-                var uppercased = 0;
+                var lettered = 0;
                 for (var i = label; i <= end; i++)
                 {
                     if (HasLetters(Word(i)))
                     {
-                        uppercased++;
+                        lettered++;
                     }
                 }
                 // A comma, semicolon or colon in the chunk, or more than eight words with letters
                 // from label to end, is read as prose, not a credit.
-                if (chunk.IndexOfAny([',', ';', ':']) >= 0 || uppercased > MaxTokenCreditWords)
+                if (chunk.IndexOfAny([',', ';', ':']) >= 0 || lettered > MaxTokenCreditWords)
                 {
                     return null;
                 }
