@@ -20,7 +20,7 @@ public abstract record PillMark
     public sealed record Symbol(PillSymbol Glyph, PillTone Tone) : PillMark;
 }
 
-// Older forms of types that PillTypes.cs, PillPoint.cs, PillMath.cs, PillGeometry.2.cs, PillStage.cs and
+// Older forms of types that PillTypes.cs, PillPoint.cs, PillMath.cs, PillScreen.Placement.cs, PillStage.cs and
 // PillShapeTarget.cs hold in full; they stay out of the build, PillMark above is built.
 #if PILL_OLDER_FORMS
 public enum PillSymbol { Warning, Lock, Key, MagicWand }
