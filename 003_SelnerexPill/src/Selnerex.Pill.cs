@@ -20,74 +20,74 @@ public abstract record PillTextPart
 
 public sealed record PillSpec : IEquatable<PillSpec>
 {
-    private readonly PillStateKind cj;
+    private readonly PillStateKind kind;
     public required PillStateKind Kind
     {
-        get => cj;
-        init => cj = value;
+        get => kind;
+        init => kind = value;
     }
 
-    private readonly string ck;
+    private readonly string key;
     public required string Key
     {
-        get => ck;
-        init => ck = value;
+        get => key;
+        init => key = value;
     }
 
-    private readonly PillMark cl;
+    private readonly PillMark mark;
     public required PillMark Mark
     {
-        get => cl;
-        init => cl = value;
+        get => mark;
+        init => mark = value;
     }
 
-    private readonly PillTextPart cm;
+    private readonly PillTextPart text;
     public required PillTextPart Text
     {
-        get => cm;
-        init => cm = value;
+        get => text;
+        init => text = value;
     }
 
-    private readonly string? cn;
+    private readonly string? timer;
     public string? Timer
     {
-        get => cn;
-        init => cn = value;
+        get => timer;
+        init => timer = value;
     }
 
-    private readonly string? co;
+    private readonly string? stopLabel;
     public string? StopLabel
     {
-        get => co;
-        init => co = value;
+        get => stopLabel;
+        init => stopLabel = value;
     }
 
-    private readonly double cp;
+    private readonly double width;
     public required double Width
     {
-        get => cp;
-        init => cp = value;
+        get => width;
+        init => width = value;
     }
 
-    private readonly double cq;
+    private readonly double timerWidth;
     public double TimerWidth
     {
-        get => cq;
-        init => cq = value;
+        get => timerWidth;
+        init => timerWidth = value;
     }
 
-    private readonly string? cr;
+    private readonly string? announcement;
     public string? Announcement
     {
-        get => cr;
-        init => cr = value;
+        get => announcement;
+        init => announcement = value;
     }
 
-    private readonly string cs;
+    private readonly string accessibleName;
     public required string AccessibleName
     {
-        get => cs;
-        init => cs = value;
+        get => accessibleName;
+        init => accessibleName = value;
     }
 
     public bool HasStop
