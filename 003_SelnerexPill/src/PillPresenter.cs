@@ -396,8 +396,8 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
             target = PillStage.Pill(spec.Width);
         // Without a chosen screen, use the pointer's.
         screen ??= PointerScreen();
-        bool rm = driver.ReduceMotion;
-        scene.ReduceMotion = rm;
+        bool reduceMotion = driver.ReduceMotion;
+        scene.ReduceMotion = reduceMotion;
 
         // A visible step brings the window on screen first.
         if (step.Opacity > 0 && !driver.IsVisible)
@@ -408,10 +408,10 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
 
         stage = target;
         scene.SetAlign(CurrentAlign);
-        scene.Move(TargetOf(target), rm ? null : PillAnim.From(step.Spring));
-        scene.SetOpacity(step.Opacity, rm ? null : PillAnim.From(step.Fade));
+        scene.Move(TargetOf(target), reduceMotion ? null : PillAnim.From(step.Spring));
+        scene.SetOpacity(step.Opacity, reduceMotion ? null : PillAnim.From(step.Fade));
         // Reduced motion always shows full scale, whatever the step asks.
-        scene.SetScale(rm ? 1.0 : step.Scale, rm ? null : PillAnim.From(step.ScaleSpring));
+        scene.SetScale(reduceMotion ? 1.0 : step.Scale, reduceMotion ? null : PillAnim.From(step.ScaleSpring));
 
         switch (step.ContentChange)
         {
@@ -419,17 +419,17 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
             // State content is shown only while a spec exists. A step left over from an older show
             // does nothing after the pill was hidden.
             case PillStepContent.State s when spec is { } sp:
-                scene.ShowContent(new PillLayerKind.State(sp), rm ? 0 : s.Delay);
+                scene.ShowContent(new PillLayerKind.State(sp), reduceMotion ? 0 : s.Delay);
                 break;
             case PillStepContent.Hover h:
-                scene.ShowContent(HoverContent(spot), rm ? 0 : h.Delay);
+                scene.ShowContent(HoverContent(spot), reduceMotion ? 0 : h.Delay);
                 break;
         }
 
         // Once hidden, the window is ordered out after the step ends, unless a
         // later run got there first.
         if (target.Kind == PillStageKind.None)
-            OrderOutLater(rm ? 0 : PillTimeline.Duration(new[] { step }) - step.At);
+            OrderOutLater(reduceMotion ? 0 : PillTimeline.Duration(new[] { step }) - step.At);
 
         UpdateDecor();
         UpdateMouse();
@@ -573,16 +573,16 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         // Turning the idle bar off cancels a live drag.
         if (!showsIdleBar && isDragging) EndDrag(cancelled: true);
         if (state is not PillState.Hidden) return;
-        bool rm = driver.ReduceMotion;
+        bool reduceMotion = driver.ReduceMotion;
         switch (stage.Kind)
         {
             // Drop, None and Bar/Hover are each handled; other stages keep their current form.
             case PillStageKind.Drop:
                 // A dropped mark goes to the resting form the setting asks for.
-                Run(PillTimeline.Hide(showsIdleBar, rm));
+                Run(PillTimeline.Hide(showsIdleBar, reduceMotion));
                 break;
             case PillStageKind.None:
-                if (showsIdleBar) Run(PillTimeline.IdleBar(true, rm));
+                if (showsIdleBar) Run(PillTimeline.IdleBar(true, reduceMotion));
                 break;
             case PillStageKind.Bar or PillStageKind.Hover:
                 // The idle bar is turned off: drop the hover and fade the bar out.
@@ -591,7 +591,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
                     CancelHoverTimers();
                     hovering = false;
                     if (driver.IsMenuOpen) driver.CloseMenu();
-                    Run(PillTimeline.IdleBar(false, rm));
+                    Run(PillTimeline.IdleBar(false, reduceMotion));
                 }
                 break;
         }
@@ -909,8 +909,8 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         stage = PillStage.Hover;
         EnterOverlay();
 
-        bool rm = driver.ReduceMotion;
-        scene.ReduceMotion = rm;
+        bool reduceMotion = driver.ReduceMotion;
+        scene.ReduceMotion = reduceMotion;
         scene.SetGhosts(PillGeometry.Ghosts(scr).Select(g => new PillGhost(g.Item1, g.Item2)));
         // No previous spot yet, so the first pick has no pull toward any spot.
         var near = Nearest(p, null);
@@ -919,11 +919,11 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         scene.SetAlign(PillContentAlign.Centered);
         scene.SetGrab(drag.Grab);
         scene.Follow(DragAnchor(p, near));
-        scene.Reshape(PillGeometry.LiftedSize(near), rm ? null : new PillAnim.Spring(PillMetrics.Lift));
-        scene.SetScale(rm ? 1.0 : 1.05, rm ? null : new PillAnim.Spring(PillMetrics.Lift));
-        scene.SetLift(1.0, rm ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.Reshape(PillGeometry.LiftedSize(near), reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.SetScale(reduceMotion ? 1.0 : 1.05, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.SetLift(1.0, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
         scene.SetOpacity(1.0, null);
-        ShowRestContent(near, rm);
+        ShowRestContent(near, reduceMotion);
         scene.SetHot(near, false);
         scene.ShowGhosts(true);
         UpdateDecor();
@@ -945,9 +945,9 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
             // happen only when the size differs.
             if (previous != liftedNow)
             {
-                bool rm = driver.ReduceMotion;
-                scene.Reshape(liftedNow, rm ? null : new PillAnim.Spring(PillMetrics.Morph));
-                ShowRestContent(near, rm);
+                bool reduceMotion = driver.ReduceMotion;
+                scene.Reshape(liftedNow, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Morph));
+                ShowRestContent(near, reduceMotion);
             }
         }
         scene.Follow(DragAnchor(p, near));
@@ -971,14 +971,14 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         stage = PillStage.Hover;
         hovering = true;
 
-        bool rm = driver.ReduceMotion;
-        scene.ReduceMotion = rm;
+        bool reduceMotion = driver.ReduceMotion;
+        scene.ReduceMotion = reduceMotion;
         scene.SetAlign(CurrentAlign);
-        scene.Move(TargetOf(PillStage.Hover), rm ? null : new PillAnim.Spring(PillMetrics.Snap));
-        scene.SetScale(1.0, rm ? null : new PillAnim.Spring(PillMetrics.Lift));
-        scene.SetLift(0.0, rm ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.Move(TargetOf(PillStage.Hover), reduceMotion ? null : new PillAnim.Spring(PillMetrics.Snap));
+        scene.SetScale(1.0, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.SetLift(0.0, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
         // The resting content for the spot the drag settled on.
-        ShowRestContent(settled, rm);
+        ShowRestContent(settled, reduceMotion);
         scene.ShowGhosts(false);
         // The overlay window is left only after the snap spring settles, so the spring is not
         // clipped by the small window.
@@ -990,8 +990,8 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         if (moved) OnSpotChanged?.Invoke(settled);
     }
 
-    private void ShowRestContent(PillSpot? at, bool rm) =>
-        scene.ShowRest(HoverContent(at), rm ? 0 : 0.04);
+    private void ShowRestContent(PillSpot? at, bool reduceMotion) =>
+        scene.ShowRest(HoverContent(at), reduceMotion ? 0 : 0.04);
 
     /// <summary>The point the body is anchored at while dragged: the grab point of
     /// the dragged frame, which is kept within the screen.</summary>
