@@ -196,7 +196,7 @@ public sealed class AppHost : IHostServices
 		main = new MainWindow(bridge);
 		onboarding = new OnboardingWindow(bridge);
 		plans = new PageWindow("plans", "plans", bridge, 720, 640, 600, 520, resizable: true);
-		plans.Closed2 += () => cloud.CancelBilling("plans");
+		plans.Hidden += () => cloud.CancelBilling("plans");
 		PageWindow.BecameActive += () => { accounts.BecameActive(); updates.OnFocus(); };
 		Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, _) => ui.BeginInvoke(ThemeChanged);
 		tray = new WinForms.NotifyIcon { Icon = AppIcon.TrayIcon(), Text = "Selnerex", Visible = true };

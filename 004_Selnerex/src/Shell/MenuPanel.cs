@@ -16,7 +16,7 @@ using Drawing = System.Drawing;
 public sealed class MenuPanel : Window
 {
     public const double MenuWidth = 300;
-    public const double MinHeight2 = 120;
+    public const double MenuMinHeight = 120;
     readonly Bridge.Bridge bridge;
     /// <summary>
     /// In physical pixels. Place and Resize turn it into a screen and a position.
@@ -145,8 +145,8 @@ public sealed class MenuPanel : Window
         var scale = dpi.DpiScaleX > 0 ? dpi.DpiScaleX : 1;
         // The limit is in device-independent units, never below 120. For example, a 1040 px work
         // area at 1.25 gives 832 - 24 = 808.
-        var limit = Math.Max(MinHeight2, screen.WorkingArea.Height / scale - 24);
-        var clamped = Math.Min(Math.Max(Math.Ceiling(height), MinHeight2), limit);
+        var limit = Math.Max(MenuMinHeight, screen.WorkingArea.Height / scale - 24);
+        var clamped = Math.Min(Math.Max(Math.Ceiling(height), MenuMinHeight), limit);
         // A change under half a unit is ignored, so repeated reports of the same height do not
         // re-place the menu.
         if (Math.Abs(Height - clamped) < 0.5) return;

@@ -77,7 +77,7 @@ public sealed class PageView : Border
         CoreWebView2 instance;
         try
         {
-            env = WebHost.Environment2();
+            env = WebHost.SharedEnvironment();
             await control.EnsureCoreWebView2Async(await env);
             instance = control.CoreWebView2;
             await SetUpAsync(instance);

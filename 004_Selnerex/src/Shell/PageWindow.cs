@@ -30,7 +30,7 @@ public class PageWindow : Window
     /// Raised when the window hides. Window.Closed does not fire then, because the close is
     /// cancelled.
     /// </summary>
-    public event Action? Closed2;
+    public event Action? Hidden;
 
     public PageView Page { get; }
 
@@ -148,7 +148,7 @@ public class PageWindow : Window
             e.Cancel = true;            // closing hides: the page stays attached
             Hide();
             bridge.Send(Bridge.Bridge.Event("hidden"), Page.Role);
-            Closed2?.Invoke();
+            Hidden?.Invoke();
         }
         // The base runs in both cases and sees Cancel set when closing only hides.
         base.OnClosing(e);

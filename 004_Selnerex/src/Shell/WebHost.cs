@@ -33,7 +33,7 @@ public static class WebHost
         catch (WebView2RuntimeNotFoundException) { return null; }
     }
 
-    public static System.Threading.Tasks.Task<CoreWebView2Environment> Environment2()
+    public static System.Threading.Tasks.Task<CoreWebView2Environment> SharedEnvironment()
     {
         // Every view shares one environment task; a faulted or canceled one is dropped so the next
         // call creates another.
