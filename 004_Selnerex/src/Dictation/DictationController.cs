@@ -667,14 +667,14 @@ public sealed class DictationController
             Inserted = inserted, Mode = mode, Original = original,
             Seconds = mode == "edit" ? null : Math.Round(clip.Seconds, 2),
         };
-        var wpm = WordCount.Of(clean);
+        var words = WordCount.Of(clean);
         var diag = new JsonObject
         {
             ["text"] = clean, ["raw"] = raw, ["ms"] = releaseMs, ["offline"] = source == "local",
         };
         // Only for clips of at least 1 s. For example, 30 words in 12 s gives round(30 / 0.2) =
         // 150.
-        if (clip.Seconds >= 1) diag["wordsPerMinute"] = (int)Math.Round(wpm / (clip.Seconds / 60));
+        if (clip.Seconds >= 1) diag["wordsPerMinute"] = (int)Math.Round(words / (clip.Seconds / 60));
         Dictated?.Invoke(item, diag);
 
         // A restored clip never raises KeepRecording.
