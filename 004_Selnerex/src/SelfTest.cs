@@ -160,7 +160,7 @@ public static class Paths
     /// here, the reinstallable download, and when it was last seen outside a game — the server's
     /// rollout brake reads it through the device-bound report endpoint.
     public static string InstallState => Path.Combine(Root, "install.json");
-    /// Downloaded update payloads (item 095): `…/Updates/{version}-{feed}/` holds the installer
+    /// Downloaded update payloads: `…/Updates/{version}-{feed}/` holds the installer
     /// plus its verified tar. Nothing but what the updater hashed gets here.
     public static string Updates => Path.Combine(Root, "Updates");
 }

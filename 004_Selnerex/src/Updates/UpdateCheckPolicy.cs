@@ -1,8 +1,8 @@
 namespace Selnerex.Updates;
 
 /// The timing half of update discovery: when polling is due, how long a failing run backs off,
-/// and when focus may trigger a check. Mirrors the `OnTick` rules of `WindowsUpdateEngine`
-/// (item 072). Pure state behind an injected clock (ms since process start) — the host's
+/// and when focus may trigger a check. Mirrors the `OnTick` rules of `WindowsUpdateEngine`.
+/// Pure state behind an injected clock (ms since process start) — the host's
 /// `OnTick` calls `UntilDue`/`Started`/`Finished` and answers in the engine's own events.
 /// The server half is `worker/cloud/src/update.js` (the recorded windows decide that contract).
 public sealed class UpdateCheckPolicy(Func<TimeSpan> clock)

@@ -1,9 +1,9 @@
 namespace Selnerex.Updates;
 
-/// A stored feed body plus the validators that authenticate it (item 083). A 304 means the
+/// A stored feed body plus the validators that authenticate it. A 304 means the
 /// server vouches for `Feed` bytes — so those exact bytes must be present. A cache that cannot
 /// re-verify degrades to an honest check, never to serving unchecked content.
-/// Wire contract: ItemsTests.080 ("Cached feed revalidates"), the macOS `UpdateFeedCache`, and
+/// Wire contract: the macOS `UpdateFeedCache` and
 /// `worker/cloud/src/update.js`. Pure state + pure decisions; the host owns transport and disk.
 public sealed record UpdateFeedCache(string? ETag, string? LastModified, string Feed)
 {
@@ -12,7 +12,7 @@ public sealed record UpdateFeedCache(string? ETag, string? LastModified, string 
     private const int MaxFeedBytes = 65_536;
     private const long CacheFileBytes = 458_752;
 
-    public void Apply(HttpRequestMessage request)  // item 080: conditional revalidation
+    public void Apply(HttpRequestMessage request)  // conditional revalidation
     {
         // The stored tag is sent verbatim, including its quotes or weak prefix, because header
         // validation is skipped.
