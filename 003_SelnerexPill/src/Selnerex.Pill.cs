@@ -115,12 +115,12 @@ public sealed record PillSpec : IEquatable<PillSpec>
             // Space left for live words: 14 lead pad, the mark, and a 10 gap, then the timer plus
             // its 10 gap if present, then 48 with a stop button or 18 without. A 340-wide spec
             // with a Dots mark, no timer and no stop leaves 340 - 65 = 275.
-            var overhead = 14.0
+            var overhead = PillLayout.PadLead
                 + MarkWidth(Mark)
-                + 10.0;
+                + PillLayout.Gap;
             if (Timer is not null)
-                overhead += TimerWidth + 10.0;
-            overhead += HasStop ? 48d : 18.0;
+                overhead += TimerWidth + PillLayout.Gap;
+            overhead += HasStop ? 48d : PillLayout.PadTrail;
             // Clamped so a crowded pill reports zero rather than a negative width.
             return Math.Max(0, Width - overhead);
         }
@@ -157,7 +157,7 @@ public sealed record PillSpec : IEquatable<PillSpec>
                     Key = "listening",
                     Mark = new PillMark.Bars(),
                     Text = new PillTextPart.Live(l.LiveText ?? "", text.Listening),
-                    Width = 340.0,
+                    Width = PillLayout.ListeningWidth,
                     AccessibleName = text.Listening,
                 };
             // Must stay above the general HandsFree case; a HandsFree with Left set would
@@ -171,9 +171,9 @@ public sealed record PillSpec : IEquatable<PillSpec>
                 var timerW = PillLayout.TimerWidth(measure);
                 // Sums the same pieces LabelWidth does, plus the measured timer and 48 for the
                 // stop button in place of the 18 trailing pad.
-                var width = 14.0 + MarkWidth(mark) + 10.0 + timerW + 10.0;
-                width += measure.Width(text.HandsFreeLeft, 13.5, 600, false);
-                width += 8.0 + measure.Width(text.HandsFreeEnds, 13.5, 500, false);
+                var width = PillLayout.PadLead + MarkWidth(mark) + PillLayout.Gap + timerW + PillLayout.Gap;
+                width += measure.Width(text.HandsFreeLeft, PillLayout.TextSize, PillLayout.TitleWeight, false);
+                width += PillLayout.DetailGap + measure.Width(text.HandsFreeEnds, PillLayout.TextSize, PillLayout.DetailWeight, false);
                 width += 48.0;
                 return new PillSpec
                 {
@@ -201,7 +201,7 @@ public sealed record PillSpec : IEquatable<PillSpec>
                     Timer = timer,
                     TimerWidth = PillLayout.TimerWidth(measure),
                     StopLabel = text.Stop,
-                    Width = 380.0,
+                    Width = PillLayout.HandsFreeWidth,
                     AccessibleName = text.HandsFree + ", " + timer,
                 };
             }
@@ -277,8 +277,8 @@ public sealed record PillSpec : IEquatable<PillSpec>
         {
             PillMark.Bars => PillBars.Width,
             PillMark.Dots => 23,
-            PillMark.Recording => 16,
-            _ => 24,
+            PillMark.Recording => PillLayout.RecHalo,
+            _ => PillLayout.DiscSize,
         };
 
     /// <summary>
@@ -287,12 +287,12 @@ public sealed record PillSpec : IEquatable<PillSpec>
     /// </summary>
     public static double LabelWidth(PillMark mark, string title, string? detail, IPillTextMeasurer measure)
     {
-        var width = 14.0 + MarkWidth(mark) + 10.0;
-        width += measure.Width(title, 13.5, 600, false);
+        var width = PillLayout.PadLead + MarkWidth(mark) + PillLayout.Gap;
+        width += measure.Width(title, PillLayout.TextSize, PillLayout.TitleWeight, false);
         // The 8 gap is added only when a detail will be shown.
         if (!string.IsNullOrEmpty(detail))
-            width += 8.0 + measure.Width(detail, 13.5, 500, false);
-        width += 18.0;
+            width += PillLayout.DetailGap + measure.Width(detail, PillLayout.TextSize, PillLayout.DetailWeight, false);
+        width += PillLayout.PadTrail;
         return PillLayout.PillWidth(width);
     }
 }
