@@ -117,10 +117,10 @@ internal static class PillPaint
         double midY = box.Top + 22;
         // Centres the line box in that band. Each text is then placed so its own baseline lands
         // here.
-        double textBaseline = box.Top + (44 - line.Height) / 2 + line.Baseline;
+        double textBaseline = box.Top + (PillLayout.Height - line.Height) / 2 + line.Baseline;
 
         double markWidth = PillSpec.MarkWidth(spec.Mark);
-        double rightInset = spec.HasStop ? 48 : 18;
+        double rightInset = spec.HasStop ? 48 : PillLayout.PadTrail;
 
         double x;
         double? remaining = null;
@@ -135,19 +135,19 @@ internal static class PillPaint
             title = label.Title;
             detail = string.IsNullOrEmpty(label.Detail) ? null : label.Detail;
             detailIsAccent = label.AccentDetail;
-            titleWidth = PillFonts.Width(title, 13.5, 600);
-            detailWidth = detail is null ? 0 : PillFonts.Width(detail, 13.5, 500);
+            titleWidth = PillFonts.Width(title, PillLayout.TextSize, PillLayout.TitleWeight);
+            detailWidth = detail is null ? 0 : PillFonts.Width(detail, PillLayout.TextSize, PillLayout.DetailWeight);
 
             // Left pad 14, mark, gap 10, optional timer plus 10, title, optional 8 plus detail,
             // and the right inset. The inset is 48 with a stop button and 18 without.
-            double total = 14 + markWidth + 10
-                + (spec.Timer is not null ? spec.TimerWidth + 10 : 0)
+            double total = PillLayout.PadLead + markWidth + PillLayout.Gap
+                + (spec.Timer is not null ? spec.TimerWidth + PillLayout.Gap : 0)
                 + titleWidth
-                + (detail is null ? 0 : 8 + detailWidth)
+                + (detail is null ? 0 : PillLayout.DetailGap + detailWidth)
                 + rightInset;
 
             // Centred when everything fits, otherwise pinned at the left pad.
-            x = box.Left + Math.Max(0, (box.Width - total) / 2) + 14;
+            x = box.Left + Math.Max(0, (box.Width - total) / 2) + PillLayout.PadLead;
             // Only the detail absorbs overflow. A 300 box with a 330 total takes 30 off the detail
             // width.
             if (total > box.Width && detail is not null)
@@ -155,19 +155,19 @@ internal static class PillPaint
         }
         else
         {
-            x = box.Left + 14;
+            x = box.Left + PillLayout.PadLead;
             remaining = spec.LiveWidth;
         }
 
         DrawMark(dc, spec.Mark, x, midY, levels, time, animateDots);
-        x += markWidth + 10;
+        x += markWidth + PillLayout.Gap;
 
         // --- Timer ---
         if (spec.Timer is { } timerText)
         {
-            var timer = PillFonts.Text(timerText, 13.5, 600, Brush(PillPalette.Foreground));
+            var timer = PillFonts.Text(timerText, PillLayout.TextSize, PillLayout.TitleWeight, Brush(PillPalette.Foreground));
             dc.DrawText(timer, new Point(x, textBaseline - timer.Baseline));
-            x += spec.TimerWidth + 10;
+            x += spec.TimerWidth + PillLayout.Gap;
         }
 
         // --- Text ---
@@ -177,15 +177,15 @@ internal static class PillPaint
         }
         else if (title is not null)
         {
-            var t = PillFonts.Text(title, 13.5, 600, Brush(PillPalette.Foreground));
+            var t = PillFonts.Text(title, PillLayout.TextSize, PillLayout.TitleWeight, Brush(PillPalette.Foreground));
             dc.DrawText(t, new Point(x, textBaseline - t.Baseline));
             x += titleWidth;
 
             // Truncated against the leftover room.
             if (detail is not null && detailWidth >= 12)
             {
-                x += 8;
-                var cap = PillFonts.Text(detail, 13.5, 500,
+                x += PillLayout.DetailGap;
+                var cap = PillFonts.Text(detail, PillLayout.TextSize, PillLayout.DetailWeight,
                                          Brush(detailIsAccent ? PillPalette.Accent : PillPalette.Muted));
                 // The half-unit slack keeps measurement rounding from trimming text that fits.
                 if (cap.WidthIncludingTrailingWhitespace > detailWidth + 0.5)
@@ -203,14 +203,14 @@ internal static class PillPaint
         {
             // A 32-unit stop hit area, 6 from the right edge and centred on the band. The disc
             // inside has radius 14.
-            var stop = new Rect(box.Right - 6 - 32, midY - 16, 32, 32);
+            var stop = new Rect(box.Right - PillLayout.PadStop - PillLayout.StopHit, midY - 16, PillLayout.StopHit, PillLayout.StopHit);
             var centre = new Point(stop.X + stop.Width / 2, stop.Y + stop.Height / 2);
             dc.DrawEllipse(Brush(stopPressed ? PillPalette.DangerTint : PillPalette.NeutralDisc),
                            null, centre, 14, 14);
-            var square = new Rect(centre.X - 5, centre.Y - 5, 10, 10);
+            var square = new Rect(centre.X - 5, centre.Y - 5, PillLayout.StopGlyph, PillLayout.StopGlyph);
             dc.DrawRoundedRectangle(
                 Brush(stopPressed ? PillPalette.Danger : PillPalette.Foreground),
-                null, square, 4, 4);
+                null, square, PillLayout.StopGlyphRadius, PillLayout.StopGlyphRadius);
         }
     }
 
@@ -231,13 +231,13 @@ internal static class PillPaint
                     double left = x + i * 6;
                     double h = heights[i];
                     dc.DrawRoundedRectangle(brush, null,
-                        new Rect(left, midY - h / 2, 3, h), 1.5, 1.5);
+                        new Rect(left, midY - h / 2, PillBars.BarWidth, h), 1.5, 1.5);
                 }
                 break;
             }
 
             case PillMark.Dots:
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < PillLayout.DotCount; i++)
                 {
                     double opacity = animateDots
                         ? PillMotion.DotOpacity(i, time)
@@ -256,7 +256,7 @@ internal static class PillPaint
             {
                 var centre = new Point(x + 12, midY);
                 dc.DrawEllipse(Brush(PillPalette.Accent), null, centre, 12, 12);
-                PillIcons.Draw(dc, PillSymbol.Checkmark, centre, 12, Brush(PillPalette.OnAccent));
+                PillIcons.Draw(dc, PillSymbol.Checkmark, centre, PillLayout.SymbolSize, Brush(PillPalette.OnAccent));
                 break;
             }
 
@@ -272,7 +272,7 @@ internal static class PillPaint
             {
                 var centre = new Point(x + 12, midY);
                 dc.DrawEllipse(Brush(PillPalette.Disc(symbol.Tone)), null, centre, 12, 12);
-                PillIcons.Draw(dc, symbol.Glyph, centre, 12, Brush(PillPalette.Glyph(symbol.Tone)));
+                PillIcons.Draw(dc, symbol.Glyph, centre, PillLayout.SymbolSize, Brush(PillPalette.Glyph(symbol.Tone)));
                 break;
             }
         }
@@ -285,14 +285,14 @@ internal static class PillPaint
     private static void DrawLive(DrawingContext dc, string words, string placeholder,
                                  double x, double baseline, double width)
     {
-        var fit = PillLiveText.Fit(words, width, s => PillFonts.Width(s, 13.5, 500));
+        var fit = PillLiveText.Fit(words, width, s => PillFonts.Width(s, PillLayout.TextSize, PillLayout.LiveWeight));
         var (confirmed, hypothesis) = fit;
 
         // The placeholder is drawn only when there are neither confirmed nor hypothesis
         // words.
         if (confirmed.Length == 0 && hypothesis.Length == 0)
         {
-            var holder = PillFonts.Text(placeholder, 13.5, 500, Brush(PillPalette.Muted));
+            var holder = PillFonts.Text(placeholder, PillLayout.TextSize, PillLayout.LiveWeight, Brush(PillPalette.Muted));
             dc.DrawText(holder, new Point(x, baseline - holder.Baseline));
             return;
         }
@@ -301,13 +301,13 @@ internal static class PillPaint
         int confirmedUTF16Count = confirmed.Length;
 
         // Leading truncation, so the newest words stay visible.
-        if (width > 0 && PillFonts.Width(whole, 13.5, 500) > width)
+        if (width > 0 && PillFonts.Width(whole, PillLayout.TextSize, PillLayout.LiveWeight) > width)
         {
             int cut = 0;
             // Drops one leading character at a time and measures again. At least one character
             // always remains, so the result can still be wider than width.
             while (cut < whole.Length - 1
-                && PillFonts.Width("…" + whole[cut..], 13.5, 500) > width) cut++;
+                && PillFonts.Width("…" + whole[cut..], PillLayout.TextSize, PillLayout.LiveWeight) > width) cut++;
 
             // Drop the cut characters from the confirmed count, then add one so the ellipsis is
             // muted too. For example, 6 confirmed characters with cut 3 leave 3 plus the ellipsis,
@@ -316,7 +316,7 @@ internal static class PillPaint
             whole = "…" + whole[cut..];
         }
 
-        var text = PillFonts.Text(whole, 13.5, 500, Brush(PillPalette.Foreground));
+        var text = PillFonts.Text(whole, PillLayout.TextSize, PillLayout.LiveWeight, Brush(PillPalette.Foreground));
         // The Min keeps the muted run inside the string.
         if (confirmedUTF16Count > 0)
             text.SetForegroundBrush(Brush(PillPalette.Muted), 0,
@@ -347,23 +347,23 @@ internal static class PillPaint
         Capsule(dc, Brush(PillPalette.Background), null, frame);
         Edge(dc, frame, PillPalette.Edge, 1);
 
-        double leadWidth = PillFonts.Width(lead, 13.5, 500);
-        double keyWidth = PillFonts.Width(key, 12, 600);
+        double leadWidth = PillFonts.Width(lead, PillBubbleMetrics.TextSize, PillBubbleMetrics.TextWeight);
+        double keyWidth = PillFonts.Width(key, PillBubbleMetrics.KeySize, PillBubbleMetrics.KeyWeight);
         // Lead, a 6 gap, the key text and 12 of key-cap padding (6 per side), centred as one run.
-        double total = leadWidth + 6 + keyWidth + 12;
+        double total = leadWidth + PillBubbleMetrics.Gap + keyWidth + 12;
 
         double x = frame.X + (frame.Width - total) / 2;
         double centreY = frame.Y + frame.Height / 2;
 
-        var leadText = PillFonts.Text(lead, 13.5, 500, Brush(PillPalette.White));
+        var leadText = PillFonts.Text(lead, PillBubbleMetrics.TextSize, PillBubbleMetrics.TextWeight, Brush(PillPalette.White));
         dc.DrawText(leadText, new Point(x, centreY - leadText.Height / 2));
-        x += leadWidth + 6;
+        x += leadWidth + PillBubbleMetrics.Gap;
 
-        var keyCap = new Rect(x, centreY - 9, keyWidth + 12, 18);
-        dc.DrawRoundedRectangle(Brush(PillPalette.NeutralDisc), null, keyCap, 5, 5);
+        var keyCap = new Rect(x, centreY - 9, keyWidth + 12, PillBubbleMetrics.KeyHeight);
+        dc.DrawRoundedRectangle(Brush(PillPalette.NeutralDisc), null, keyCap, PillBubbleMetrics.KeyRadius, PillBubbleMetrics.KeyRadius);
 
-        var keyText = PillFonts.Text(key, 12, 600, Brush(PillPalette.Foreground));
-        dc.DrawText(keyText, new Point(x + 6, centreY - keyText.Height / 2));
+        var keyText = PillFonts.Text(key, PillBubbleMetrics.KeySize, PillBubbleMetrics.KeyWeight, Brush(PillPalette.Foreground));
+        dc.DrawText(keyText, new Point(x + PillBubbleMetrics.KeyPadding, centreY - keyText.Height / 2));
     }
 
     /// <summary>
