@@ -31,7 +31,7 @@ public static class PillGeometry
     /// Home box height of a centred spot: the 44pt hover, 8pt of air and
     /// the 36pt bubble beside it.
     /// </summary>
-    public static double CentreRestHeight => MicHoverSize.Height + 8 + 36;
+    public static double CentreRestHeight => MicHoverSize.Height + PillBubbleMetrics.GapToPill + PillBubbleMetrics.Height;
 
     /// <summary>True for the vertical edges.</summary>
     public static bool IsSide(PillSpot spot) => PillSpots.Row(spot) == PillRow.Middle;
@@ -56,7 +56,7 @@ public static class PillGeometry
     /// <summary>Inset from a work area's edge at rest.</summary>
     /// <remarks>Side spots keep 8pt from their edge; every other spot keeps 24pt.</remarks>
     public static double SideGap(PillSpot spot) =>
-        IsSide(spot) ? 8 : PillGeometry.MagnetHysteresis;
+        IsSide(spot) ? PillMetrics.SideSpotGap : PillGeometry.MagnetHysteresis;
 
     /// <summary>
     /// Columns inset by SideGap from the left or right edge, or centre. Rows sit 12pt below the
@@ -74,7 +74,7 @@ public static class PillGeometry
         {
             PillRow.Middle => v.MidY - size.Height / 2,
             PillRow.Bottom => v.Bottom - PillGeometry.MagnetHysteresis - size.Height,
-            _ => v.Top + 12,
+            _ => v.Top + PillMetrics.TopGap,
         }),
         size.Width, size.Height);
 
@@ -100,7 +100,7 @@ public static class PillGeometry
         // Example for Top on a 1440-wide area at the origin: anchored at (510, 12), 420 × 88.
         // After the 40pt inflate it becomes (470, −28), 500 × 168. The box can reach past the work
         // area.
-        var size = new PillSize(420, height);
+        var size = new PillSize(PillLayout.MaxWidth, height);
         return Anchored(size, spot, screen.WorkArea)
             .Inflate(PillGeometry.BoxMargin, PillGeometry.BoxMargin);
     }
@@ -229,8 +229,8 @@ public static class PillGeometry
     public static double BubbleWidth(string lead, string key, IPillTextMeasurer measure) =>
         Math.Ceiling(28
             + measure.Width(lead, PillLayout.TextSize, PillLayout.DetailWeight, false)
-            + 6 + 12
-            + measure.Width(key, 12, PillLayout.TitleWeight, false));
+            + PillBubbleMetrics.Gap + 12
+            + measure.Width(key, PillBubbleMetrics.KeySize, PillLayout.TitleWeight, false));
 
     /// <summary>Which side of the pill its bubble opens on: away from the nearest edge.</summary>
     public static PillBubblePlacement BubblePlacement(PillSpot spot) => PillSpots.Column(spot) switch
@@ -244,22 +244,22 @@ public static class PillGeometry
     public static PillRect BubbleFrame(PillRect hover, PillSpot spot, double width) => BubblePlacement(spot) switch
     {
         PillBubblePlacement.Above => new PillRect(
-            PillMath.Round(hover.MidX - width / 2), hover.Top - 8 - 36, width, 36),
+            PillMath.Round(hover.MidX - width / 2), hover.Top - PillBubbleMetrics.GapToPill - PillBubbleMetrics.Height, width, PillBubbleMetrics.Height),
         PillBubblePlacement.Below => new PillRect(
-            PillMath.Round(hover.MidX - width / 2), hover.Bottom + 8, width, 36),
+            PillMath.Round(hover.MidX - width / 2), hover.Bottom + PillBubbleMetrics.GapToPill, width, PillBubbleMetrics.Height),
         PillBubblePlacement.Right => new PillRect(
-            hover.Right + 8, PillMath.Round(hover.MidY - 18), width, 36),
+            hover.Right + PillBubbleMetrics.GapToPill, PillMath.Round(hover.MidY - 18), width, PillBubbleMetrics.Height),
         _ => new PillRect(
-            hover.Left - 8 - width, PillMath.Round(hover.MidY - 18), width, 36),
+            hover.Left - PillBubbleMetrics.GapToPill - width, PillMath.Round(hover.MidY - 18), width, PillBubbleMetrics.Height),
     };
 
     /// <summary>The offset a bubble slides in from, toward the pill.</summary>
     public static PillVector BubbleSlide(PillSpot spot) => BubblePlacement(spot) switch
     {
-        PillBubblePlacement.Above => new PillVector(0, 6),
-        PillBubblePlacement.Below => new PillVector(0, -6),
-        PillBubblePlacement.Right => new PillVector(-6, 0),
-        _ => new PillVector(6, 0),
+        PillBubblePlacement.Above => new PillVector(0, PillBubbleMetrics.Slide),
+        PillBubblePlacement.Below => new PillVector(0, -PillBubbleMetrics.Slide),
+        PillBubblePlacement.Right => new PillVector(-PillBubbleMetrics.Slide, 0),
+        _ => new PillVector(PillBubbleMetrics.Slide, 0),
     };
 
     /// <summary>
