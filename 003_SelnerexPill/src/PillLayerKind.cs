@@ -23,7 +23,7 @@ internal abstract record PillLayerKind
 
     public PillSize Size => this switch
     {
-        State s => new PillSize(s.Spec.Width, 44),
+        State s => new PillSize(s.Spec.Width, PillLayout.Height),
         Mic m => PillGeometry.MicHover(m.Upright),
         _ => PillGeometry.DropSize,
     };

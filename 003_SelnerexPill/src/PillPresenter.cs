@@ -624,7 +624,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
             || screen is null || !driver.IsVisible) return null;
         // 44 is the pill height used to lay out the content frame.
         return PillGeometry.StopRect(PillGeometry.ContentFrame(
-            new PillSize(spec.Width, 44), TargetOf(stage).Frame, CurrentAlign));
+            new PillSize(spec.Width, PillLayout.Height), TargetOf(stage).Frame, CurrentAlign));
     }
 
     /// <summary>Take the mouse only while the pointer is over the Stop button or the
@@ -728,7 +728,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
                 if (active is null) return false;
                 // 3 DIPs of slop. Moved is set even when no drag can begin, so a press that
                 // wandered never counts as a click.
-                if (!active.Moved && !active.Done && p.DistanceTo(active.Start) >= 3)
+                if (!active.Moved && !active.Done && p.DistanceTo(active.Start) >= PillGeometry.DragThreshold)
                 {
                     active.Moved = true;
                     if (isDragEnabled && CanRest) BeginDrag(active, p);
@@ -833,7 +833,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
     {
         dwellPending = true;
         int token = ++dwellToken;
-        driver.After(0.12, () =>
+        driver.After(PillTimeline.HoverDwell, () =>
         {
             if (disposed || dwellToken != token) return;
             dwellPending = false;
@@ -853,7 +853,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
     {
         gracePending = true;
         int token = ++graceToken;
-        driver.After(0.2, () =>
+        driver.After(PillTimeline.HoverGrace, () =>
         {
             if (disposed || graceToken != token) return;
             gracePending = false;
@@ -920,7 +920,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         scene.SetGrab(drag.Grab);
         scene.Follow(DragAnchor(p, near));
         scene.Reshape(PillGeometry.LiftedSize(near), reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
-        scene.SetScale(reduceMotion ? 1.0 : 1.05, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
+        scene.SetScale(reduceMotion ? 1.0 : PillGeometry.LiftScale, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
         scene.SetLift(1.0, reduceMotion ? null : new PillAnim.Spring(PillMetrics.Lift));
         scene.SetOpacity(1.0, null);
         ShowRestContent(near, reduceMotion);
@@ -991,7 +991,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
     }
 
     private void ShowRestContent(PillSpot? at, bool reduceMotion) =>
-        scene.ShowRest(HoverContent(at), reduceMotion ? 0 : 0.04);
+        scene.ShowRest(HoverContent(at), reduceMotion ? 0 : PillTimeline.HoverContentDelay);
 
     /// <summary>The point the body is anchored at while dragged: the grab point of
     /// the dragged frame, which is kept within the screen.</summary>
@@ -1011,7 +1011,7 @@ public sealed class PillPresenter : IPillPresenter, IDisposable
         var spots = scene.Ghosts.Select(g => (g.Spot, g.Target.Frame.Center)).ToArray();
         // The 24 DIP pull keeps the chosen spot from flickering when the body sits between two
         // ghosts.
-        return PillGeometry.NearestSpot(bodyCenter, spots, previous, 24);
+        return PillGeometry.NearestSpot(bodyCenter, spots, previous, PillGeometry.MagnetHysteresis);
     }
 
     // MARK: Hands-free stop

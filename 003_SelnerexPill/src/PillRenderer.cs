@@ -126,7 +126,7 @@ public static class PillRenderer
                     Path.Combine(dirForLang, name + ".png"),
                     size,
                     scale,
-                    dc => PillPaint.StatePill(dc, spec, new System.Windows.Rect(8, 8, spec.Width, 44), levels)));
+                    dc => PillPaint.StatePill(dc, spec, new System.Windows.Rect(8, 8, spec.Width, PillLayout.Height), levels)));
             }
             foreach (var (name, render) in Scenes(text))
             {
@@ -263,7 +263,7 @@ public static class PillRenderer
         scene.SetAlign(PillContentAlign.Centered);
         scene.Move(PillGeometry.Capsule(box));
         scene.SetOpacity(1);
-        scene.SetScale(1.05);
+        scene.SetScale(PillGeometry.LiftScale);
         scene.SetLift(1);
         scene.ShowContent(new PillLayerKind.Mic(text.MicButton, PillGeometry.IsSide(near)), 0);
         // This scene spans the full 1920x1080 screen, so the scale is halved. At the default scale
@@ -367,7 +367,7 @@ public static class PillRenderer
                     foreach (var theme in new[] { new PillRgba(14, 14, 20, 1), new PillRgba(246, 246, 250, 1) })
                     {
                         dc.DrawRoundedRectangle(PillPaint.Brush(theme), null, new System.Windows.Rect(x, y, 444, 60), 8, 8);
-                        PillPaint.StatePill(dc, spec, new System.Windows.Rect(x + 12, y + 8, spec.Width, 44), levels);
+                        PillPaint.StatePill(dc, spec, new System.Windows.Rect(x + 12, y + 8, spec.Width, PillLayout.Height), levels);
                         x += 444 + 12;
                     }
                 }

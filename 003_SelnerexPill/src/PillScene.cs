@@ -25,7 +25,7 @@ internal sealed class PillScene
     public PillChannel Width { get; } = new(PillGeometry.DropSize.Width, 0.01);
     public PillChannel Height { get; } = new(PillGeometry.DropSize.Height, 0.01);
     public PillChannel Opacity { get; } = new(0, 0.001);
-    public PillChannel Scale { get; } = new(0.6, 0.0005);
+    public PillChannel Scale { get; } = new(PillGeometry.GoneScale, 0.0005);
     public PillChannel Lift { get; } = new(0, 0.001);
 
     /// <summary>The point of the frame that <see cref="CentreX"/> and
@@ -334,10 +334,10 @@ internal sealed class PillScene
         if (visible == BubbleVisible) return;
         BubbleVisible = visible;
         if (visible) {
-            BubbleOpacity.To(1, A(new PillAnim.Fade(PillFade.FadeIn, 0.08)));
+            BubbleOpacity.To(1, A(new PillAnim.Fade(PillFade.FadeIn, PillTimeline.BubbleDelay)));
             // The balloon grows with a spring on the same 0.08 delay as its fade, but shrinks with
             // a plain fade-out and no delay.
-            BubbleSlide.To(1, A(new PillAnim.Spring(PillMetrics.Morph, 0.08)));
+            BubbleSlide.To(1, A(new PillAnim.Spring(PillMetrics.Morph, PillTimeline.BubbleDelay)));
         } else {
             BubbleOpacity.To(0, A(new PillAnim.Fade(PillFade.FadeOut, 0)));
             BubbleSlide.To(0, A(new PillAnim.Fade(PillFade.FadeOut, 0)));

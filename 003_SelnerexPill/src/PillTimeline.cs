@@ -92,7 +92,7 @@ public static class PillTimeline
         // Leaving all the way, the plate shrinks and fades; with the idle bar on it settles into the bar instead.
         var settle = idleBar
              ? new PillStep(CollapseHold, PillStage.Bar, PillMetrics.Collapse)
-             : new PillStep(CollapseHold, PillStage.None, PillMetrics.Collapse, 0, PillFade.FadeOut, Scale: 0.6, ScaleSpring: PillMetrics.Collapse);
+             : new PillStep(CollapseHold, PillStage.None, PillMetrics.Collapse, 0, PillFade.FadeOut, Scale: PillGeometry.GoneScale, ScaleSpring: PillMetrics.Collapse);
         return new[] { collapse, settle };
     }
 
@@ -120,7 +120,7 @@ public static class PillTimeline
         // scale.
         return on
              ? new PillStep[] { new(0, PillStage.Bar, PillMetrics.Collapse, Fade: PillFade.FadeIn, ScaleSpring: PillMetrics.Collapse) }
-             : new PillStep[] { new(0, PillStage.None, PillMetrics.Collapse, 0, PillFade.FadeOut, 0.6, PillMetrics.Collapse, PillStepContent.Out) };
+             : new PillStep[] { new(0, PillStage.None, PillMetrics.Collapse, 0, PillFade.FadeOut, PillGeometry.GoneScale, PillMetrics.Collapse, PillStepContent.Out) };
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ public static class PillTimeline
             if (spring is { } motion) settling = Math.Max(settling, PillSpringMath.SettleTime(motion));
             if (scaleSpring is { } scaleMotion) settling = Math.Max(settling, PillSpringMath.SettleTime(scaleMotion));
             // An eased fade has no spring to settle over: it plays over its own short duration.
-            var fading = fade == PillFade.FadeIn ? 0.14 : fade == PillFade.FadeOut ? 0.11 : 0;
+            var fading = fade == PillFade.FadeIn ? PillMetrics.FadeIn : fade == PillFade.FadeOut ? PillMetrics.FadeOut : 0;
             // Example: a Hide settle step at 0.22 with a spring settling in 0.35 s ends at 0.57.
             // An empty plan gives 0.
             end = Math.Max(end, at + Math.Max(fading, settling));
