@@ -27,7 +27,7 @@ public sealed record CapturedClip(float[] Samples, double Seconds, bool HasSpeec
             writer.Write(16);
             writer.Write((short)1);
             writer.Write((short)1);
-            writer.Write(16000);
+            writer.Write(Mic.Rate);
             // The byte rate is 16000 samples times 2 bytes. Block align (next line) is 2 bytes per
             // mono frame.
             writer.Write(32000);

@@ -594,11 +594,11 @@ public sealed class Bridge
             string result;
             // A word must be non-empty after trimming, at most 64 by Settings.Length, absent
             // ignoring case, and the list must hold fewer than 500.
-            if (w.Length == 0 || Settings.Length(w) > 64)
+            if (w.Length == 0 || Settings.Length(w) > Settings.MaxWordLength)
                result = "invalid";
             else if (Settings.Words.Any(x => string.Equals(x, w, StringComparison.OrdinalIgnoreCase)))
                result = "known";
-            else if (Settings.Words.Count >= 500)
+            else if (Settings.Words.Count >= Settings.MaxWords)
                result = "full";
             else
             {

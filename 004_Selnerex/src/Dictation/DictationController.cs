@@ -294,7 +294,7 @@ public sealed class DictationController
         if (_phase is not (Phase.Pressed or Phase.Listening) || _handsFree) return;
         // Released within 250 ms of the press. For example, a release at 0.2 s waits 0.38 s for a
         // second tap, then cancels quietly as "tap".
-        var tooFast = Now - _pressAt < 0.25;
+        var tooFast = Now - _pressAt < HoldMachine.TapMax;
 
         if (tooFast)
         {
@@ -337,7 +337,7 @@ public sealed class DictationController
         var gen = _generation;
         // The cap counts from the press, not from the double tap. A double tap 0.3 s after the
         // press arms a timer of about 599.7 s.
-        _handsFreeCap = new DispatcherTimer(_startedAt.AddSeconds(600) - DateTime.UtcNow, DispatcherPriority.Normal,
+        _handsFreeCap = new DispatcherTimer(_startedAt.AddSeconds(PillAdapter.HandsFreeMax) - DateTime.UtcNow, DispatcherPriority.Normal,
             (_, _) => { _handsFreeCap?.Stop(); if (gen == _generation && _handsFree && _phase == Phase.Listening) Finish("cap"); },
             _ui);
         _handsFreeCap.Start();
@@ -617,7 +617,7 @@ public sealed class DictationController
     /// restoring dictates that same clip now, so the same words come back
     /// without another press.
     public bool HasRestorable =>
-        _cancelledClip is { } p && (DateTime.UtcNow - p.At).TotalSeconds <= 15 && _settings().RestoreCancelled;
+        _cancelledClip is { } p && (DateTime.UtcNow - p.At).TotalSeconds <= Settings.RestoreCancelledSeconds && _settings().RestoreCancelled;
 
     public async Task<bool> RestoreCancelled()
     {

@@ -111,7 +111,7 @@ public sealed class DictationSteps(ILocalRecognizer local, ICloudDictate cloud)
         var scope = CodeScope.Make(cctx, mode, s.SendContext);
         // The clip is prepared off the calling thread before it is decoded.
         var decode = Stopwatch.StartNew();
-        var prepared = await Task.Run(() => SpeechPrep.Prepare(samples, 16000), ct);
+        var prepared = await Task.Run(() => SpeechPrep.Prepare(samples, Audio.Mic.Rate), ct);
         var clip = prepared.Samples;
         var hints = LocalText.Hints(ts, names, route, mode, clip.Length);
         var r = await local.TranscribeAsync(

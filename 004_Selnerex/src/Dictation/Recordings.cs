@@ -57,7 +57,7 @@ public static class Recordings
         var keep = history.Items.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
         // The history and the cutoff are read on the caller's thread at the moment Prune is
         // called, not when the queue reaches this work.
-        DateTime cutoff = DateTime.UtcNow.AddDays(-7);
+        DateTime cutoff = DateTime.UtcNow.AddDays(-Settings.RecordingDays);
 
         disk.Post(() =>
         {

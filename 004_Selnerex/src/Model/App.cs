@@ -85,10 +85,10 @@ public sealed record SavedInstruction(string Name, string Instruction, Instructi
         foreach (var it in list)
         {
             // The cap counts kept rows, so skipped rows don't use it up.
-            if (clean.Count >= 20) break;
+            if (clean.Count >= Settings.MaxInstructions) break;
             var name = it.Name.Trim();
             var instruction = it.Instruction.Trim();
-            if (instruction.Length == 0 || Settings.Length(instruction) > 500 || Settings.Length(name) > 60) continue;
+            if (instruction.Length == 0 || Settings.Length(instruction) > Settings.MaxInstructionLength || Settings.Length(name) > Settings.MaxInstructionNameLength) continue;
             var key = it.Key;
             // Problem is checked first, so a rejected chord never claims a place in seen; record
             // equality compares all five fields, and the earliest row keeps the chord.

@@ -307,7 +307,7 @@ public sealed class Settings
         // cast exact.
         if (d["onboardingStep"] is JsonValue osv && osv.GetValueKind() == System.Text.Json.JsonValueKind.Number
             && double.TryParse(osv.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double osd)
-            && osd == Math.Truncate(osd) && osd is >= 0 and <= 6)
+            && osd == Math.Truncate(osd) && osd is >= 0 and <= LastOnboardingStep)
             OnboardingStep = (int)osd;
 
         if (ReadBool("learnCorrections", ref source) is bool lc) LearnCorrections = lc;
