@@ -276,10 +276,12 @@ public sealed class PillText
 
     /// <summary>
     /// One line for the screen reader: what the pill shows now — the silence
-    /// detail names the microphone; the undo lines are the undo pill's own.
+    /// detail names the microphone; the undo lines are the undo pill's own; the
+    /// hands-free countdown reads its seconds, rounded up as its timer shows them.
     /// </summary>
     public string? Announcement(PillState state, string? microphone = null) => state switch
     {
+        PillState.HandsFree { Left: { } left } => $"{this.HandsFree}, {Timer(Math.Ceiling(left))} {this.HandsFreeLeft}, {this.HandsFreeEnds}",
         PillState.Hidden or PillState.Listening or PillState.HandsFree or PillState.VoiceEdit => null,
         PillState.Polishing => this.Polishing,
         PillState.Inserted i when (i.AppName ?? "").Trim() is { Length: > 0 } name => this.S("Inserted in " + name, "Вставлено в " + name),

@@ -35,6 +35,7 @@ public class PillSpecTests
         Assert.AreEqual("0:03", ending.Timer);
         Assert.IsTrue(ending.HasStop);
         Assert.AreEqual("handsFree.left", ending.Key);
+        Assert.AreEqual(ending.AccessibleName, ending.Announcement);
         Assert.IsNull(PillSpec.Make(new PillState.Hidden(), text, Measure));
     }
 
