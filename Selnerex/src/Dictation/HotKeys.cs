@@ -44,9 +44,9 @@ public sealed class HotKeys : IDisposable
         window = new HwndSource(parameters);
         window.AddHook(Hook);
 
-        // Both paste shortcuts use the same key; ReplaceAsSaid differs only by adding Shift.
-        Register(PasteLast, Ctrl | Alt, 0x56, "pasteLast");
-        Register(CopyLast, Ctrl | Alt, 0x43, "copyLast");
+        // PasteLast and ReplaceAsSaid use the same key; ReplaceAsSaid adds Ctrl.
+        Register(PasteLast, Alt | Shift, 0x56, "pasteLast");
+        Register(CopyLast, Alt | Shift, 0x43, "copyLast");
         Register(ReplaceAsSaid, Ctrl | Alt | Shift, 0x56, "replaceAsSaid");
     }
 

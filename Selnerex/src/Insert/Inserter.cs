@@ -44,7 +44,7 @@ public static class Inserter
 			Type(text);
 			return InsertOutcome.Inserted with { Pasted = text };
 		}
-		// A shortcut that started this (Ctrl+Alt+V and the like) may still be held: with it, the
+		// A shortcut that started this (Alt+Shift+V and the like) may still be held: with it, the
 		// paste would be that shortcut again.
 		await ModifiersUp();
 		if (restores && ticket is null)
