@@ -566,12 +566,10 @@ public sealed class DictateClient
         if (code is not null && IsEditFailed(code))
             return new DictateException(DictateError.EditFailed, status, null);
 
-        // A 402 is always Limit. A 429 is Limit unless the code is quota-exhausted. A Rejected
-        // message reads like "422 bad-input", or the bare status when there is no code.
+        // A 402 or 429 is always Limit. A Rejected message reads like "422 bad-input", or the
+        // bare status when there is no code.
         return status switch
         {
-            // A 429 is a limit, unless the body names the exhausted quota.
-            429 when code == "quota-exhausted" => new DictateException(DictateError.Rejected, status, "quota-exhausted"),
             402 or 429 => new DictateException(DictateError.Limit, status, null),
             400 or 413 or 415 or 422 => new DictateException(DictateError.Rejected, status, code is null ? $"{status}" : $"{status} {code}"),
             _ => new DictateException(DictateError.Server, status, null),

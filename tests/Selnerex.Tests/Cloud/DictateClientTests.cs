@@ -94,8 +94,7 @@ public class DictateClientTests
 
     [DataTestMethod]
     [DataRow(402, "{}", "limit", "limit")]
-    [DataRow(429, """{"code":"quota-exhausted"}""", "rejected", "rejected quota-exhausted")]
-    [DataRow(429, """{"code":"slow-down"}""", "limit", "limit")]
+    [DataRow(429, """{"code":"quota-exhausted"}""", "limit", "limit")]
     [DataRow(422, """{"error":"bad-input"}""", "rejected", "rejected 422 bad-input")]
     [DataRow(413, """{"code":"Too Big"}""", "rejected", "rejected 413")]
     [DataRow(500, """{"code":"edit_failed"}""", "editFailed", "edit failed")]
