@@ -1182,7 +1182,8 @@ internal sealed class ModelDownloadJob
         // Set only after a refusal, so the next resolution can tell whether another worker has
         // already renewed the URL.
         double? usedAt = null;
-        var renewedAfterRefusal = false;
+        // Where the last refusal stood: the piece's offset when its URL was refused.
+        long? refusedAt = null;
         while (true)
         {
             var (url, resolvedAt) = await ResolvedAsync(run, source, refresh: false, usedAt: usedAt, cancellation)
@@ -1191,17 +1192,20 @@ internal sealed class ModelDownloadJob
             try
             {
                 await StreamAsync(worker, piece, url, run, source, cancellation).ConfigureAwait(false);
+                // A range that ended before the piece's end puts the rest back to be asked for
+                // again.
+                run.Requeue(piece);
                 return;
             }
             catch (PieceSignal signal) when (signal.Status is 403 or 410)
             {
                 // A refused URL is renewed; a second refusal with no bytes in between ends the
                 // source for this file.
-                if (piece.Offset == progress && renewedAfterRefusal)
+                if (piece.Offset == refusedAt)
                 {
                     throw new SourceFailure(DownloadFault.Http(signal.Status));
                 }
-                renewedAfterRefusal = true;
+                refusedAt = piece.Offset;
                 usedAt = resolvedAt;
             }
             catch (PieceSignal signal)

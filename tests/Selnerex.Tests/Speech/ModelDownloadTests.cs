@@ -128,6 +128,40 @@ public class ModelDownloadTests
     }
 
     [TestMethod]
+    public async Task RefusedAndShortRangesAreAskedForAgainWithoutAWait()
+    {
+        using var server = new ModelServer();
+        var body = Bytes(200_000, 5);
+        server.Files["tokens.txt"] = body;
+        var models = new[] { "en", "ru" }.Select(key => new SpeechModel(key, key, "test/" + key, "c0ffee", [FileOf("tokens.txt", body)])).ToList();
+        var catalog = new ModelCatalog(root, models);
+        await using var downloads = new ModelDownloads(server.Handler());
+        await using var speech = new LocalSpeech(catalog, downloads, (_, _) => new CountingEngine(), _ => true, keepsEngines: false);
+        var events = new ConcurrentQueue<ModelProgress>();
+        speech.ModelProgressChanged += events.Enqueue;
+        async Task Downloads(SpeechModel model)
+        {
+            events.Clear();
+            server.Requests.Clear();
+            Assert.AreEqual("started", speech.DownloadModel(model.Key));
+            await Until(() => events.Any(e => e.State == ModelProgressState.Ready), model.Key);
+            Assert.IsFalse(events.Any(e => e.State is ModelProgressState.Failed or ModelProgressState.Waiting), model.Key);
+            CollectionAssert.AreEqual(body, File.ReadAllBytes(Path.Combine(catalog.DirectoryOf(model), "tokens.txt")));
+        }
+
+        // A refusal, 50 KB from the renewed URL before the connection drops, then a refusal again.
+        server.Faults.Enqueue((403, 0));
+        server.Faults.Enqueue((206, 50_000));
+        server.Faults.Enqueue((403, 0));
+        await Downloads(models[0]);
+
+        // At most 120,000 bytes a range: the rest is asked for at once.
+        server.MostPerRange = 120_000;
+        await Downloads(models[1]);
+        CollectionAssert.AreEqual(new[] { 0L, 120_000L }, server.Requests.Where(r => r.Method == "GET").Select(r => r.From).ToArray());
+    }
+
+    [TestMethod]
     public async Task FileFailingItsChecksumTwiceIsNotPublished()
     {
         using var server = new ModelServer();

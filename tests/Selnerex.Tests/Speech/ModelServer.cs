@@ -39,6 +39,12 @@ internal sealed class ModelServer : IDisposable
 
     public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
+    /// <summary>The next GETs in turn: a status refuses the range; 206 sends Bytes of it, then drops the connection.</summary>
+    public ConcurrentQueue<(int Status, int Bytes)> Faults { get; } = new();
+
+    /// <summary>The most bytes one range is answered with; its Content-Range ends there.</summary>
+    public int? MostPerRange;
+
     /// <summary>A transport handler that sends the hub's requests here instead.</summary>
     public HttpMessageHandler Handler() => new ToLocal(Base);
 
@@ -72,11 +78,22 @@ internal sealed class ModelServer : IDisposable
             }
             var range = context.Request.Headers["Range"]!["bytes=".Length..].Split('-');
             long from = long.Parse(range[0]), to = Math.Min(long.Parse(range[1]), body.Length - 1);
+            if (MostPerRange is { } most) to = Math.Min(to, from + most - 1);
             Requests.Enqueue(("GET", name, from, to));
-            response.StatusCode = 206;
+            var fault = Faults.TryDequeue(out var next) ? next : ((int Status, int Bytes)?)null;
+            response.StatusCode = fault?.Status ?? 206;
+            if (response.StatusCode != 206) return;
             response.AddHeader("Content-Range", $"bytes {from}-{to}/{body.Length}");
             response.ContentLength64 = to - from + 1;
             var output = response.OutputStream;
+            if (fault is { } cut)
+            {
+                await output.WriteAsync(body.AsMemory((int)from, cut.Bytes));
+                await output.FlushAsync();
+                await Task.Delay(200);
+                response.Abort();
+                return;
+            }
             var held = Hold is { } hold && hold.From == from ? hold.Bytes : -1;
             if (held >= 0)
             {
