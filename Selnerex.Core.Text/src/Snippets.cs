@@ -62,14 +62,12 @@ public static class Snippets
         if (text.EnumerateRunes().Any(r => r.Value switch
         {
             '<' or '>' or '*' or '#' or '-' or '+' or '=' or '/' or '\\' or '(' or ')' or '[' or ']' or '{' or '}'
-                or '|' or '^' or '~' or ':' or ';' or ',' or '.' or '?' or '!' or '"'
+                or '|' or '^' or '~' or ':' or ';'
                 or '%' or '&' or '@' or '`' => true,
             _ when Chars.Category(r.Value) == UnicodeCategory.Control && !IsWhitespaceOrNewline(r.Value) => true,
             _ => false,
         }))
         {
-            // The list includes `.`, `?` and `!`, so lines reaching Phrases below break only on
-            // newlines, the ellipsis and the full-width terminators.
             return wholeLine is { } w ? new Expansion(Placeholder(0), [snippets[w].Text]) : null;
         }
 

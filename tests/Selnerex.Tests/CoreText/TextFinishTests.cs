@@ -41,8 +41,8 @@ public class TextFinishTests
 
     [TestMethod]
     // The app's settings become TextSettings as a dictation finishes them: a spoken trigger that
-    // is the whole dictation expands alone, and one on its own line expands beside text whose
-    // replacements apply.
+    // is the whole dictation expands alone, and one on its own line, or after a finished sentence,
+    // expands beside text whose replacements apply.
     public void SpokenSnippetsExpandAndReplacementsApply()
     {
         var settings = TextSteps.Settings(new Selnerex.Model.Settings
@@ -57,5 +57,8 @@ public class TextFinishTests
         var mixed = TextFinish.Dictation(new Recognized("Teh office is at\nmy address", "teh office is at my address",
             TextSource.Local), DictationMode.Clean, context, settings);
         Assert.AreEqual(("The office is at\n221B Baker Street", "1 in the text"), (mixed.Text, mixed.SnippetLog));
+        var after = TextFinish.Dictation(new Recognized("Sure, thanks. My address.", "sure thanks my address",
+            TextSource.Local), DictationMode.Clean, context, settings);
+        Assert.AreEqual(("Sure, thanks. 221B Baker Street", "1 in the text"), (after.Text, after.SnippetLog));
     }
 }
