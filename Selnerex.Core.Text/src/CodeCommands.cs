@@ -129,8 +129,7 @@ public static partial class CodeCommands
 
         // Skip the token surgery when no word can start a command.
         if (!tokens.Any(t => CaseHeads.ContainsKey(t.JoinedKey)
-            || CaseWords.Contains(t.Key) || t.Key.EndsWith("case", StringComparison.Ordinal)
-            || t.Key.EndsWith("кейс", StringComparison.Ordinal) || FileMarkers.Contains(t.Key)))
+            || CaseWords.Any(w => t.Key.EndsWith(w, StringComparison.Ordinal)) || FileMarkers.Contains(t.Key)))
         {
             // Most messages leave here unchanged, without output being built.
             return new Result(text, []);

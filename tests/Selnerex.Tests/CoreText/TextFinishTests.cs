@@ -37,6 +37,11 @@ public class TextFinishTests
             DictationMode.Clean, new DictationContext(), Settings, []);
         Assert.IsNull(plain.TermsLog);
         Assert.IsNull(plain.NumbersLog);
+        // In a code editor the code pass logs its case command, with "кейз" said as well as "кейс".
+        var editor = new DictationContext { BundleID = "Code.exe", IsEditable = true, Multiline = true };
+        var code = await TextFinish.LocalDecode("кэмелкейз user name", "ru", LocalSpeechRoute.Whisper,
+            DictationMode.Clean, editor, Settings, [], CodeScope.Make(editor, DictationMode.Clean, false));
+        Assert.AreEqual(("userName", "camel 1"), (code.Text, code.CodeLog));
     }
 
     [TestMethod]
