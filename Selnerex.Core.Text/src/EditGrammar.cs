@@ -311,11 +311,9 @@ public static class EditGrammar
 
     private static string? Replace(List<Word> said, string instruction, string selection)
     {
-        var words = said.ToList();
-        // Here only leading polite words and one opening are dropped, because word positions are
-        // kept to cut Y out of the instruction.
-        while (words.Count > 0 && Polite.Contains(words[0].Key))
-            words.RemoveAt(0);
+        // Polite words are dropped wherever they stand and one opening only at the start; Y is
+        // still cut out of the instruction by its own words' Lo and Hi.
+        var words = said.Where(w => !Polite.Contains(w.Key)).ToList();
         foreach (string[] p in Asks)
             if (StartsWith(words.Select(w => w.Key).ToList(), p))
             {

@@ -66,4 +66,11 @@ public class TextFinishTests
             TextSource.Local), DictationMode.Clean, context, settings);
         Assert.AreEqual(("Sure, thanks. 221B Baker Street", "1 in the text"), (after.Text, after.SnippetLog));
     }
+
+    [TestMethod]
+    // A spoken rename replaces every occurrence in the selection, in that occurrence's case, and a
+    // polite word inside the instruction is no part of the word replaced.
+    public void VoiceEditRenamesInTheSelection() =>
+        Assert.AreEqual("Пёс и пёс", TextFinish.VoiceEdit("замени, пожалуйста, кот на пёс",
+            new DictationContext { Selection = "Кот и кот", IsEditable = true }).Text);
 }
