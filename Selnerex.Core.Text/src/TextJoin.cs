@@ -66,7 +66,7 @@ public static class TextJoin
         {
             // A period before a lowercase word after the caret is dropped,
             // and a word after the caret gets a space in front of it.
-            if (last == "." && Chars.IsLetter(Chars.Last(before)) && Chars.IsLower(after1)
+            if (last == "." && Chars.IsLower(after1)
                 && Chars.IsLower(Chars.Last(Chars.DropLast(text, 1)))) text2 = Chars.DropLast(text2, 1);
             // The space is added only if the dictation ends in a word character or closing
             // punctuation and the next script uses spaces.

@@ -73,4 +73,11 @@ public class TextFinishTests
     public void VoiceEditRenamesInTheSelection() =>
         Assert.AreEqual("Пёс и пёс", TextFinish.VoiceEdit("замени, пожалуйста, кот на пёс",
             new DictationContext { Selection = "Кот и кот", IsEditable = true }).Text);
+
+    [TestMethod]
+    // Joined at the caret, a dictation's full stop before a lowercase word goes, and a space parts
+    // the two.
+    public void InsertionJoinsTheDictationToTheTextAtTheCaret() =>
+        Assert.AreEqual(("big ", false), TextFinish.Insertion("big.", null,
+            new DictationContext { Before = "I went to the ", After = "store", IsEditable = true }, true));
 }
