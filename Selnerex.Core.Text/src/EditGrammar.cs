@@ -324,12 +324,7 @@ public static class EditGrammar
         if (words.Count == 0 || !ReplaceVerbs.TryGetValue(words[0].Key, out HashSet<string>? epilogues))
             return null;
 
-        // Two readings: without a trailing polite word (tried first, only when at least two words
-        // follow the verb), then with it. "replace cat with dog please" gives Y "dog" and not "dog
-        // please".
         var forms = new List<List<Word>> { words.Skip(1).ToList() };
-        if (Polite.Contains(words[^1].Key) && words.Count > 2)
-            forms.Insert(0, words.Skip(1).Take(words.Count - 2).ToList());
 
         List<Word> said2 = Words(selection);
         foreach (List<Word> form in forms)
