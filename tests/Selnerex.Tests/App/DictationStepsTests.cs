@@ -82,6 +82,10 @@ public sealed class DictationStepsTests
         var local = await Run(new Recognizer("ru", new LocalResult("удали", false, "ru")), s, field, edit: true);
         // "Delete" empties the selection here, without the cloud.
         Assert.AreEqual(("", null, "local"), (local.Text, local.Failure, local.Source));
+        // A rename follows each occurrence's case; a polite word inside it is no part of the word replaced.
+        var renamed = await Run(new Recognizer("ru", new LocalResult("замени, пожалуйста, кот на пёс", false, "ru")), s,
+            field with { Selection = "Кот и кот" }, edit: true);
+        Assert.AreEqual(("Пёс и пёс", "local"), (renamed.Text, renamed.Source));
 
         var cloud = new Cloud("hello world");
         var steps = new DictationSteps(new Recognizer("ru", new LocalResult("переведи на английский", false, "ru")), cloud);

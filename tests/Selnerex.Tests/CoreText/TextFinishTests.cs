@@ -68,13 +68,6 @@ public class TextFinishTests
     }
 
     [TestMethod]
-    // A spoken rename replaces every occurrence in the selection, in that occurrence's case, and a
-    // polite word inside the instruction is no part of the word replaced.
-    public void VoiceEditRenamesInTheSelection() =>
-        Assert.AreEqual("Пёс и пёс", TextFinish.VoiceEdit("замени, пожалуйста, кот на пёс",
-            new DictationContext { Selection = "Кот и кот", IsEditable = true }).Text);
-
-    [TestMethod]
     // Joined at the caret, a dictation's full stop before a lowercase word goes, and a space parts
     // the two.
     public void InsertionJoinsTheDictationToTheTextAtTheCaret() =>
