@@ -29,9 +29,9 @@ internal static class PillIcons
         DrawParts(dc, parts, centre, size, 24, strokeUnits, brush);
     }
 
-    /// <summary>A microphone, drawn 16 points square.</summary>
+    /// <summary>A microphone, its 24-unit path drawn 16 points square.</summary>
     public static void DrawMic(DrawingContext dc, Point centre, Brush brush)
-        => DrawParts(dc, new[] { new Part(Mic, false) }, centre, 16, 16, 1.75, brush);
+        => DrawParts(dc, new[] { new Part(Mic, false) }, centre, 16, 24, 1.75, brush);
 
     /// <summary>A bare check mark.</summary>
     public static void DrawTick(DrawingContext dc, Point centre, double size, Brush brush)
@@ -73,7 +73,7 @@ internal static class PillIcons
         [PillSymbol.Pencil] = new[] { S("M12 20h9"), S("M16.376 3.622a1 1 0 0 1 3.002 3.002L7.368 18.635a2 2 0 0 1-.855.506l-2.872.838a.5.5 0 0 1-.62-.62l.838-2.872a2 2 0 0 1 .506-.854z") },
         [PillSymbol.Clipboard] = new[] { S("M11 14h7.5"), S("M16 10h-6"), S("M16 4h2a2 2 0 0 1 2 2v14a2 2 0 0 1-2 2H6a2 2 0 0 1-2-2V6a2 2 0 0 1 2-2h2") },
         [PillSymbol.Sparkles] = new[] { F("m11 14.5 1.06 2.33a2 2 0 0 0 .62.64L15 19l-2.32 1.06a2 2 0 0 0-.64.62L11 23.5l-1.06-2.32a2 2 0 0 0-.62-.64L7 19l2.32-1.06a2 2 0 0 0 .64-.62z"), F("m17 12 .84 1.82a2 2 0 0 0 1.34 1.34L21.5 16l-1.82.84a2 2 0 0 0-1.34 1.34L17 20.5l-.84-1.82a2 2 0 0 0-1.34-1.34L12.5 16l1.82-.84a2 2 0 0 0 1.34-1.34z") },
-        [PillSymbol.WifiSlash] = new[] { S("M12 20h.01"), S("M8.5 16.429a5 5 0 0 1 7 0"), S("M5 12.859a10 10 0 0 1 5.17-2.69"), F("M19 8.5c3.387 1.212 5.763 3.756 7 7"), S("m2 2 20 20") },
+        [PillSymbol.WifiSlash] = new[] { S("M12 20h.01"), S("M8.5 16.429a5 5 0 0 1 7 0"), S("M5 12.859a10 10 0 0 1 5.17-2.69"), S("M19 8.5c3.387 1.212 5.763 3.756 7 7"), S("m2 2 20 20") },
         [PillSymbol.Laptop] = new[] { S("M15.853 20H4a2 2 0 0 1-2-2V6a2 2 0 0 1 2-2h16a2 2 0 0 1 2 2v12"), S("M20.054 15.987H2.161") },
         [PillSymbol.MicSlash] = new[] { S("M12 16.95A7 7 0 0 0 19 10"), S("M17.451 17.465A7 7 0 0 1 5 10"), S("M8 21h8"), S("m2 2 20 20") },
         [PillSymbol.Lock] = new[] { S("M12 17v5"), S("M7 8V6a5 5 0 0 1 10 0v2") },
